@@ -1,0 +1,104 @@
+using System;
+using System.Windows.Forms;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+
+namespace AllaNex {
+    static class Program {
+    static string AppName;
+
+        [STAThread]
+        static int Main(string[] args) {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            Assembly a = Assembly.GetExecutingAssembly();
+            FileInfo info = new FileInfo(a.Location);
+            UIProcess.StartInfo.FileName = info.DirectoryName+"\\nvmdebugger.exe";
+
+            //Check number of arguments
+            if (args.Length < 1) {
+                return 1;
+            }
+
+            //Check and adjust command line
+            if (!ProcessCommandLine(args)) {
+                return 1;
+            }
+            
+            //Make sure target app exists
+            if (string.IsNullOrEmpty(AppName) || !File.Exists(AppName)) {
+                return 1;
+            }
+
+
+            // Start Emulator
+            if (!stop) {
+                UIProcess.StartInfo.Arguments = "-start \"" + AppName + "\"";
+            }
+            else {
+                UIProcess.StartInfo.Arguments = "-stop \"" + AppName + "\"";
+            }
+
+            // Arguments pass to firmware
+            UIProcess.StartInfo.Arguments += " " + String.Join(" ", args);
+            UIProcess.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
+            UIProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+
+            try {
+                UIProcess.Start();
+                UIProcess.WaitForExit();
+            }
+            catch (Exception) {
+                MessageBox.Show("Can't start simulator");
+                Environment.ExitCode = 1;
+                return 1;
+            }
+
+            return 0;
+        }
+        
+        /// <summary>
+        /// Adjust commandline arguments
+        /// </summary>
+        /// <param name="args">Argumnets</param>
+        /// <returns>true on success</returns>
+        static bool ProcessCommandLine(String[] args) {
+            for (int i = 0; i < args.Length; i++) {
+                //More comfortable to compare to lower case
+                args[i] = args[i].ToLower();
+
+                if (args[i] == "-load" && i + 1 < args.Length) {
+                    //Get next target app name   
+                    AppName = args[i + 1];
+                    //Remove it from args
+                    args[i] = "";
+                    args[i + 1] = "";
+                    i++; //skip next
+
+                }
+                else if (args[i] == "-session") {
+                    i++; //skip next
+                }
+                else if (!args[i].StartsWith("-")) {
+                    AppName = args[i];
+                    args[i] = "";
+                }
+                else if (args[i] == "-start") {
+                    stop = false;
+                    args[i] = "";
+                }
+                else if (args[i] == "-stop") {
+                    stop = true;
+                    args[i] = "";
+                }
+            }
+
+            return true;
+        }
+        
+        private static Process UIProcess = new Process();
+        private static bool stop = false;    
+    }
+}

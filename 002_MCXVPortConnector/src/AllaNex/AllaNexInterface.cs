@@ -1,0 +1,240 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace AllaNex {
+    class AllaNexInterface {
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate void CallbackDelegateLogWrite(StringBuilder cMsg, short iDetail);
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        protected delegate int CallbackDelegateUpdateAppStatus(int ThreadID, AppStatusEvent appEvent);
+
+        private CallbackDelegateUpdateAppStatus m_del;
+        private CallbackDelegateLogWrite m_log;
+
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void Init(CallbackDelegateUpdateAppStatus callbackForUpdateAppStatus, int iSessionID, byte bCommOnly);
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void SetLog(CallbackDelegateLogWrite callbackForLogWrite, string LogFile, short iDetailsLevel);
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void Done();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int GetBiosVer();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        private static extern int LoadBin(string binFileName);
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void Reset();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int GetThreadID();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int SetThreadID(int iThreadID);
+
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int SetBreakpoint(int index, int task, Int32 romAddress);
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int GetMaxBreakpoints();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void ClearAllBreakpoints();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int GetAppStatus();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int GetAppPC();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int ReadMemory(Int32 memType, Int32 address, Int32 len, [Out] byte[] retBuff);
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int WriteMemory(Int32 memType, Int32 address, Int32 len, byte[] writeBuff);
+        /// <summary>
+        /// for CTL and BL and Runs until AppEvent 
+        /// </summary>
+        /// <param name="runMode"> 0-Run until break point 1-next line step 2-next instruction step</param>
+        /// <param name="romAddress">PC value for BL live register value for CTL but is applicable for SRB</param>
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int Run(int runMode, Int32 romAddress, Int32 len);
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int SetWatchpoint(int index, int task, Int32 memType, Int32 address, Int32 len);
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int GetMaxWatchpoints();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void ClearAllWatchpoints();
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int GetBacktrace(int maxLen, [In, Out]int[] pc, [In, Out]int[] sf);
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int ReadBacktraceStack(Int32 memType, Int32 address, Int32 len, [Out] byte[] retBuff, [Out] Int32 sp0);
+
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern int ReadFromVCom(byte iPort, int MaxLen, [Out] byte[] buff);
+
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern int WriteToVCom(byte iPort, int Len, byte[] buff);
+
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern int ReadFromVCAN(out UInt32 iCobID, out byte Ext, out byte Len, [Out] byte[] buff);
+
+        [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern int WriteToVCAN(UInt32 iCobID, byte Ext, byte Len, byte[] buff);
+
+        public delegate void DllEventHandler(int ThreadID, AppStatusEvent eventReceived);
+        public event DllEventHandler statusChangedHandler;
+        public delegate void DllLogWriteHandler(string cMsg, int iDetail);
+        public event DllLogWriteHandler LogWriteHandler;
+        public AllaNexInterface(int SessionID, DllLogWriteHandler LogFn, bool bCommOnly)
+        {
+            m_del = new CallbackDelegateUpdateAppStatus(UpdateAppStatus);
+            m_log = null;
+            m_log = new CallbackDelegateLogWrite(LogWriteFn);
+            LogWriteHandler += LogFn;
+            Init(m_del, SessionID, bCommOnly ? (byte)1 : (byte)0);
+            if (m_log != null)
+                SetLog(m_log, "", 80);
+            else
+                SetLog(null, "", 80);
+
+        }
+        public AllaNexInterface(int SessionID, DllLogWriteHandler LogFn ): this ( SessionID,LogFn,false){}
+        ~AllaNexInterface()
+        {
+           InvokeDone();
+        }
+        public virtual void InvokeDone()
+        {
+            Done();
+        }
+        public virtual int InvokeGetBiosVer()
+        {
+            return GetBiosVer();
+        }
+        public virtual bool InvokeLoadBin(string binFileName)
+        {
+            bool iFlag = ((LoadBin(binFileName) == 0) ? true : false);
+            return iFlag;
+        }
+        public virtual void InvokeSetLog(string LogFile, Int16 DetailLevel)
+        {
+            if (m_log != null) return;
+            SetLog(null, LogFile, DetailLevel);
+            return;
+        }
+        public virtual bool InvokeReset()
+        {
+            Reset();
+            return false;
+        }
+        public virtual int InvokeGetThreadID()
+        {
+            return GetThreadID();
+        }
+        public virtual int InvokeSetThreadID(int iThreadID)
+        {
+            return SetThreadID(iThreadID);
+        }
+        public virtual bool InvokeSetBreakpoint(int index, int Task, Int64 romAddress)
+        {
+            bool iRet;
+            int iFlag = SetBreakpoint(index, Task, (int)romAddress);
+            if (iFlag == 0)
+                iRet = true;
+            else
+                iRet = false;
+            return iRet;
+        }
+        public virtual int InvokeGetMaxBreakpoints()
+        {
+            int iNumBreakpoints = GetMaxBreakpoints();
+            return iNumBreakpoints;
+        }
+        public virtual bool InvokeClearAllBreakpoints()
+        {
+            ClearAllBreakpoints();
+            return true;
+        }
+        public virtual AppStatusEvent InvokeGetAppStatus()
+        {
+            AppStatusEvent appStatus;
+            appStatus = (AppStatusEvent)GetAppStatus();
+            return appStatus;
+        }
+        public virtual int InvokeGetAppPC()
+        {
+            int iAppPC = GetAppPC();
+            return iAppPC;
+        }
+        public virtual bool InvokeReadMemory(MemoryType memType, int address, int len, [Out] byte[] retBuff)
+        {
+            bool iFlag;
+            int iRet = ReadMemory((int)memType, address, len, retBuff);
+            if (iRet != 0)
+                iFlag = true;
+            else
+                iFlag = false;
+            return iFlag;
+        }
+        public virtual bool InvokeWriteMemory(MemoryType memType, int address, int len, byte[] writeBuff)
+        {
+            bool iRet = false;
+            int iFlag = WriteMemory((int)memType, address, len, writeBuff);
+            if (iFlag != 0)
+                iRet = false;
+            else
+                iRet = true;
+            return iRet; ;
+        }
+        /// <summary>
+        /// for CTL and BL and Runs until AppEvent 
+        /// </summary>
+        /// <param name="runMode"> 0-Run until break point 1-next line step 2-next instruction step</param>
+        /// <param name="romAddress">PC value for BL live register value for CTL but is applicable for SRB</param>
+        public virtual bool InvokeRun(RunMode runMode, int romAddress, int len)
+        {
+            bool iFlag = ((Run((int)runMode, romAddress, len) == 0) ? false : true);
+            return iFlag;
+        }
+        public virtual bool InvokeSetWatchpoint(int index, int Task, int memType, int address, int len)
+        {
+            bool iRet = ((SetWatchpoint(index, Task, memType, address, len) == 0) ? false : true);
+            return iRet;
+        }
+        public virtual int InvokeGetMaxWatchpoints()
+        {
+            int iNumBreakpoints = GetMaxWatchpoints();
+            return iNumBreakpoints;
+        }
+        public virtual bool InvokeClearAllWatchpoints()
+        {
+            ClearAllWatchpoints();
+            return true;
+        }
+        public virtual int InvokeGetBacktrace(out int[] pc, out int[] sf)
+        {
+            pc = new int[100];
+            sf = new int[100];
+            int iRet;
+            iRet = GetBacktrace(pc.Length, pc, sf);
+            return iRet;
+        }
+        public virtual bool InvokeReadBacktraceStack(MemoryType memType, int address, int len, [Out] byte[] retBuff, [Out] int sp0)
+        {
+            if (sp0 == -1)
+            {
+                bool iFlag = (ReadMemory((int)memType, address, len, retBuff) == 0) ? false : true;
+                return iFlag;
+            }
+            else
+            {
+                ReadBacktraceStack((int)memType, address, len, retBuff, sp0);
+                return true;
+            }
+        }
+        public int UpdateAppStatus(int ThreadID, AppStatusEvent appEvent)
+        {
+            if(statusChangedHandler!=null)
+                statusChangedHandler(ThreadID, appEvent);
+            return 0;
+        }
+        public void LogWriteFn(StringBuilder cMsg, Int16 iDetail)
+        {
+            if (LogWriteHandler != null)
+                LogWriteHandler(cMsg.ToString(), iDetail);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace GarneTra
+{
+    public class XmlHandlerSubThread : XmlHandler
+    {
+        public XmlHandler BaseXmlHandler;
+
+        public override XmlHandler GetBaseXmlHandler()
+        {
+            return BaseXmlHandler;
+        }
+    }
+}

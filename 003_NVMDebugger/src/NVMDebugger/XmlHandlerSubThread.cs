@@ -1,0 +1,12 @@
+namespace NVMDebugger
+{
+    public class XmlHandlerSubThread : XmlHandler
+    {
+        public XmlHandler BaseXmlHandler = null;
+
+        public override XmlHandler GetBaseXmlHandler()
+        {
+            return BaseXmlHandler;
+        }
+    }
+}
