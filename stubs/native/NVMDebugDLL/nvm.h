@@ -1,0 +1,44 @@
+/*
+ * Stand-in for NVMDebugDLL.dll, the simulator of the controller that runs NVM packages (a device
+ * library that can't be had). It runs no NVM code: it keeps one simulated controller per process
+ * (memories, PC, breakpoints, I/O, a table of values, virtual COM ports and a virtual CAN) so that
+ * the debugger (003) and the port connector (002) can run against it. Mono loads it as
+ * libNVMDebugDLL.so for [DllImport("NVMDebugDLL.dll")].
+ *
+ * Files: core.c (session, log, status callback, node id, Reset), debug.c (memories, breakpoints,
+ * run engine), io.c (inputs, outputs, display, keys), values.c (table of values), vcom.c
+ * (virtual COM ports), vcan.c (virtual CAN).
+ */
+#ifndef NVM_H
+#define NVM_H
+
+#include <stdint.h>
+#include <pthread.h>
+
+#define EXPORT __attribute__((visibility("default")))
+
+/* AppStatusEvent values of NVMDebuggerWrapper.cs */
+enum { errNVMOk = 0, errNVMError = 1, errNVMTerminated = 4, errNVMInit = 12, errNVMBreakpoint = 13 };
+
+typedef int (*status_callback)(int thread_id, int app_event);
+typedef void (*log_callback)(char *msg, short detail);
+
+/* the lock that every entry point holds while it touches the controller's state */
+extern pthread_mutex_t nvm_lock;
+extern int nvm_session;       /* session id given to Init */
+extern int nvm_comm_only;     /* Init's bCommOnly */
+extern int nvm_node_id;       /* the controller's node id on its buses */
+
+/* writes a line through the log callback of SetLog (never call it holding nvm_lock) */
+void nvm_log(int detail, const char *fmt, ...);
+/* reports a status event through the callback of Init (never call it holding nvm_lock) */
+void nvm_status(int thread_id, int app_event);
+
+/* called by Init and Reset, with nvm_lock held: each part puts its state back to its start */
+void debug_reset(void);
+void io_reset(void);
+void comm_reset(void);
+/* called by Done, without the lock: each part stops its threads */
+void debug_done(void);
+
+#endif
