@@ -14,6 +14,7 @@ namespace nvmfontc
     public bool CharOverflow = false;
     int CharOverflowLine;
     string CharList = null;
+    string CharListFile;     // the chars file that CharList was read from
     int OrigCharListLength;
 
     public bool CompactDuplicates = true;
@@ -33,8 +34,10 @@ namespace nvmfontc
         try
         {
           int State = 0;
-          while (reader.Read())
+          bool Next = false;     // true: ReadElementString has already moved to the next node
+          while (Next || reader.Read())
           {
+            Next = false;
             switch (reader.NodeType)
             {
               case XmlNodeType.Element:
@@ -87,6 +90,7 @@ namespace nvmfontc
                   this.GetCharList(chars_file);
 
                   string src = reader.ReadElementString();
+                  Next = true;
                   src = this.TranslateWithCharList(src);
 
                   SListOrg.Add(new TStringData(id, src));
@@ -230,13 +234,13 @@ namespace nvmfontc
       if (cFile == null)
         cFile = "";
 
-      if (cFile == this.CharFile && this.CharList != null)
+      if (cFile == this.CharListFile && this.CharList != null)
         return;
 
       if (this.CharList != null && OrigCharListLength != this.CharList.Length)
       {
         if (this.UpdateCF)
-          File.WriteAllText(this.CharFile, this.CharList, Encoding.Unicode);
+          File.WriteAllText(this.CharListFile, this.CharList, Encoding.Unicode);
       }
 
       if (cFile == "")
@@ -246,10 +250,10 @@ namespace nvmfontc
       }
       else
       {
-        this.CharList = File.ReadAllText(cFile);
+        this.CharList = String.Concat(File.ReadAllLines(cFile));
       }
 
-      this.CharFile = cFile;
+      this.CharListFile = cFile;
       OrigCharListLength = this.CharList.Length;
     }
 
