@@ -299,6 +299,7 @@ namespace nvmfontc
             ShiftX = 0;
             ShiftY = 0;
 			BmpFontFile		= "";
+			UseBmpToIntegrateFont = 0;
 			StartAscii		= 32;
 		}
 
