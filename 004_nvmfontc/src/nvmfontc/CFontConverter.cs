@@ -113,7 +113,7 @@ namespace nvmfontc
       Font font;
       while (true)
       {
-        font = new Font(cFont, nFontSize, FontStyle.Regular, GraphicsUnit.Pixel);
+        font = new Font(cFont, nFontSize, FontStyle.Regular, GraphicsUnit.Point);
         SizeF size = g.MeasureString(cCharacters, font);
         if (font.GetHeight() <= ReqHeight)
           break;
