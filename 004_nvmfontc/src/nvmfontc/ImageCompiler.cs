@@ -163,7 +163,7 @@ namespace nvmfontc
 			
 			// Find Max number of items
 			for (int idx = 0; idx < this.ImageInfoList.Count; idx++) {
-				if ( ( this.ImageInfoList[idx].id < 0 ) || ( (this.ImageInfoList[idx].id & 0x0fff) > 0xff ) ) {
+				if ( ( this.ImageInfoList[idx].id < 0 ) || ( (this.ImageInfoList[idx].id & 0x0fff) > 0xfe ) ) {
 					throw new XmlException( "Invalid or missing image id", null, this.ImageInfoList[idx].SourceLine, 1);
 				}
 				this.ImageInfoList[idx].id &= 0xfff;
