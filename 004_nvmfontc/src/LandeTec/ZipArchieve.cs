@@ -34,7 +34,7 @@ namespace LandeTec
                     {
                         zipOutputStream.SetLevel(ComprLevel); // 0 - store only to 9 - means best compression
                         zipOutputStream.Password = Password;
-                        int folderOffset = cBasePath.Length + (cBasePath.EndsWith("\\") ? 0 : 1);
+                        int folderOffset = cBasePath.Length + (cBasePath.EndsWith("\\") || cBasePath.EndsWith("/") ? 0 : 1);
 
                         foreach (string file in FileList)
                         {
