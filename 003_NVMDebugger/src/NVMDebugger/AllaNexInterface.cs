@@ -137,7 +137,7 @@ namespace NVMDebugger
         public static extern uint ReadDisplayData(byte[] Buff, int MaxSize);
 
         [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int WriteKeyboard(byte Key, byte Pressed);
+        internal static extern int WriteKeyboard(byte Key, byte Pressed);
 
         [DllImport("NVMDebugDLL.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Run(int runMode, int romAddress, int len);

@@ -9,6 +9,10 @@ namespace NVMDebugger
 	/// </summary>
 	public static class GlobalProperties
 	{
+        /// <summary>
+        /// start size of the list of displayed expressions (it grows with each display command)
+        /// </summary>
+        public const int MAX_WATCH_LIST_NUMBER = 0;
         public static bool NoDebugger = false;
         public static bool QuitRunning = false;
         public static bool QuitApp = false;
@@ -573,7 +577,7 @@ namespace NVMDebugger
                 Console.Error.WriteLine(AnnotationString + "error-begin");
             }
 
-            output = nvmDebugger.TranslateMIErrorCommandOutput(output);
+            output = NVMDebugger.nvmDebugger.TranslateMIErrorCommandOutput(output);
             WriteToSoftwareLogFile(output);
             Console.Error.WriteLine(output);
 

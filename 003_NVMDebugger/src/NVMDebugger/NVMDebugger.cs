@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 using System.Diagnostics;
-using LandeTec = DEITLibrary.Utils;
-using DEITGraphics = DEITLibrary.NewGraphics;
 using System.Security.Policy;
 
 namespace NVMDebugger

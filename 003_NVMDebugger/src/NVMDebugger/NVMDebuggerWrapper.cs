@@ -107,6 +107,33 @@ namespace NVMDebugger
         public UInt32 MaxStackSize; //            [byte]
     };
 
+    // TMCXStatus (pack to 1): the controller's status that ReadAppStatusInfo gives and WriteInputs takes
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct TMCXStatus
+    {
+        public UInt32 CurrTime;          // [sec]
+        public UInt16 CurrTime_ms;       // [mSec]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        public byte[] AIType;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        public byte[] AOType;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        public Int32[] AIStatus;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        public byte[] DIStatus;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        public Int32[] AOStatus;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        public byte[] DOStatus;
+        public byte Buzzer;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public byte[] OnboardLed;
+        public Int32 kbdLeds;
+        public byte Brightness;          // [%]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 128 * 256)]
+        public byte[] DisplayData;       // one byte a pixel, rows of 256
+    };
+
     public enum IO_TYPE
     {
         DI_TYPE = 1,

@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Forms;
-using static LandeTec.Interpolate;
+using static NVMDebugger.Interpolate;
 
 namespace NVMDebugger
 {

@@ -1,5 +1,4 @@
 using System;
-using NorriDor.Services;
 
 namespace NVMDebugger
 {

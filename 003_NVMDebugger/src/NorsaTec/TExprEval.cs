@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.Collections.Generic;
 
-namespace NorsaTec
+namespace veldadex
 {
     class TExprEval
     {
@@ -455,7 +455,7 @@ namespace NorsaTec
             return ret;
         }
 
-        public double GetDouble(object o)
+        public static double GetDouble(object o)
         {
             if (o is double)
             {
@@ -478,7 +478,7 @@ namespace NorsaTec
                 return 0.0;
             }
         }
-        public int GetInt(object o)
+        public static int GetInt(object o)
         {
             if (o is double)
             {
