@@ -895,7 +895,7 @@ namespace NVMDebugger
             if (!File.Exists(binFileName))
             {
                 string origFileName = binFileName;
-                binFileName = GlobalProperties.WorkingDirectory + "\\" + binFileName;
+                binFileName = Path.Combine(GlobalProperties.WorkingDirectory, binFileName);
                 if (!File.Exists(binFileName))
                 {
                     GlobalProperties.PrintOutputWithoutAnnotation("No such file or Directory : " + origFileName);
@@ -1284,8 +1284,9 @@ namespace NVMDebugger
 
             string varName = displayCommandParameters[0] as string;
             displayCommandOutput = new string[1];
-            string[] argArray = displayCommandParameters as string[];
-            PrintValueDisplayMode amode = PrintValueDisplayMode.SignedDecimal ;
+            string[] argArray = displayCommandParameters as string[] ?? new string[] { displayCommandParameters.Length > 2 ?
+                displayCommandParameters[1] + "[" + displayCommandParameters[2] + "]" : (string)displayCommandParameters[1] };  // print: { mode, name[, index] }
+            PrintValueDisplayMode amode = displayCommandParameters[0] is PrintValueDisplayMode ? (PrintValueDisplayMode)displayCommandParameters[0] : PrintValueDisplayMode.SignedDecimal;
 
             if (argArray[0] == "/x")
             {

@@ -89,7 +89,7 @@ namespace NVMDebugger
                 if (breakpointInfo.Length == 0)
                     throw new InvalidArgumentsException("No breakpoint found at line " + lineNo.ToString());
 
-                PerformBreakpointOperation((int)breakpointInfo[0]["Index"] - 1, BreakpointOperation.ClearBreakpoint);
+                PerformBreakpointOperation((int)breakpointInfo[0]["Index"], BreakpointOperation.ClearBreakpoint);
             }
 
             return name;
@@ -404,7 +404,7 @@ namespace NVMDebugger
             string fileName;
             GlobalProperties.SourceLineInstructionInfo sourceLineInfo;
 
-            breakpointCommandOutput = new string[1];
+            breakpointCommandOutput = null;
 
             if (breakpointCommandParameters.Length == 3)
             {
@@ -477,7 +477,7 @@ namespace NVMDebugger
                         }
                         else
                         {
-                            iThreadID = (short)infoCommandParameters[1];
+                            iThreadID = (short)(int)infoCommandParameters[1];
                             infoCommandOutput = GetInfoForBreakpoint(iThreadID);
                         }
                         break;
@@ -489,7 +489,7 @@ namespace NVMDebugger
                         }
                         else
                         {
-                            iThreadID = (short)infoCommandParameters[1];
+                            iThreadID = (short)(int)infoCommandParameters[1];
                             infoCommandOutput = new String[1];
                             infoCommandOutput[0] = "information for watchpoint " +
                             iThreadID.ToString() + " is to be displayed.";
@@ -533,7 +533,7 @@ namespace NVMDebugger
                         }
                         else
                         {
-                            iThreadID = (short)infoCommandParameters[1];
+                            iThreadID = (short)(int)infoCommandParameters[1];
                             infoCommandOutput = new String[] { "Undefined Error occurred." };
                             
                         }
@@ -585,7 +585,7 @@ namespace NVMDebugger
             SetCommandType  aSetCmdType;
             aSetCmdType = (SetCommandType)setCommandParameters[0];
 
-            if (setCommandParameters.Length >= 2 && (String)setCommandParameters[1] == "prompt")
+            if (setCommandParameters.Length >= 2 && (setCommandParameters[1] as String) == "prompt")
             {
                 GlobalProperties.DebuggerPrompt = (String)setCommandParameters[2];
                 setCommandOutput = null;

@@ -726,7 +726,7 @@ namespace NVMDebugger
                     sb.Remove(0, sb.Length);
                 }
             }
-
+            Array.Resize(ref breakpointInfoList, outputIndex);
             return breakpointInfoList;
         }
         #endregion

@@ -607,7 +607,7 @@ namespace NVMDebugger
                 GlobalProperties.PrintError(ex.Message);
             }
             GlobalProperties.PKDirectory = Directory.GetCurrentDirectory();
-            if (GlobalProperties.FileName != "")
+            if (!string.IsNullOrEmpty(GlobalProperties.FileName))
             {
                 FileInfo fi = new FileInfo(Path.GetFullPath(GlobalProperties.FileName));
                 GlobalProperties.PKDirectory = fi.DirectoryName;
