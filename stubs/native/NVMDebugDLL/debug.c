@@ -186,17 +186,6 @@ EXPORT int GetAppPC(void)
     return pc;
 }
 
-EXPORT int ReadMemory(int type, int addr, int len, unsigned char *buf)
-{
-    unsigned char *m;
-    pthread_mutex_lock(&nvm_lock);
-    m = memory(type, addr, len, 0);
-    if (m)
-        memcpy(buf, m, len);
-    pthread_mutex_unlock(&nvm_lock);
-    return m != NULL;
-}
-
 EXPORT int WriteMemory(int type, int addr, int len, const unsigned char *buf)
 {
     unsigned char *m;
@@ -217,6 +206,12 @@ EXPORT int ReadBacktraceStack(int type, int addr, int len, unsigned char *buf, i
         memcpy(buf, m, len);
     pthread_mutex_unlock(&nvm_lock);
     return m != NULL;
+}
+
+/* reads a memory; a stack address is one of the current frame */
+EXPORT int ReadMemory(int type, int addr, int len, unsigned char *buf)
+{
+    return ReadBacktraceStack(type, addr, len, buf, 0);
 }
 
 /* one frame: the current one, its stack frame at the bottom of the stack */
