@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 
 using System.IO.Ports;
-using MyKLibrary_Collection;
 using AllaNex;
 using veldadex;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MyKLibrary_Collection;
 using veldadex;
 
 namespace AllaNex

@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using MyKLibrary;
-using MyKLibrary.TCANopenMng;
+using static MyKLibrary.TCANopenMng;
 using System.Drawing;
 using System.IO;
 using System.Threading;

@@ -223,8 +223,8 @@ namespace TelnetServer
 						iStart++;
 						i++;
 					} else {
-						// normal command, jump 2 bytes
-						i++;
+						// normal command, 2 bytes, or 3 with the option byte of WILL/WONT/DO/DONT
+						i = Math.Min(i + (xBuffer[i + 1] >= 251 ? 2 : 1), xBuffer.Length - 1);
 					}
 					
 					int iLen = i - iStart + 1;

@@ -41,4 +41,20 @@ void comm_reset(void);
 /* called by Done, without the lock: each part stops its threads */
 void debug_done(void);
 
+/* values.c: the table of values, an int per address (CANopen index << 8 | subindex; Modbus
+ * register r is 0x550000 + r), which the Modbus server (vcom.c), the CANopen node (vcan.c) and the
+ * ReadVar/WriteVar exports reach. Call with nvm_lock held; both return 0 or an SDO abort code. */
+#define SDO_ABORT_TOGGLE    0x05030000
+#define SDO_ABORT_COMMAND   0x05040001
+#define SDO_ABORT_NO_MEMORY 0x05040005
+#define SDO_ABORT_NO_OBJECT 0x06020000
+#define SDO_ABORT_LENGTH    0x06070010
+#define SDO_ABORT_GENERAL   0x08000000
+int values_read(int address, int *value);
+int values_write(int address, int value);
+/* called by comm_reset (comm.c), with nvm_lock held */
+void values_reset(void);
+void vcom_reset(void);
+void vcan_reset(void);
+
 #endif
