@@ -47,7 +47,6 @@ namespace MCXVPortConnector
             : base()
         {
             MyK.CANopenMng.SetDriver(this);
-            comCan2Com.DataReceived += new SerialDataReceivedEventHandler(comCan2Com_DataReceived);
         }
         ~MCXVCOMAccess()
         {
@@ -168,7 +167,6 @@ namespace MCXVPortConnector
                 if (!string.IsNullOrEmpty(Can2ComPort))
                 {
                     comCan2Com.PortName = Can2ComPort;
-                    comCan2Com.ReceivedBytesThreshold = 14;
                     comCan2Com.Open();
                 }
             }
@@ -177,6 +175,8 @@ namespace MCXVPortConnector
             while (m_AcqIsRunning)
             {
                 bool bNothingToSleep = true;
+                if (comCan2Com.IsOpen && comCan2Com.BytesToRead >= 14)   // polled: Mono's SerialPort raises no DataReceived
+                    comCan2Com_DataReceived(comCan2Com, null);
                 if (com485toVcom != 0 && comX.IsOpen)
                 {
                     try

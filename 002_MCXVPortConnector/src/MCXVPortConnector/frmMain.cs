@@ -299,7 +299,10 @@ namespace MCXVPortConnector
                 bool req = (CobID & 0x4000u) != 0;
                 string[] ops = req ? new string[] { "segment", "write", "read", "", "abort" } : new string[] { "segment ack", "segment", "read ack", "write ack", "abort" };
                 int cs = d[0] >> 5;
-                return "SDO " + (CobID & 0x7F) + "->" + ((CobID >> 7) & 0x7F) + " " + (cs < ops.Length ? ops[cs] : "") + (cs == 0 && req || cs == 1 && !req ? "" : " 0x" + ((d[2] << 16) | (d[1] << 8) | d[3]).ToString("X6") + " = " + BitConverter.ToInt32(d, 4));
+                string s = "SDO " + (CobID & 0x7F) + "->" + ((CobID >> 7) & 0x7F) + " " + (cs < ops.Length ? ops[cs] : "");
+                if (cs == 0 && req || cs == 1 && !req)
+                    return s;
+                return s + " 0x" + ((d[2] << 16) | (d[1] << 8) | d[3]).ToString("X6") + (cs == 4 ? " code 0x" + BitConverter.ToInt32(d, 4).ToString("X8") : " = " + BitConverter.ToInt32(d, 4));
             }
             if (Extended)
                 return "";
