@@ -1062,7 +1062,10 @@ namespace MCXVPortConnector
 			}
 			else if (p.data[1] == 0x06)							// RSA modbus Write with single register
 			{
-				if (p.sz == 8)
+				// The answer echoes the request, so an 8-byte frame is the answer when it follows a write
+				// request of function 06 to the same node.
+				bool fEcho = PendingRequestP != null && PendingRequestP.PacketType == TComPacket.PacketTypeEnum.WriteRequest && PendingRequestP.data[0] == p.data[0] && PendingRequestP.data[1] == 0x06;
+				if (p.sz == 8 && !fEcho)
 				{
 					// Id 0 is a broadcast, which expects no answer and is not counted as a write.
 					if (p.data[0] != 0)

@@ -1,0 +1,68 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Tests.portconnector
+{
+    [Collection("portconnector")]
+    public class SettingsTests
+    {
+        [DllImport("libc")]
+        static extern int symlink(string target, string link);
+        [DllImport("libc")]
+        static extern int unlink(string link);
+
+        static Form OpenCanConfig(App app)
+        {
+            app.Menu("mnuConnection");
+            return App.WaitForm("CanConfig");
+        }
+
+        static T C<T>(Form f, string name) { return (T)App.Get(f, name); }
+
+        [Fact]
+        public void ConnectionSettingsStayAfterARestart()
+        {
+            const string port = "/dev/ttyUSB97";   // a name in the serial port list
+            symlink("/dev/null", port);
+            try
+            {
+                using (var app = new App())
+                {
+                    Form dlg = OpenCanConfig(app);
+                    dlg.Invoke(new Action(() =>
+                    {
+                        C<ComboBox>(dlg, "txtMyK").SelectedIndex = 1;               // the device found
+                        C<ComboBox>(dlg, "txtSpeed").SelectedIndex = 3;             // 250 kbps
+                        C<RadioButton>(dlg, "radTimeSSmmm").Checked = true;
+                        C<CheckBox>(dlg, "chkEnableFileLog").Checked = true;
+                        C<TextBox>(dlg, "txtCanLogFileName").Text = "can.log";
+                        C<ComboBox>(dlg, "txtCan2ComPort").SelectedItem = port;
+                        C<Button>(dlg, "btnOK").PerformClick();
+                    }));
+                }
+                using (var app = new App())
+                {
+                    app.Ui(() => ((Button)App.Get(app.Main, "btnStart")).PerformClick());   // the device takes the speed
+                    Form dlg = OpenCanConfig(app);
+                    dlg.Invoke(new Action(() =>
+                    {
+                        Assert.Equal(1, C<ComboBox>(dlg, "txtMyK").SelectedIndex);
+                        Assert.Equal(3, C<ComboBox>(dlg, "txtSpeed").SelectedIndex);
+                        Assert.False(C<CheckBox>(dlg, "chkAuto").Checked);
+                        Assert.True(C<RadioButton>(dlg, "radTimeSSmmm").Checked);
+                        Assert.True(C<CheckBox>(dlg, "chkEnableFileLog").Checked);
+                        Assert.Equal("can.log", C<TextBox>(dlg, "txtCanLogFileName").Text);
+                        Assert.Equal(port, C<ComboBox>(dlg, "txtCan2ComPort").Text);
+                        C<Button>(dlg, "btnCancel").PerformClick();
+                    }));
+                }
+            }
+            finally
+            {
+                unlink(port);
+            }
+        }
+    }
+}
