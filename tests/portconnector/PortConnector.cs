@@ -17,7 +17,7 @@ namespace Tests.portconnector
 
     /// <summary>
     /// The port connector run in the test process: its Program.Main on a UI thread of its own, the forms
-    /// driven through Invoke. Application.StartupPath is the test host's, where no devices.ini is: each
+    /// driven through Invoke. Its settings are kept in a folder of the test run. Application.StartupPath is the test host's, where no devices.ini is: each
     /// start shows the program's warning, which is kept in Warning and closed.
     /// </summary>
     sealed class App : IDisposable
@@ -61,8 +61,13 @@ namespace Tests.portconnector
             return t.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(o is Type ? null : o, args);
         }
 
-        public App(params string[] args)
+        public App(params string[] args) : this(false, args) { }
+
+        /// <summary>Starts the program with args, with the settings of the last run or (keepSettings false) none.</summary>
+        public App(bool keepSettings, params string[] args)
         {
+            if (!keepSettings)
+                File.Delete(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), Application.ProductName, "MCXVPortConnector.cfg"));
             MethodInfo main = Type("Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             ui = new Thread(() => main.Invoke(null, new object[] { args })) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);

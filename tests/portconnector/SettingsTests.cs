@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
@@ -25,6 +26,7 @@ namespace Tests.portconnector
         public void ConnectionSettingsStayAfterARestart()
         {
             const string port = "/dev/ttyUSB97";   // a name in the serial port list
+            string canlog = Path.Combine(Run.NewDir(), "can.log");
             symlink("/dev/null", port);
             try
             {
@@ -37,12 +39,12 @@ namespace Tests.portconnector
                         C<ComboBox>(dlg, "txtSpeed").SelectedIndex = 3;             // 250 kbps
                         C<RadioButton>(dlg, "radTimeSSmmm").Checked = true;
                         C<CheckBox>(dlg, "chkEnableFileLog").Checked = true;
-                        C<TextBox>(dlg, "txtCanLogFileName").Text = "can.log";
+                        C<TextBox>(dlg, "txtCanLogFileName").Text = canlog;
                         C<ComboBox>(dlg, "txtCan2ComPort").SelectedItem = port;
                         C<Button>(dlg, "btnOK").PerformClick();
                     }));
                 }
-                using (var app = new App())
+                using (var app = new App(true))
                 {
                     app.Ui(() => ((Button)App.Get(app.Main, "btnStart")).PerformClick());   // the device takes the speed
                     Form dlg = OpenCanConfig(app);
@@ -53,7 +55,7 @@ namespace Tests.portconnector
                         Assert.False(C<CheckBox>(dlg, "chkAuto").Checked);
                         Assert.True(C<RadioButton>(dlg, "radTimeSSmmm").Checked);
                         Assert.True(C<CheckBox>(dlg, "chkEnableFileLog").Checked);
-                        Assert.Equal("can.log", C<TextBox>(dlg, "txtCanLogFileName").Text);
+                        Assert.Equal(canlog, C<TextBox>(dlg, "txtCanLogFileName").Text);
                         Assert.Equal(port, C<ComboBox>(dlg, "txtCan2ComPort").Text);
                         C<Button>(dlg, "btnCancel").PerformClick();
                     }));

@@ -122,10 +122,7 @@ namespace MCXVPortConnector
             Utils.SaveXMLParams(ConfigFile, Config);
         }
 
-        private bool IsRunning
-        {
-            get { return btnStart.Text == "Stop"; }
-        }
+        private bool IsRunning = false;
 
         private void StartBridge()
         {
@@ -144,6 +141,7 @@ namespace MCXVPortConnector
             c.Can2ComPort = Config.Can2ComPort;
             OpenCanLog();
             c.Start(com, c.MyK_ID);
+            IsRunning = true;
             btnStart.Text = "Stop";
             grpEnable(false);
         }
@@ -154,6 +152,7 @@ namespace MCXVPortConnector
                 return;
             Program.caltatra.Stop();
             CloseCanLog();
+            IsRunning = false;
             btnStart.Text = "Start";
             grpEnable(true);
         }
@@ -235,11 +234,14 @@ namespace MCXVPortConnector
         {
             Program.caltatra.OnReceivedCANframe -= caltatra_OnReceivedCANframe;
             Program.caltatra.OnSentCANframe -= caltatra_OnSentCANframe;
-            if (CanLog == null)
+            StreamWriter log = CanLog;
+            if (log == null)
                 return;
-            lock (CanLog)
-                CanLog.Close();
-            CanLog = null;
+            lock (log)
+            {
+                CanLog = null;
+                log.Close();
+            }
         }
 
         private void caltatra_OnReceivedCANframe(uint CobID, bool Extended, byte Len, byte[] Data, byte Error)
