@@ -76,14 +76,14 @@ namespace Tests.portconnector
             Warning = (string)Get(box, "msgbox_text");
             box.Invoke(new Action(box.Close));
             Main = WaitForm("frmMain");
-            Until(() => Ui(() => ((Control)Get(Main, "lblStatus")).Text != ""));   // loaded
             Bridges.Add(Get(Type("Program"), "caltatra"));
         }
 
         public static Form WaitForm(string typeName)
         {
             Form f = null;
-            Until(() => (f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == typeName && x.IsHandleCreated)) != null);
+            // loaded and shown (Mono's Form raises Shown after Load)
+            Until(() => (f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == typeName && (bool)Get(x, "shown_raised"))) != null);
             return f;
         }
 
