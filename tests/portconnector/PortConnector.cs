@@ -108,7 +108,11 @@ namespace Tests.portconnector
 
         public void Dispose()
         {
-            Ui(() => Main.Close());
+            Ui(() =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
+                    f.Close();   // the tools too: the process goes on after the main window
+            });
             ui.Join(20000);
         }
     }
