@@ -24,13 +24,10 @@ namespace MyKLibrary
         }
 
         /// <summary>
-        /// Bit/s to speed code; a value below 10 already is a code (MCXVCOMAccess keeps codes in
-        /// MyK_CANSpeed) and comes back as it is. An unknown rate gives 9 (automatic).
+        /// Bit/s to speed code; an unknown rate gives 9 (automatic).
         /// </summary>
         public static byte CanSpeed2SpeedCode(int Speed)
         {
-            if (Speed >= 0 && Speed < Speeds.Length)
-                return (byte)Speed;
             int i = Array.IndexOf(Speeds, Speed);
             return (byte)(i < 0 ? 9 : i);
         }

@@ -128,7 +128,7 @@ namespace MCXVPortConnector
                 if (VCanConnected && MyK_CANSpeed >= 0)
                 {
                     MyK.GetCANSettings(ref nodeid, ref speed);
-                    speed = MyKClass.CanSpeed2SpeedCode(MyK_CANSpeed);
+                    speed = (byte)MyK_CANSpeed;   // MyK_CANSpeed holds a speed code (CanConfig, SetNetworkSpeed)
                     MyK.SetCANSettings(nodeid, speed); // leggendo se stesso non sai mai come può essere stato configurato l'CALTATRA
                 }
                 MyK.GetCANSettings(ref nodeid, ref speed);
