@@ -15,7 +15,7 @@ namespace AllaNex {
 
             Assembly a = Assembly.GetExecutingAssembly();
             FileInfo info = new FileInfo(a.Location);
-            UIProcess.StartInfo.FileName = info.DirectoryName+"\\nvmdebugger.exe";
+            UIProcess.StartInfo.FileName = Path.Combine(info.DirectoryName, "nvmdebugger.exe");
 
             //Check number of arguments
             if (args.Length < 1) {
