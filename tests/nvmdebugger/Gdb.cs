@@ -79,6 +79,9 @@ namespace Tests.nvmdebugger
             throw new TimeoutException("no \"" + expect + "\" in: " + Text.Substring(start));
         }
 
+        /// <summary>Waits at most ms for the program to end by itself, its input still open.</summary>
+        public bool Ends(int ms) { return p.WaitForExit(ms); }
+
         /// <summary>Ends the input (as quit does) and returns the exit code.</summary>
         public int Exit()
         {
