@@ -96,3 +96,20 @@ EXPORT int WriteVar(int node_id, int address, int value)
     pthread_mutex_unlock(&nvm_lock);
     return res;
 }
+
+/* the logged history of addresses vars (node id in the top byte) from start to end, out[sample * n_vars + var]:
+ * the simulated controller logs no file, so each sample holds the values that the table has now; at most
+ * n_samples samples, one per period over the span. Returns the number of samples. */
+EXPORT int ReadHisData(const char *fname, uint32_t file_id, uint32_t start, uint32_t end, uint32_t n_samples,
+                       uint32_t period, uint32_t scan_mode, uint8_t n_vars, const uint32_t *vars, int *out)
+{
+    uint32_t n = n_samples, i;
+    int v;
+    if (period > 0 && end >= start && (end - start) / period + 1 < n)
+        n = (end - start) / period + 1;
+    pthread_mutex_lock(&nvm_lock);
+    for (i = 0; i < n * n_vars; i++)
+        out[i] = own_node(vars[i % n_vars] >> 24) && !values_read(vars[i % n_vars] & 0xFFFFFF, &v) ? v : 0;
+    pthread_mutex_unlock(&nvm_lock);
+    return (int)n;
+}
