@@ -34,7 +34,7 @@ void nvm_log(int detail, const char *fmt, ...)
 void nvm_status(int thread_id, int app_event)
 {
     status_callback cb = on_status;
-    if (cb)
+    if (cb && !nvm_comm_only)     /* communication only: the caller drives no simulation of its own */
         cb(thread_id, app_event);
 }
 

@@ -33,6 +33,7 @@ static int code_size;       /* bytes of the loaded file in rom */
 static int task_id;         /* the current thread: 0 until an application is loaded */
 static int pc;
 static int fresh;           /* reset and not run yet: a breakpoint at the PC stops too */
+static int status;          /* the last event: errNVMOk while running */
 static int bp_set[MAX_BREAKPOINTS], bp_task[MAX_BREAKPOINTS], bp_addr[MAX_BREAKPOINTS];
 
 /* the run thread and its one pending request */
@@ -47,11 +48,12 @@ void debug_reset(void)
     memset(stack, 0, sizeof stack);
     pc = 0;
     fresh = 1;
+    status = errNVMInit;
     req_pending = 0;
 }
 
 /* the bytes of a memory at addr (frame: the stack frame for MEM_STACK), or NULL outside it */
-static unsigned char *memory(int type, int addr, int len, int frame)
+unsigned char *debug_memory(int type, int addr, int len, int frame)
 {
     unsigned char *m;
     int size;
@@ -101,7 +103,7 @@ static void *run_thread(void *arg)
         if (runner_quit)
             break;
         req_pending = 0;
-        event = run_once(req_mode, req_addr, req_len);
+        event = status = run_once(req_mode, req_addr, req_len);
         task = task_id;
         at = pc;
         pthread_mutex_unlock(&nvm_lock);
@@ -160,11 +162,17 @@ EXPORT int SetBreakpoint(int index, int task, int addr)
     if (index < 0 || index >= MAX_BREAKPOINTS || addr < 0)
         return -1;
     pthread_mutex_lock(&nvm_lock);
-    bp_set[index] = 1;
-    bp_task[index] = task;
-    bp_addr[index] = addr;
+    debug_breakpoint(index, task, addr);
     pthread_mutex_unlock(&nvm_lock);
     return 0;
+}
+
+/* sets breakpoint index (nvm_lock held); a negative addr clears it */
+void debug_breakpoint(int index, int task, int addr)
+{
+    bp_set[index] = addr >= 0;
+    bp_task[index] = task;
+    bp_addr[index] = addr;
 }
 
 EXPORT int GetMaxBreakpoints(void)
@@ -186,11 +194,16 @@ EXPORT int GetAppPC(void)
     return pc;
 }
 
+EXPORT int GetAppStatus(void)
+{
+    return status;
+}
+
 EXPORT int WriteMemory(int type, int addr, int len, const unsigned char *buf)
 {
     unsigned char *m;
     pthread_mutex_lock(&nvm_lock);
-    m = memory(type, addr, len, 0);
+    m = debug_memory(type, addr, len, 0);
     if (m)
         memcpy(m, buf, len);
     pthread_mutex_unlock(&nvm_lock);
@@ -201,7 +214,7 @@ EXPORT int ReadBacktraceStack(int type, int addr, int len, unsigned char *buf, i
 {
     unsigned char *m;
     pthread_mutex_lock(&nvm_lock);
-    m = memory(type, addr, len, sp0);
+    m = debug_memory(type, addr, len, sp0);
     if (m)
         memcpy(buf, m, len);
     pthread_mutex_unlock(&nvm_lock);
@@ -240,11 +253,19 @@ EXPORT int ReadAppDebugInfo(struct app_debug_info *info, int size)
 /* runs as mode asks, returns at once; the stop is reported through the status callback */
 EXPORT int Run(int mode, int addr, int len)
 {
+    int res;
     pthread_mutex_lock(&nvm_lock);
-    if (!task_id) {
-        pthread_mutex_unlock(&nvm_lock);
+    res = debug_run(mode, addr, len);
+    pthread_mutex_unlock(&nvm_lock);
+    return res;
+}
+
+/* Run with nvm_lock held: 0 with no application loaded */
+int debug_run(int mode, int addr, int len)
+{
+    if (!task_id)
         return 0;
-    }
+    status = errNVMOk;
     req_mode = mode;
     req_addr = addr;
     req_len = len;
@@ -254,6 +275,5 @@ EXPORT int Run(int mode, int addr, int len)
         runner_started = pthread_create(&runner, NULL, run_thread, NULL) == 0;
     }
     pthread_cond_signal(&run_cond);
-    pthread_mutex_unlock(&nvm_lock);
     return 1;
 }

@@ -7,7 +7,7 @@
  *
  * Files: core.c (session, log, status callback, node id, Reset), debug.c (memories, breakpoints,
  * run engine), io.c (inputs, outputs, display, keys), values.c (table of values), vcom.c
- * (virtual COM ports), vcan.c (virtual CAN).
+ * (virtual COM ports), vcan.c (virtual CAN), remote.c (the debugger's remote requests on it).
  */
 #ifndef NVM_H
 #define NVM_H
@@ -40,6 +40,24 @@ void io_reset(void);
 void comm_reset(void);
 /* called by Done, without the lock: each part stops its threads */
 void debug_done(void);
+
+/* debug.c for the remote requests (remote.c), with nvm_lock held: the bytes of a memory or NULL,
+ * a breakpoint set (a negative addr clears it), a Run */
+unsigned char *debug_memory(int type, int addr, int len, int frame);
+void debug_breakpoint(int index, int task, int addr);
+int debug_run(int mode, int addr, int len);
+int GetBiosVer(void);
+int GetThreadID(void);
+int SetThreadID(int id);
+int GetMaxBreakpoints(void);
+int GetAppPC(void);
+int GetAppStatus(void);
+
+/* remote.c: a request of the debugger's remote mode, taken from the frame dispatch of vcan.c (nvm_lock
+ * held): on REMOTE_REQUEST | node << 7 | client, answered through put on REMOTE_ANSWER | client << 7 | node */
+#define REMOTE_REQUEST 0x20000u
+#define REMOTE_ANSWER  0x20000u
+void remote_request(int client, const uint8_t *d, void (*put)(uint32_t id, int ext, const uint8_t *d, int len));
 
 /* values.c: the table of values, an int per address (CANopen index << 8 | subindex; Modbus
  * register r is 0x550000 + r), which the Modbus server (vcom.c), the CANopen node (vcan.c) and the

@@ -180,6 +180,8 @@ static void receive(uint32_t id, int ext, const uint8_t *d, int len)
         values_write(d[2] << 16 | d[1] << 8 | d[3], le32(d + 4));
     else if (ext && (id & ~0x3FFFu) == SDO_REQUEST && ((id >> 7) & 0x7F) == (uint32_t)nvm_node_id && len == 8 && nmt_state != 4)
         sdo(id & 0x7F, d);
+    else if (ext && (id & ~0x3FFFu) == REMOTE_REQUEST && ((id >> 7) & 0x7F) == (uint32_t)nvm_node_id && len == 8)
+        remote_request(id & 0x7F, d, put);
 }
 
 EXPORT int WriteToVCAN(uint32_t cobid, uint8_t ext, uint8_t len, const uint8_t *buff)
