@@ -157,10 +157,10 @@ namespace NVMDebugger {
 						try {
 							WriteFile(BaseDir + v_name.Replace("/", @"\"), v_content);
 							LogWriteLine("  Upload saved: " + v_name);
-							s = "<swupd><addr0>0x" + node_id.ToString("X2") + addr.ToString("X4") + @"</addr0><err>0</err><swupd>";
+							s = "<swupd><addr0>0x" + node_id.ToString("X2") + addr.ToString("X4") + @"</addr0><err>0</err></swupd>";
 						} catch (Exception err) {
 							LogWriteLine("  Upload NOT saved: " + v_name + ", error: " + err.Message);
-							s = "<swupd><addr0>0x" + node_id.ToString("X2") + addr.ToString("X4") + @"</addr0><err>21</err><swupd>";
+							s = "<swupd><addr0>0x" + node_id.ToString("X2") + addr.ToString("X4") + @"</addr0><err>21</err></swupd>";
 						}
 					}
 					ri.Mime = "text/html";
@@ -588,8 +588,8 @@ namespace NVMDebugger {
 
 			private static bool IsInsideBase(string baseDir, string path) {
 				try {
-					string root = Path.GetFullPath(baseDir + @"\.").TrimEnd('\\') + @"\";
-					string full = Path.GetFullPath(path).TrimEnd('\\') + @"\";
+					string root = Path.GetFullPath(baseDir + @"\.").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+					string full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 					return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
 				} catch {
 					return false;

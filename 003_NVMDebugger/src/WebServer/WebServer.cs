@@ -449,7 +449,7 @@ namespace WebServer
       try
       {
         string basePath = Path.GetFullPath(string.IsNullOrEmpty(BaseDir) ? "\\" : BaseDir);
-        if (!basePath.EndsWith("\\")) basePath += "\\";
+        if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString())) basePath += Path.DirectorySeparatorChar;
         string fullPath = Path.GetFullPath(filename);
         return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
       }
