@@ -752,7 +752,7 @@ namespace NVMDebugger
             string thisExe = System.Reflection.Assembly.GetExecutingAssembly().Location;
             thisExe = Path.GetFullPath(thisExe);
             fi = new FileInfo(thisExe);
-            localDbg = localDbg + @"\" + fi.Name;
+            localDbg = Path.Combine(localDbg, fi.Name);
             if (localDbg != thisExe)
             {
                 if (File.Exists(localDbg))
