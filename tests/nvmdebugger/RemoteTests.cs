@@ -1,0 +1,24 @@
+using Xunit;
+
+namespace Tests.nvmdebugger
+{
+    public class RemoteTests
+    {
+        [Fact]
+        public void RemoteModeDebugsTheControllerThroughItsVirtualCan()
+        {
+            using (var g = new Gdb("-mcxremotedbg app.pk", Gdb.App(Run.NewDir())))
+            {
+                Assert.Contains("Remote debugging mode", g.Text);
+                Assert.Contains("Breakpoint 1 at 0x0068:", g.Do("break main.c:4"));
+                g.Do("run", "main.c:4:0:beg:0x0068");       // the stop comes with the next status poll
+                Assert.Contains("300", g.Do("print version"));
+                g.Do("set variable counter=258");
+                Assert.Contains("258", g.Do("print counter"));
+                Assert.Contains("102", g.Do("x/1xh 10"));
+                g.Do("next", "main.c:5:0:beg:0x006C");
+                g.Do("step", "main.c:6:0:beg:0x0070");
+            }
+        }
+    }
+}
