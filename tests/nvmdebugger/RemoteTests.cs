@@ -18,6 +18,7 @@ namespace Tests.nvmdebugger
                 Assert.Contains("102", g.Do("x/1xh 10"));
                 g.Do("next", "main.c:5:0:beg:0x006C");
                 g.Do("step", "main.c:6:0:beg:0x0070");
+                g.Do("run", "main.c:4:0:beg:0x0068");       // the controller is reset: it starts again
             }
         }
     }

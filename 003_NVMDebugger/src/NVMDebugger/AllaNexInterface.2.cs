@@ -70,6 +70,7 @@ namespace NVMDebugger {
             return base.InvokeLoadBin(binFileName);
         }
         public override bool InvokeReset() {
+            SendDebugCommand(DebugCommand.DBG_RESET, 0, 0, 0);
             return CommError;
         }
         public override int InvokeGetThreadID() {

@@ -33,7 +33,7 @@ static int code_size;       /* bytes of the loaded file in rom */
 static int task_id;         /* the current thread: 0 until an application is loaded */
 static int pc;
 static int fresh;           /* reset and not run yet: a breakpoint at the PC stops too */
-static int status;          /* the last event: errNVMOk while running */
+static int status = errNVMInit;     /* the last event: errNVMOk while running */
 static int bp_set[MAX_BREAKPOINTS], bp_task[MAX_BREAKPOINTS], bp_addr[MAX_BREAKPOINTS];
 
 /* the run thread and its one pending request */
@@ -48,7 +48,6 @@ void debug_reset(void)
     memset(stack, 0, sizeof stack);
     pc = 0;
     fresh = 1;
-    status = errNVMInit;
     req_pending = 0;
 }
 

@@ -6,7 +6,7 @@
 #include "nvm.h"
 
 enum {
-    DBG_DONE = 0, DBG_GETMAXBRKPT = 2, DBG_GETMAXWTCPT = 3, DBG_GETBIOSVER = 4, DBG_GETTHREADID = 5,
+    DBG_DONE = 0, DBG_RESET = 1, DBG_GETMAXBRKPT = 2, DBG_GETMAXWTCPT = 3, DBG_GETBIOSVER = 4, DBG_GETTHREADID = 5,
     DBG_SETTHREADID = 6, DBG_GETAPPSTATUS = 7, DBG_GETAPPPC = 8, DBG_RUN = 9, DBG_SETBRKPT = 10,
     DBG_GETDBGSTATUS = 11, DBG_READMEM4 = 12, DBG_WRITEMEM1 = 13
 };
@@ -19,6 +19,7 @@ void remote_request(int client, const uint8_t *d, void (*put)(uint32_t id, int e
     uint8_t a[8] = { d[0] };
     switch (d[0] & 0x1F) {
     case DBG_DONE: case DBG_GETMAXWTCPT: break;
+    case DBG_RESET: debug_reset(); break;
     case DBG_GETMAXBRKPT: res = GetMaxBreakpoints(); break;
     case DBG_GETBIOSVER: res = GetBiosVer(); break;
     case DBG_GETTHREADID: res = GetThreadID(); break;
