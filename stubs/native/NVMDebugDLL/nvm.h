@@ -42,7 +42,7 @@ void comm_reset(void);
 void debug_done(void);
 
 /* debug.c for the remote requests (remote.c), with nvm_lock held: the bytes of a memory or NULL,
- * a breakpoint set (a negative addr clears it), a Run */
+ * a breakpoint set (a negative addr clears it), a Run; and the exports that take no lock */
 unsigned char *debug_memory(int type, int addr, int len, int frame);
 void debug_breakpoint(int index, int task, int addr);
 int debug_run(int mode, int addr, int len);
