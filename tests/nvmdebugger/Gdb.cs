@@ -64,7 +64,16 @@ namespace Tests.nvmdebugger
             int start = Text.Length;
             p.StandardInput.WriteLine(command);
             p.StandardInput.Flush();
-            return WaitFor(expect, start);
+            string r = WaitFor(expect, start);
+            if (expect == "(gdb) ")
+                return r;
+            // what comes right after expect (a stop's prompt) belongs to this command, not to the next
+            for (int ms = 0, n = -1; ms < 5000 && n != Text.Length; ms += 150)
+            {
+                n = Text.Length;
+                Thread.Sleep(150);
+            }
+            return Text.Substring(start);
         }
 
         string WaitFor(string expect, int start)
