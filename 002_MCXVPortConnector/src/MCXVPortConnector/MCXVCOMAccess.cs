@@ -445,24 +445,24 @@ namespace MCXVPortConnector
             for (int i = 0; i < 4; i++)
             {
                 UInt32 en = Res1038[i];
-                MyK.CanWrite(0x7e5, new byte[] { (byte)(0x40 | i), (byte)(en), (byte)(en >> 8), (byte)(en >> 16), (byte)(en >> 24), 0, 0, 0, }, false);
+                CanWrite(0x7e5, new byte[] { (byte)(0x40 | i), (byte)(en), (byte)(en >> 8), (byte)(en >> 16), (byte)(en >> 24), 0, 0, 0, }, false);
                 System.Threading.Thread.Sleep(100);
             }
-            MyK.CanWrite(0x7e5, new byte[] { 0x11, (byte)NewNodeID, 0, 0, 0, 0, 0, 0, }, false);
+            CanWrite(0x7e5, new byte[] { 0x11, (byte)NewNodeID, 0, 0, 0, 0, 0, 0, }, false);
             System.Threading.Thread.Sleep(100);
-            MyK.CanWrite(0x7e5, new byte[] { 0x17, 0, 0, 0, 0, 0, 0, 0, }, false);
+            CanWrite(0x7e5, new byte[] { 0x17, 0, 0, 0, 0, 0, 0, 0, }, false);
             System.Threading.Thread.Sleep(500);
-            MyK.CanWrite(0x7e5, new byte[] { 0x04, 0, 0, 0, 0, 0, 0, 0, }, false); // start remote node
+            CanWrite(0x7e5, new byte[] { 0x04, 0, 0, 0, 0, 0, 0, 0, }, false); // start remote node
             System.Threading.Thread.Sleep(1000);
-            MyK.CanWrite(0, new byte[] { 0x81, 0 }, false);
+            CanWrite(0, new byte[] { 0x81, 0 }, false);
             System.Threading.Thread.Sleep(1000);
             return true;
         }
         private void CanWriteAndRepeatMsg(UInt32 CobID, byte[] Data, bool Extended)
         {
-            MyK.CanWrite(CobID, Data, Extended);
+            CanWrite(CobID, Data, Extended);
             Thread.Sleep(100);
-            MyK.CanWrite(CobID, Data, Extended);
+            CanWrite(CobID, Data, Extended);
             Thread.Sleep(100);
         }
         public override bool CanWrite(UInt32 CobID, bool Extended, int Len, byte[] Data)
