@@ -53,7 +53,7 @@ namespace MCXVPortConnector
 
         private void CommDriver_OnReceivedCANframe(uint CobID, bool Extended, byte Len, byte[] Data, byte Error)
         {
-            Utils.CallDelegateThreadSafeAsync(received_can, CobID, Extended, Len, Data, Error);
+            Utils.CallDelegateThreadSafeAsync(received_can, CobID, Extended, Len, Data.Clone(), Error);
         }
 
         private void CANSpy_ReceivedCANframe(uint CobID, bool Extended, byte Len, byte[] data, byte Error)
