@@ -480,14 +480,14 @@ namespace MCXVPortConnector
         private void VersionInformationAvailable_Bios(bool NotifyNewVer, TWebVersionChecker VersionInfo)
         {
             DateTime Dt;
-            int i;
+            long i;
 
             if (VersionInfo != null)
             {
                 if (chkUseBetaBios.Checked)
                 {
                     Dt = TWebVersionChecker.GetServerFileDate(VersionInfo.DownloadUrl);
-                    i = ((Dt.Year % 100) * 10000 + Dt.Month * 100 + Dt.Day) * 10000 + Dt.Hour * 100 + Dt.Minute;
+                    i = ((Dt.Year % 100) * 10000L + Dt.Month * 100 + Dt.Day) * 10000 + Dt.Hour * 100 + Dt.Minute;
                     NotifyNewVer = Config.LastDownloadedBetaBios < VersionInfo.Version;
                     if (!NotifyNewVer && (VersionInfo.Version == 0))
                     {
@@ -532,7 +532,7 @@ namespace MCXVPortConnector
                     if (chkUseBetaBios.Checked)
                         Config.LastDownloadedBetaBios = VersionInfo.Version;
                     else
-                        Config.LastDownloadedBios = VersionInfo.Version;
+                        Config.LastDownloadedBios = (int)VersionInfo.Version;
     
                     Utils.SaveXMLParams(ConfigFile, Config);
                     DeviceInfo.LoadDevicesIni(DeviceInfo.DevicesIniFile);

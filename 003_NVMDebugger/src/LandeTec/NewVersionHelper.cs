@@ -17,7 +17,7 @@ namespace LandeTec
 public class TWebVersionChecker
 {
   public string ApplicationName;
-  public int Version;
+  public long Version;
   public int Build;
   public string VersionTail;
 
@@ -29,7 +29,7 @@ public class TWebVersionChecker
   public int BuildVer {
     get {
       // Version 203 with Build 45 gives 2030045, VersionStr "2.03" and BuildStr "2.03.0045".
-      return Version * 10000 + Build;
+      return (int)(Version * 10000 + Build);
     }
   }
 
