@@ -72,7 +72,9 @@ public class TWebVersionChecker
       // With no resolver, external entities or DTDs referenced by the document are not fetched.
       rdr.XmlResolver = null;
       XmlSerializer s = new XmlSerializer( typeof(T) );
-      return (T)s.Deserialize(rdr);
+      T res = (T)s.Deserialize(rdr);
+      resp.Close();
+      return res;
     } catch (Exception) {
     }
     // Any network, parse or cast failure is swallowed and reported as default(T), which is null
