@@ -106,6 +106,62 @@ namespace Tests.portconnector
         /// <summary>Clicks menu item name of the main window (without waiting: it may open a dialog).</summary>
         public void Menu(string name) { Main.BeginInvoke(new Action(((ToolStripItem)Get(Main, name)).PerformClick)); }
 
+        /// <summary>Clicks item name of form f (wait false: without waiting, it may open a dialog).</summary>
+        public static void Click(Form f, string name, bool wait = true)
+        {
+            Action a = ((ToolStripItem)Get(f, name)).PerformClick;
+            if (wait) f.Invoke(a); else f.BeginInvoke(a);
+        }
+
+        /// <summary>Opens the tool of menu item name: its form once shown.</summary>
+        public Form Tool(string name, string type) { Menu(name); return WaitForm(type); }
+
+        public void StartBridge() { Ui(() => ((Button)Get(Main, "btnStart")).PerformClick()); }
+
+        /// <summary>The device catalogue as Main reads it beside the exe with MONO_IOMAP: bin/devices.ini, and the bios folder bios.</summary>
+        public void Catalogue(string bios)
+        {
+            object di = Get(Type("Program"), "DeviceInfo");
+            Ui(() =>
+            {
+                Type("Program").GetField("BiosFilePath").SetValue(null, bios + "/");
+                di.GetType().GetField("BiosFilePath").SetValue(di, bios + "/");
+                Call(di, "LoadDevicesIni", Path.Combine(Run.Bin, "devices.ini"));
+            });
+        }
+
+        /// <summary>Object address of a node, read through the program's CANopen manager (an abort code comes negated).</summary>
+        public static int Read(int node, int address)
+        {
+            object mng = Get(Type("Program"), "CANopenMng");
+            var args = new object[] { node, address, 0 };
+            int res = (int)mng.GetType().GetMethod("ReadVar").Invoke(mng, args);
+            return res == 0 ? (int)args[2] : -res;
+        }
+
+        public static void Write(int node, int address, int value)
+        {
+            object mng = Get(Type("Program"), "CANopenMng");
+            mng.GetType().GetMethod("WriteVar", new[] { typeof(int), typeof(int), typeof(long) }).Invoke(mng, new object[] { node, address, (long)value });
+        }
+
+        /// <summary>Waits for a message box, answers it and returns its text.</summary>
+        public static string Box(DialogResult answer = DialogResult.OK)
+        {
+            Form box = WaitForm("MessageBoxForm");
+            string text = (string)Get(box, "msgbox_text");
+            box.Invoke(new Action(() => box.DialogResult = answer));
+            Until(() => !Application.OpenForms.Cast<Form>().Contains(box));
+            return text;
+        }
+
+        /// <summary>The texts of the columns of a row of a list (red ones marked).</summary>
+        public static string Row(ListView l, int i)
+        {
+            return (string)l.Invoke(new Func<string>(() => i >= l.Items.Count ? null : string.Join("|", l.Items[i].SubItems.Cast<ListViewItem.ListViewSubItem>()
+                .Select(s => s.Text + (s.ForeColor == System.Drawing.Color.Red ? "(red)" : "")))));
+        }
+
         public void Dispose()
         {
             Ui(() =>
