@@ -33,7 +33,7 @@ namespace Tests.portconnector
 
                 string file = Path.Combine(Run.NewDir(), "com.log");
                 App.Until(() => app.Ui(() => ((DataGridView)App.Get(log, "grdLog")).RowCount) == 7);
-                log.Invoke(new Action(() => App.Call(log, "SaveLog", file)));
+                log.Invoke(new Action(() => { ((Control)App.Get(log, "grdLog")).Refresh(); App.Call(log, "SaveLog", file); }));   // rows are decoded as they are drawn
                 string text = File.ReadAllText(file);
                 Assert.Contains("01 06 00 0A 12 34 ", text);
                 Assert.Contains("| MBW: id=1 addr=10 val=4660|", text);
