@@ -153,24 +153,32 @@ namespace Tests.portconnector
             }
         }
 
+        /// <summary>The inspector watching the rows (node, index, node, index, ...): the value shown in row r.</summary>
+        static Func<int, string> Inspector(App app, out Form ins, params string[] rows)
+        {
+            app.StartBridge();
+            Form f = ins = app.Tool("mnuInspector", "TVarBrowser");
+            var grd = (DataGridView)App.Get(f, "grdValues");
+            f.Invoke(new Action(() =>
+            {
+                for (int i = 0; i < rows.Length; i += 2)
+                    grd.Rows.Add(rows[i], rows[i + 1]);
+                App.Call(f, "grdValues_CellEndEdit", grd, new DataGridViewCellEventArgs(1, 0));   // an index edited
+            }));
+            return r => f.Invoke(new Func<string>(() => grd.Rows[r].Cells[2].Value as string)) as string;
+        }
+
         [Fact]
         public void InspectorWatchesAndWritesVariables()
         {
             using (var app = new App())
             {
-                app.StartBridge();
-                Form ins = app.Tool("mnuInspector", "TVarBrowser");
-                var grd = (DataGridView)App.Get(ins, "grdValues");
-                Func<int, string> value = r => ins.Invoke(new Func<string>(() => grd.Rows[r].Cells[2].Value as string)) as string;
-                ins.Invoke(new Action(() =>
-                {
-                    grd.Rows.Add("1", "100");        // Modbus register 100
-                    grd.Rows.Add("1", SN.ToString());
-                    App.Call(ins, "grdValues_CellEndEdit", grd, new DataGridViewCellEventArgs(1, 1));
-                }));
+                Form ins;
+                Func<int, string> value = Inspector(app, out ins, "1", "100", "1", SN.ToString());   // Modbus register 100, the serial number
                 App.Until(() => value(0) == "0" && value(1) == "1001");
                 App.Write(1, 0x550064, 55);
                 App.Until(() => value(0) == "55");
+                var grd = (DataGridView)App.Get(ins, "grdValues");
                 ins.Invoke(new Action(() =>
                 {
                     grd.Rows[1].Cells[2].Value = "3003";
@@ -204,16 +212,8 @@ namespace Tests.portconnector
         {
             using (var app = new App())
             {
-                app.StartBridge();
-                Form ins = app.Tool("mnuInspector", "TVarBrowser");
-                var grd = (DataGridView)App.Get(ins, "grdValues");
-                Func<int, string> value = r => ins.Invoke(new Func<string>(() => grd.Rows[r].Cells[2].Value as string)) as string;
-                ins.Invoke(new Action(() =>
-                {
-                    grd.Rows.Add("9", "100");                        // no node 9 on the network
-                    grd.Rows.Add("1", 0x123456.ToString());          // no such object in node 1
-                    App.Call(ins, "grdValues_CellEndEdit", grd, new DataGridViewCellEventArgs(0, 1));
-                }));
+                Form ins;
+                Func<int, string> value = Inspector(app, out ins, "9", "100", "1", 0x123456.ToString());   // no node 9; no such object in node 1
                 App.Until(() => value(0) == "SDO protocol timed out" && value(1) == "Object does not exist in the object dictionary");
             }
         }
