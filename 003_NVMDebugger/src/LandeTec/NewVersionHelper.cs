@@ -17,7 +17,7 @@ namespace LandeTec
 public class TWebVersionChecker
 {
   public string ApplicationName;
-  public int Version;
+  public long Version;
   public int Build;
   public string VersionTail;
 
@@ -29,7 +29,7 @@ public class TWebVersionChecker
   public int BuildVer {
     get {
       // Version 203 with Build 45 gives 2030045, VersionStr "2.03" and BuildStr "2.03.0045".
-      return Version * 10000 + Build;
+      return (int)(Version * 10000 + Build);
     }
   }
 
@@ -72,7 +72,9 @@ public class TWebVersionChecker
       // With no resolver, external entities or DTDs referenced by the document are not fetched.
       rdr.XmlResolver = null;
       XmlSerializer s = new XmlSerializer( typeof(T) );
-      return (T)s.Deserialize(rdr);
+      T res = (T)s.Deserialize(rdr);
+      resp.Close();
+      return res;
     } catch (Exception) {
     }
     // Any network, parse or cast failure is swallowed and reported as default(T), which is null
