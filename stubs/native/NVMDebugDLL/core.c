@@ -2,6 +2,7 @@
 #include <stdio.h>
 #include <stdarg.h>
 #include <string.h>
+#include <time.h>
 #include "nvm.h"
 
 pthread_mutex_t nvm_lock = PTHREAD_MUTEX_INITIALIZER;
@@ -29,6 +30,13 @@ void nvm_log(int detail, const char *fmt, ...)
         fprintf(log_file, "%s\n", msg);
         fflush(log_file);
     }
+}
+
+long long nvm_now_ms(void)
+{
+    struct timespec ts;
+    clock_gettime(CLOCK_MONOTONIC, &ts);
+    return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
 }
 
 void nvm_status(int thread_id, int app_event)

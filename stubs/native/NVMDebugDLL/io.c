@@ -6,7 +6,6 @@
  * below, and a bar per AI (0..1000) in the rest. The running time counts from Init or Reset.
  */
 #include <string.h>
-#include <time.h>
 #include "nvm.h"
 
 /* IO_TYPE of NVMDebuggerWrapper.cs */
@@ -37,18 +36,16 @@ _Static_assert(sizeof(struct mcx_status) == 33167, "TMCXStatus is 33167 bytes");
 static uint8_t di[NUM_IO];
 static int32_t ai[NUM_IO];
 static int keys;            /* bit k: key k (KEYS of NVMDebuggerWrapper.cs) is pressed */
-static struct timespec t0;  /* the start of the running time */
+static long long t0;        /* the start of the running time (ms) */
 
 void io_reset(void)
 {
-    clock_gettime(CLOCK_MONOTONIC, &t0);
+    t0 = nvm_now_ms();
 }
 
 static long running_ms(void)
 {
-    struct timespec t;
-    clock_gettime(CLOCK_MONOTONIC, &t);
-    return (t.tv_sec - t0.tv_sec) * 1000L + (t.tv_nsec - t0.tv_nsec) / 1000000L;
+    return (long)(nvm_now_ms() - t0);
 }
 
 static void box(uint8_t *d, int x, int y, int w, int h)

@@ -31,6 +31,8 @@ extern int nvm_node_id;       /* the controller's node id on its buses */
 
 /* writes a line through the log callback of SetLog (never call it holding nvm_lock) */
 void nvm_log(int detail, const char *fmt, ...);
+/* milliseconds of a monotonic clock */
+long long nvm_now_ms(void);
 /* reports a status event through the callback of Init (never call it holding nvm_lock) */
 void nvm_status(int thread_id, int app_event);
 

@@ -10,7 +10,6 @@
  * - LSS on 0x7E5/0x7E4: switch state global and selective (identity 0x1018), configure node id
  *   (taken at the next NMT reset), configure bit timing, store, inquire node id. */
 #include <string.h>
-#include <time.h>
 #include "nvm.h"
 
 #define QUEUE_SIZE 256
@@ -23,13 +22,6 @@ static int nmt_state, boot_pending;
 static long long last_heartbeat;
 static struct { int active, client, address, size, received, toggle; } seg;
 static int lss_mode, lss_match, lss_pending_id;
-
-static long long now_ms(void)
-{
-    struct timespec ts;
-    clock_gettime(CLOCK_MONOTONIC, &ts);
-    return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
-}
 
 void vcan_reset(void)
 {
@@ -197,7 +189,7 @@ EXPORT int WriteToVCAN(uint32_t cobid, uint8_t ext, uint8_t len, const uint8_t *
 EXPORT int ReadFromVCAN(uint32_t *cobid, uint8_t *ext, uint8_t *len, uint8_t *buff)
 {
     int period = 0, n = 0;
-    long long t = now_ms();
+    long long t = nvm_now_ms();
     pthread_mutex_lock(&nvm_lock);
     values_read(0x101700, &period);
     if (boot_pending || (period > 0 && t - last_heartbeat >= period)) {

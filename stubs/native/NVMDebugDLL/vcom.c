@@ -5,7 +5,6 @@
  * A request addressed to node 0 is a broadcast write: carried out, not answered. A pause of more
  * than FRAME_GAP_MS starts a new frame; a frame with a wrong CRC is dropped. */
 #include <string.h>
-#include <time.h>
 #include "nvm.h"
 
 #define NUM_PORTS 9
@@ -20,13 +19,6 @@ static struct vcom {
     uint8_t tx[TX_SIZE];
     int tx_head, tx_len;
 } ports[NUM_PORTS];
-
-static long long now_ms(void)
-{
-    struct timespec ts;
-    clock_gettime(CLOCK_MONOTONIC, &ts);
-    return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
-}
 
 void vcom_reset(void)
 {
@@ -118,7 +110,7 @@ static void serve(struct vcom *c, const uint8_t *q, int n)
 EXPORT int WriteToVCom(uint8_t port, int len, const uint8_t *buff)
 {
     struct vcom *c;
-    long long t = now_ms();
+    long long t = nvm_now_ms();
     int n;
     if (port >= NUM_PORTS || len < 0)
         return -1;
