@@ -86,26 +86,33 @@ namespace Tests.nvmfontc
         }
 
         [Fact]
-        public void BmpFontDoesNotCarryOverToTheNextFont()
+        public void BmpFontKeepsItsPixelsBesideTrueTypeFonts()
         {
             string dir = Run.NewDir();
             using (var bmp = new Bitmap(12, 8))
             {
                 using (var g = Graphics.FromImage(bmp))
-                    g.Clear(Color.White);     // white cells of a BMP font are ink
-                bmp.Save(Path.Combine(dir, "blk.bmp"), ImageFormat.Bmp);
+                    g.Clear(Color.Black);
+                for (int x = 0; x < 6; x++)
+                {
+                    bmp.SetPixel(x, x, Color.White);      // white cells of a BMP font are ink
+                    bmp.SetPixel(6 + x, 7 - x, Color.White);
+                }
+                bmp.Save(Path.Combine(dir, "g.bmp"), ImageFormat.Bmp);
             }
             Nvm.Write(dir, "a.def", "A ");
             const string ttf = "<font chars_file=\"a.def\" name=\"DejaVu Sans Mono\" size=\"6\" width=\"6\" height=\"8\"/>";
-            Nvm.Write(dir, "both.xml", "<resources><font_list><font chars_file=\"a.def\" bmp=\"blk.bmp\" width=\"6\" height=\"8\"/>"
-                + ttf + "</font_list></resources>");
+            const string bmpFont = "<font chars_file=\"a.def\" bmp=\"g.bmp\" width=\"6\" height=\"8\"/>";
+            Nvm.Write(dir, "all.xml", "<resources><font_list>" + bmpFont + ttf + bmpFont + "</font_list></resources>");
             Nvm.Write(dir, "ttf.xml", "<resources><font_list>" + ttf + "</font_list></resources>");
-            Nvm.Ok("-font -c both.xml -o both.bin", dir);
+            Nvm.Ok("-font -c all.xml -o all.bin", dir);
             Nvm.Ok("-font -c ttf.xml -o ttf.bin", dir);
 
-            byte[] both = Nvm.Checked(dir, "both.bin"), ttfOnly = Nvm.Checked(dir, "ttf.bin");
-            Assert.All(Nvm.Item(both, 0, 16).Skip(4), x => Assert.Equal(0xFF, x));
-            Assert.Equal(Nvm.Item(ttfOnly, 0, 16), Nvm.Item(both, 1, 16));
+            byte[] all = Nvm.Checked(dir, "all.bin"), ttfOnly = Nvm.Checked(dir, "ttf.bin");
+            var glyphs = new byte[] { 6, 8, 32, 33, 1, 2, 4, 8, 16, 32, 128, 64, 32, 16, 8, 4 };
+            Assert.Equal(glyphs, Nvm.Item(all, 0, 16));
+            Assert.Equal(Nvm.Item(ttfOnly, 0, 16), Nvm.Item(all, 1, 16));     // a bmp font does not carry over
+            Assert.Equal(glyphs, Nvm.Item(all, 2, 16));                       // nor does a TrueType font
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace nvmfontc
           }
         }
 
-        if (!FontC.UseDll)
+        if (!FontC.UseDll && !cFont.EndsWith(".bmp"))
         {
           cfb.SetCharacter(Characters.Substring(i, 1), cFont, nFontSize, xStyle);
         }
