@@ -105,6 +105,29 @@ namespace Tests.webserver
         }
 
         [Fact]
+        public void ASavedUserLogsInAtOnceAndItsUpdateAndDeleteFollow()
+        {
+            int port;
+            string dir = Site(out port), auth = "/cgi-bin/authentication.cgi?rq=";
+            Func<string, string> login = q => "Cookie: mcxauth=" + Regex.Match(Http(port, auth + "0x0001&" + q), "mcxauth=([0-9]+)").Groups[1].Value + "\r\n";
+            using (var g = new Gdb("-startedbysim", dir))
+            {
+                string admin = login("user=admin&pwd=admin");
+                Http(port, auth + "0x0004&user0=op&pwd0=op&level0=1&action0=0&user1=boss&pwd1=pw&level1=3&action1=0", admin);
+                Assert.Contains("<level>3</level>", Http(port, auth + "0x0002", login("user=boss&pwd=pw")));
+                string users = Http(port, auth + "0x0003", admin);
+                Assert.Contains("<Name>op</Name>", users);
+                Assert.DoesNotContain("<Name>boss</Name>", users);     // at the viewer's level
+
+                Http(port, auth + "0x0004&user0=op&pwd0=op&action0=1&user1=boss&pwd1=pw&level1=2&action1=0", admin);
+                Assert.Contains("<level>2</level>", Http(port, auth + "0x0002", login("user=boss&pwd=pw")));
+                users = Http(port, auth + "0x0003", admin);
+                Assert.Contains("<Name>boss</Name>", users);
+                Assert.DoesNotContain("<Name>op</Name>", users);
+            }
+        }
+
+        [Fact]
         public void StartsOnlyWithAuthenticationAndRefusesPathsOutsideItsFolder()
         {
             int port;

@@ -479,8 +479,11 @@ namespace NVMDebugger {
 											TMyWebAuth.UserList[i].MaxSessionTime = webUserList[j].MaxSessionTime;
 											TMyWebAuth.UserList[i].Phone = webUserList[j].Phone;
 											TMyWebAuth.UserList[i].Mail = webUserList[j].Mail;
+											TMyWebAuth.UserListSessionId[i].Level = webUserList[j].Level;
 										} else if (webUserList[j].action == 1) {
 											TMyWebAuth.UserList.Remove(TMyWebAuth.UserList[i]);
+											TMyWebAuth.UserListSessionId.Remove(TMyWebAuth.UserListSessionId[i]);
+											TMyWebAuth.baseAut--;
 										}
 									}
 									i++;
@@ -497,6 +500,12 @@ namespace NVMDebugger {
 										newUser.Mail = webUserList[j].Mail;
 
 										TMyWebAuth.UserList.Add(newUser);
+										TWebAuthentication.UserWithSessionID slot = new TWebAuthentication.UserWithSessionID();
+										slot.Name = newUser.Name;
+										slot.Password = newUser.Password;
+										slot.Level = newUser.Level;
+										slot.sSessionID = TMyWebAuth.NewSessionID();
+										TMyWebAuth.UserListSessionId.Insert(TMyWebAuth.baseAut++, slot);
 									}
 								}
 

@@ -24,7 +24,7 @@ namespace NVMDebugger
 
         private static readonly RandomNumberGenerator sessionRng = new RNGCryptoServiceProvider();
 
-        private long NewSessionID()
+        public long NewSessionID()
         {
             byte[] buf = new byte[4];
             long id;
