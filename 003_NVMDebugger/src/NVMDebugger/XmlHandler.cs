@@ -860,6 +860,7 @@ namespace NVMDebugger
                     returnData.CodeAddress = (int)matchingRows[index]["CodeAddress"];
                     returnData.CodeSize = (int)matchingRows[index]["CodeSize"];
                     returnData.SrcRow = (int)matchingRows[index]["SrcRow"];
+                    returnData.MethodName = matchingRows[index]["MethodName"] as string;
                 }
                 catch (Exception)
                 {
