@@ -813,7 +813,6 @@ namespace NVMDebugger
             }
             path = path.Replace(@"\\", @"\");
             path = path.TrimEnd(new char[] { '\\' });
-            path = path.ToUpper();
 
             if (Directory.Exists(path))
             {
@@ -825,7 +824,7 @@ namespace NVMDebugger
             }
             else
             {
-                path = GlobalProperties.WorkingDirectory + "\\" + path;
+                path = Path.Combine(GlobalProperties.WorkingDirectory, path);
                 if (Directory.Exists(path))
                 {
                     GlobalProperties.WorkingDirectory = path;
@@ -938,7 +937,7 @@ namespace NVMDebugger
                     * get the working directory path from the file
                     * to be loaded
                     */
-                wdSeperatorIndex = symbolFileName.LastIndexOf("\\");
+                wdSeperatorIndex = symbolFileName.LastIndexOf(Path.DirectorySeparatorChar);
                 if (-1 != wdSeperatorIndex)
                 {
                     string tmpStr = symbolFileName.Substring(0, wdSeperatorIndex);
@@ -953,8 +952,7 @@ namespace NVMDebugger
                 }
                 else
                 {
-                    m_RunningProgram = GlobalProperties.WorkingDirectory + "\\";
-                    m_RunningProgram += userEnteredFileName;
+                    m_RunningProgram = Path.Combine(GlobalProperties.WorkingDirectory, userEnteredFileName);
                 }
             }
             else
