@@ -73,13 +73,15 @@ static int run_once(int mode, int addr, int len)
 {
     int i, stop = -1;
     switch (mode) {
+    case RUN_TO:
+        stop = addr;
+        /* fall through: an enabled breakpoint on the way stops it first */
     case RUN_B:
         for (i = 0; i < MAX_BREAKPOINTS; i++)
             if (bp_set[i] && bp_task[i] == task_id && (bp_addr[i] > pc || (fresh && bp_addr[i] == pc))
                 && (stop < 0 || bp_addr[i] < stop))
                 stop = bp_addr[i];
         break;
-    case RUN_TO: stop = addr; break;
     case RUN_STEPINSIDE: case RUN_STEPOVER: stop = addr + len; break;
     case RUN_PAUSE: stop = pc; break;
     }
