@@ -34,7 +34,7 @@ namespace Tests.nvmdebugger
                 Assert.Contains("2\tEnable\t0x006C", o);
                 Assert.DoesNotContain("main.c:4", o);
                 g.Do("disable break 1");
-                Assert.Contains("1\tDisable\t0x0068", g.Do("info breakpoints"));
+                Assert.Contains("1\tDisable\t0x0068\t in main at main.c:4", g.Do("info breakpoints"));
                 g.Do("enable break 1");
                 g.Do("clear 6");
                 g.Do("delete 1");
@@ -44,7 +44,9 @@ namespace Tests.nvmdebugger
                 Assert.DoesNotContain("main.c:6", o);
 
                 g.Do("tbreak main.c:7");
-                g.Do("run", "main.c:7:0:beg:0x0074");
+                g.Do("run", "main.c:5:0:beg:0x006C");      // the breakpoint on the way stops it first
+                g.Do("tbreak main.c:7");
+                g.Do("continue", "main.c:7:0:beg:0x0074");
                 Assert.Contains("Breakpoint 4 at 0x0074:", g.Do("break 7"));
                 Assert.DoesNotContain("Object reference", g.Text);
             }
@@ -53,11 +55,14 @@ namespace Tests.nvmdebugger
         [Fact]
         public void RunStopsAtEachLocationAndShowsTheDisplays()
         {
-            using (var g = new Gdb("-startedbysim app.pk", Gdb.App(Run.NewDir())))
+            string dir = Run.NewDir();
+            Gdb.App(Path.Combine(dir, "proj"));
+            using (var g = new Gdb("-startedbysim " + Path.Combine("proj", "app.pk"), dir))
             {
                 g.Do("break main.c:4");
                 g.Do("break main.c:6");
-                Assert.Contains("Starting program:", g.Do("run", "main.c:4:0:beg:0x0068"));
+                Assert.Contains("Starting program: " + Path.Combine("proj", "app.pk"), g.Do("run", "main.c:4:0:beg:0x0068"));
+                Assert.Contains("5\t  counter++;", g.Do("list 5"));    // the source beside the app
                 g.Do("display counter");
                 Assert.Contains("counter", g.Do("next", "main.c:5:0:beg:0x006C"));
                 g.Do("continue", "main.c:6:0:beg:0x0070");
@@ -108,11 +113,12 @@ namespace Tests.nvmdebugger
         public void SettingsFolderListHelpLoggingAndQuit()
         {
             string dir = Run.NewDir();
-            Gdb.App(Path.Combine(dir, "SRC"));
+            Gdb.App(Path.Combine(dir, "proj", "app"));
             using (var g = new Gdb("-startedbysim", dir))
             {
                 Assert.Contains("Working directory " + dir, g.Do("pwd"));
-                Assert.Contains("Working Directory SRC", g.Do("cd SRC"));
+                Assert.Contains("Working Directory proj", g.Do("cd proj"));
+                Assert.Contains("Working Directory " + Path.Combine("proj", "app"), g.Do("cd app"));
                 Assert.Contains("done.", g.Do("file app.pk"));
                 Assert.Contains("log enabled", g.Do("set logging on"));
                 g.Do("break main.c:4");
