@@ -45,6 +45,11 @@ namespace AllaNex {
             UIProcess.StartInfo.Arguments += " " + String.Join(" ", args);
             UIProcess.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
             UIProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            // Without a terminal the simulator gets an input of its own, open while it runs (on Windows it has its own console)
+            if (Console.IsInputRedirected && Environment.OSVersion.Platform == PlatformID.Unix) {
+                UIProcess.StartInfo.UseShellExecute = false;
+                UIProcess.StartInfo.RedirectStandardInput = true;
+            }
 
             try {
                 UIProcess.Start();
@@ -66,10 +71,10 @@ namespace AllaNex {
         /// <returns>true on success</returns>
         static bool ProcessCommandLine(String[] args) {
             for (int i = 0; i < args.Length; i++) {
-                //More comfortable to compare to lower case
-                args[i] = args[i].ToLower();
+                //Switches in any case; names and arguments passed on keep theirs
+                string arg = args[i].ToLower();
 
-                if (args[i] == "-load" && i + 1 < args.Length) {
+                if (arg == "-load" && i + 1 < args.Length) {
                     //Get next target app name   
                     AppName = args[i + 1];
                     //Remove it from args
@@ -78,18 +83,18 @@ namespace AllaNex {
                     i++; //skip next
 
                 }
-                else if (args[i] == "-session") {
+                else if (arg == "-session") {
                     i++; //skip next
                 }
                 else if (!args[i].StartsWith("-")) {
                     AppName = args[i];
                     args[i] = "";
                 }
-                else if (args[i] == "-start") {
+                else if (arg == "-start") {
                     stop = false;
                     args[i] = "";
                 }
-                else if (args[i] == "-stop") {
+                else if (arg == "-stop") {
                     stop = true;
                     args[i] = "";
                 }
