@@ -16,6 +16,7 @@ namespace NVMDebugger
         {
             SaveFile = cSaveFile;
             td.TestStepList.Clear();
+            td.TestDeviceList.Clear();
             Time0 = DateTime.Now;
             LastRT = 0;
         }
@@ -102,9 +103,7 @@ namespace NVMDebugger
                     }
                 }
 
-                LandeTec.Utils.SaveXMLParams(SaveFile, td);
-
-                return true;
+                return LandeTec.Utils.SaveXMLParams(SaveFile, td) == 1;
             }
             catch (Exception ex)
             { return false; }
