@@ -177,6 +177,8 @@ namespace NVMDebugger
         private void TSimulateUI_Load(object sender, EventArgs e)
         {
             ini.SetINIInt("Run", "Active", 1);  // running: -stop sets -1
+            if (GlobalProperties.FileName != null)     // the inputs kept between runs, beside the package
+                io.IOFile = Path.ChangeExtension(Path.Combine(GlobalProperties.PKDirectory, Path.GetFileName(GlobalProperties.FileName)), ".io");
             io.Connect(GlobalProperties.SessionID.ToString(), false);
             for (int i = 0; i < chkDI.Length; i++)
                 chkDI[i].Checked = io.DI[i + 1] != 0;
