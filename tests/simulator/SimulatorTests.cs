@@ -27,19 +27,20 @@ namespace Tests.simulator
             throw new TimeoutException("no Active=" + value + " in " + f);
         }
 
-        /// <summary>Starts the launcher on dir/app.pk, its input kept open; output: all it and the simulator print.</summary>
-        static Process Launch(string dir, out Task<string> output)
+        /// <summary>Starts the launcher on app in dir, its input at end as without a terminal; output: all it and the simulator print.</summary>
+        static Process Launch(string dir, out Task<string> output, string app = "app.pk")
         {
-            Process p = Process.Start(Run.Info("AllaNex.exe", "app.pk", dir));
+            Process p = Process.Start(Run.Info("AllaNex.exe", app, dir));
+            p.StandardInput.Close();
             output = p.StandardOutput.ReadToEndAsync();
             p.StandardError.ReadToEndAsync();
             return p;
         }
 
-        /// <summary>Ends what Launch started: the end of its input ends the simulator too.</summary>
-        static void End(Process p)
+        /// <summary>Ends what Launch started, as the user does: AllaNex -stop.</summary>
+        static void End(Process p, string dir, string app = "app.pk")
         {
-            p.StandardInput.Close();
+            Run.Exe("AllaNex.exe", "-stop " + app, dir);
             if (!p.WaitForExit(30000))
                 p.Kill();
         }
@@ -53,19 +54,20 @@ namespace Tests.simulator
         [Fact]
         public void TheLauncherOpensTheWindowWithTheAppAndWaitsForIt()
         {
-            string dir = Gdb.App(Run.NewDir());
-            Assert.Equal(1, Run.Exe("AllaNex.exe", "none.pk", dir).ExitCode);
+            string dir = Run.NewDir();
+            Gdb.App(Path.Combine(dir, "Apps"));     // a path with capitals
+            Assert.Equal(1, Run.Exe("AllaNex.exe", "apps/app.pk", dir).ExitCode);
             File.WriteAllText(Path.Combine(dir, "Simulation_1.dat"), "[Run]\nActive=-1\n");    // left by an earlier stop
             Task<string> output;
-            Process p = Launch(dir, out output);
+            Process p = Launch(dir, out output, "Apps/app.pk");
             try
             {
                 WaitActive(dir, "1");
-                Assert.False(p.WaitForExit(2000));
+                Assert.False(p.WaitForExit(3000));    // the simulator runs on, its launcher's input at end
             }
             finally
             {
-                End(p);
+                End(p, dir, "Apps/app.pk");
             }
             Assert.Contains("mcxdbg v1.00", output.Result);     // the simulator loaded app.pk
             Assert.Contains("done.", output.Result);
@@ -86,14 +88,15 @@ namespace Tests.simulator
             }
             finally
             {
-                End(p);
+                End(p, dir);
             }
         }
 
         [Fact]
-        public void KeysAndInputsOfTheWindowReachTheLibraryWhoseOutputsAndDisplayItShows()
+        public void KeysAndInputsOfTheWindowReachTheLibraryWhoseOutputsAndDisplayItShowsAndKeepsForItsNextStart()
         {
-            using (var w = new Window(Gdb.App(Run.NewDir())))
+            string dir = Gdb.App(Run.NewDir());
+            using (var w = new Window(dir))
             {
                 w.Mouse("U", true);
                 w.Do(() => ((CheckBox)w.Find("DI1")).Checked = true);
@@ -105,10 +108,12 @@ namespace Tests.simulator
                 w.Mouse("U", false);
                 w.WaitFor(() => !Lit(w, 0, 9) && w.Get<TextBox>("txtLog").Text.Contains("key U released"), "key U released");
             }
+            using (var w = new Window(dir))
+                Assert.True(w.Do(() => ((CheckBox)w.Find("DI1")).Checked && w.Get<NumericUpDown[]>("numAI")[1].Value == 500));
         }
 
         [Fact]
-        public void RecordsKeysAndACheckPointAsATestDefinition()
+        public void RecordsKeysAndACheckPointAsATestDefinitionAndTellsAMacroNotSaved()
         {
             string dir = Gdb.App(Run.NewDir());
             using (var w = new Window(dir))
@@ -119,15 +124,24 @@ namespace Tests.simulator
                 w.Do(() => ((Button)w.Find("Check point")).PerformClick());
                 w.Mouse("D", false);
                 w.Do(() => ((Button)w.Find("Stop and save")).PerformClick());
+                var xml = new XmlDocument();
+                xml.Load(Path.Combine(dir, "macro.xml"));
+                Assert.Equal(new[] { "Delay", "KeyPressed:D", "MatchUI:MatchUI_1.png", "KeyPressed:" },
+                    xml.SelectNodes("/TTestDefinition/TestStepList/Step").Cast<XmlNode>()
+                        .Select(s => s["ActionType"].InnerText + (s["ValueS"] == null ? "" : ":" + s["ValueS"].InnerText)));
+                using (var png = new Bitmap(Path.Combine(dir, "MatchUI_1.png")))
+                    Assert.True(png.GetPixel(21 * 2 + 1, 9 * 2 + 1).R > 128);
+
+                Action macro = () => { w.Get<Button>("btnRecord").PerformClick(); w.Get<Button>("btnRecord").PerformClick(); };
+                w.Do(macro);    // a second macro in the same window
+                xml.Load(Path.Combine(dir, "macro.xml"));
+                Assert.Equal("app.pk", xml.SelectSingleNode("//Device/PkFileName").InnerText);
+                Assert.Equal(1, xml.SelectNodes("//Device").Count);
+                string folder = Directory.CreateDirectory(Path.Combine(dir, "folder.xml")).FullName;
+                w.Do(() => w.Get<TextBox>("txtMacroFile").Text = folder);
+                w.Do(macro);
+                w.WaitFor(() => w.Get<TextBox>("txtLog").Text.Contains("Macro not saved: " + folder), "macro not saved");
             }
-            var xml = new XmlDocument();
-            xml.Load(Path.Combine(dir, "macro.xml"));
-            Assert.Equal(new[] { "Delay", "KeyPressed:D", "MatchUI:MatchUI_1.png", "KeyPressed:" },
-                xml.SelectNodes("/TTestDefinition/TestStepList/Step").Cast<XmlNode>()
-                    .Select(s => s["ActionType"].InnerText + (s["ValueS"] == null ? "" : ":" + s["ValueS"].InnerText)));
-            Assert.Equal("app.pk", xml.SelectSingleNode("//Device/PkFileName").InnerText);
-            using (var png = new Bitmap(Path.Combine(dir, "MatchUI_1.png")))
-                Assert.True(png.GetPixel(21 * 2 + 1, 9 * 2 + 1).R > 128);
         }
 
         [Fact]
