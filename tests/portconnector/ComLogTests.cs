@@ -31,17 +31,28 @@ namespace Tests.portconnector
                 App.Until(() => app.Ui(() => stats.RowCount) == 2);
                 Assert.StartsWith("Read/Write: 3, Timeout: 0,", node1());
 
+                // saved (TimeFormat 3, the clock), then loaded back and saved again in each time format before its rows are drawn
                 string file = Path.Combine(Run.NewDir(), "com.log");
-                App.Until(() => app.Ui(() => ((DataGridView)App.Get(log, "grdLog")).RowCount) == 7);
-                log.Invoke(new Action(() => { ((Control)App.Get(log, "grdLog")).Refresh(); App.Call(log, "SaveLog", file); }));   // rows are decoded as they are drawn
-                string text = File.ReadAllText(file);
-                Assert.Contains("01 06 00 0A 12 34 ", text);
-                Assert.Contains("| MBW: id=1 addr=10 val=4660|", text);
-                Assert.Contains("| MBRA: id=1 val=4660|", text);
-
-                log.Invoke(new Action(() => { App.Call(log, "ResetLogAndStatistics"); App.Call(log, "LoadLog", file); }));
-                Assert.Equal(7, count());
-                Assert.StartsWith("Read/Write: 3, Timeout: 0,", node1());
+                object config = App.Get(App.Type("frmMain"), "Config");
+                var times = new[] { @" {12}", @" +\d+\.\d{3} s", @" +\d+ ms", @"\d\d:\d\d:\d\d\.\d{3}" };
+                log.Invoke(new Action(() => App.Call(log, "SaveLog", file)));
+                foreach (int format in new[] { 1, 0, 2, 3 })   // 2 after 0: times of 0 ms
+                {
+                    log.Invoke(new Action(() =>
+                    {
+                        App.Call(log, "ResetLogAndStatistics");
+                        App.Call(log, "LoadLog", file);
+                        config.GetType().GetField("TimeFormat").SetValue(config, format);
+                        App.Call(log, "SaveLog", file);
+                    }));
+                    Assert.Equal(7, count());
+                    Assert.StartsWith("Read/Write: 3, Timeout: 0,", node1());
+                    string[] lines = File.ReadAllLines(file);
+                    Assert.Equal(7, lines.Length);   // each with its time and decoding
+                    Assert.All(lines, l => Assert.Matches("^" + times[format] + @" ([0-9A-F]{2} )+\| .+\|$", l));
+                    Assert.Contains(" 01 06 00 0A 12 34 A4 BF | MBW: id=1 addr=10 val=4660|", lines[0]);
+                    Assert.EndsWith("| MBRA: id=1 val=4660|", lines[5]);
+                }
 
                 log.Invoke(new Action(() => App.Call(log, "picHelpCom_Click", null, EventArgs.Empty)));
                 Form help = App.WaitForm("HelpForm");
