@@ -33,10 +33,11 @@ namespace Tests.portconnector
                 app.Ui(() => start.PerformClick());
                 using (var s = Modbus.Telnet())
                 {
-                    // a telnet client opens with option negotiations (IAC WILL 24, IAC DO 1)
-                    byte[] write = Modbus.Frame(1, 6, 0, 21, 0, 99);
-                    Assert.Equal(write, Modbus.Exchange(s, new byte[] { 255, 251, 24, 255, 253, 1 }.Concat(write).ToArray(), 8));
-                    Assert.Equal(Modbus.Frame(1, 3, 2, 0, 99), Modbus.Exchange(s, Modbus.Frame(1, 3, 0, 21, 0, 1), 7));
+                    // a telnet client opens with option negotiations (IAC WILL 24, IAC DO 1); a data byte 255 goes doubled both ways
+                    Func<byte[], byte[]> iac = f => f.SelectMany(b => b == 255 ? new byte[] { 255, 255 } : new[] { b }).ToArray();
+                    byte[] write = iac(Modbus.Frame(1, 6, 0, 21, 0, 255));
+                    Assert.Equal(write, Modbus.Exchange(s, new byte[] { 255, 251, 24, 255, 253, 1 }.Concat(write).ToArray(), 9));
+                    Assert.Equal(iac(Modbus.Frame(1, 3, 2, 0, 255)), Modbus.Exchange(s, Modbus.Frame(1, 3, 0, 21, 0, 1), 8));
                 }
                 var counters = (Label)App.Get(app.Main, "lblCOM");
                 App.Until(() => app.Ui(() => counters.Text) == "COM bytes: tx 15, rx 16");

@@ -185,7 +185,15 @@ namespace TelnetServer
 		public bool Write(byte[] data, int iStart, int iLen)
 		{
 			if ((theClient != null) && (theClient.Connected)) {
-				theClient.Send(data, iStart, iLen, SocketFlags.None);
+				// each data byte 255 goes doubled, as ProcessTelnetCommands reads it
+				List<byte> bv = new List<byte>();
+				for (int i = iStart; i < iStart + iLen; i++) {
+					bv.Add(data[i]);
+					if (data[i] == 255) {
+						bv.Add(255);
+					}
+				}
+				theClient.Send(bv.ToArray());
 			}
 			// Returns true whether or not bytes were sent.
 			return true;
