@@ -66,5 +66,24 @@ namespace Tests.portconnector
                 unlink(port);
             }
         }
+
+        [Fact]
+        public void TypedVirtualComNumbersAreUsedAndSaved()
+        {
+            using (var app = new App())
+            {
+                object bridge = App.Get(App.Type("Program"), "caltatra");
+                var boxes = new[] { C<NumericUpDown>(app.Main, "numVcom"), C<NumericUpDown>(app.Main, "numVcomMyK") };
+                foreach (int n in new[] { 2, 3 })   // typed again after the bridge ran
+                {
+                    app.Ui(() => { boxes[0].Text = n.ToString(); boxes[1].Text = (n + 4).ToString(); });   // typed into the boxes
+                    app.StartBridge();
+                    Assert.Equal(new[] { n, n + 4 }, new[] { (int)(byte)App.Get(bridge, "com485toVcom"), (byte)App.Get(bridge, "comMyKtoVcom") });
+                    app.StartBridge();   // stops it
+                }
+            }
+            using (var app = new App(true))
+                Assert.Equal(new decimal[] { 3, 7 }, app.Ui(() => new[] { C<NumericUpDown>(app.Main, "numVcom").Value, C<NumericUpDown>(app.Main, "numVcomMyK").Value }));
+        }
     }
 }

@@ -113,6 +113,10 @@ namespace MCXVPortConnector
             if (int.TryParse(cboBaud.Text, out baud))
                 Config.BaudRate = baud;
             Config.Parity = (Parity)cboParity.SelectedIndex;
+            byte vcom;
+            foreach (NumericUpDown n in new NumericUpDown[] { numVcom, numVcomMyK })
+                if (byte.TryParse(n.Text, out vcom))
+                    n.Value = Math.Min(vcom, n.Maximum);   // the typed number, which Mono does not always hand to Value
             Config.com485toVcom = (byte)numVcom.Value;
             Config.comMyKtoVcom = (byte)numVcomMyK.Value;
             Config.VCanConnected = chkVCan.Checked;
