@@ -31,12 +31,11 @@ namespace Tests.portconnector
                 App.Until(() => app.Ui(() => stats.RowCount) == 2);
                 Assert.StartsWith("Read/Write: 3, Timeout: 0,", node1());
 
-                // saved (TimeFormat 3, the clock), then loaded back and saved again in each time format before its rows are drawn
+                // saved with the clock time whatever the time format shown, and decoded before its rows are drawn; loaded back
                 string file = Path.Combine(Run.NewDir(), "com.log");
                 object config = App.Get(App.Type("frmMain"), "Config");
-                var times = new[] { @" {12}", @" +\d+\.\d{3} s", @" +\d+ ms", @"\d\d:\d\d:\d\d\.\d{3}" };
                 log.Invoke(new Action(() => App.Call(log, "SaveLog", file)));
-                foreach (int format in new[] { 1, 0, 2, 3 })   // 2 after 0: times of 0 ms
+                foreach (int format in new[] { 0, 3 })
                 {
                     log.Invoke(new Action(() =>
                     {
@@ -49,7 +48,7 @@ namespace Tests.portconnector
                     Assert.StartsWith("Read/Write: 3, Timeout: 0,", node1());
                     string[] lines = File.ReadAllLines(file);
                     Assert.Equal(7, lines.Length);   // each with its time and decoding
-                    Assert.All(lines, l => Assert.Matches("^" + times[format] + @" ([0-9A-F]{2} )+\| .+\|$", l));
+                    Assert.All(lines, l => Assert.Matches(@"^\d\d:\d\d:\d\d\.\d{3} ([0-9A-F]{2} )+\| .+\|$", l));
                     Assert.Contains(" 01 06 00 0A 12 34 A4 BF | MBW: id=1 addr=10 val=4660|", lines[0]);
                     Assert.EndsWith("| MBRA: id=1 val=4660|", lines[5]);
                 }

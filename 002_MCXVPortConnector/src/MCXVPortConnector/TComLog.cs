@@ -1286,8 +1286,8 @@ namespace MCXVPortConnector
 			}
 		}
 		/// <summary>
-		/// Writes one line per packet: time, hex, "| ", decoded text, "|". Packets never shown are
-		/// decoded here.
+		/// Writes one line per packet: clock time (the time LoadLog reads, whatever the time format
+		/// shown), hex, "| ", decoded text, "|". Packets never shown are decoded here.
 		/// </summary>
 		private void SaveLog(string cPath)
 		{
@@ -1297,15 +1297,15 @@ namespace MCXVPortConnector
 				foreach (TComPacket cp in ComQueue)
 				{
 					DecodePacket(cp);
-					cLines.Add(cp.DecodedTime + " " + cp.DecodedBinary + "| " + cp.DecodedProtocol + "|");
+					cLines.Add(cp.Time.ToString("HH:mm:ss.fff") + " " + cp.DecodedBinary + "| " + cp.DecodedProtocol + "|");
 				}
 			}
 			File.WriteAllLines(cPath, cLines.ToArray());
 		}
 
 		/// <summary>
-		/// Rebuilds the queue and statistics from a saved log, whatever its time format; a clock-only
-		/// time parses as that time on the current day.
+		/// Rebuilds the queue and statistics from a saved log; a clock-only time parses as that
+		/// time on the current day.
 		/// </summary>
 		private void LoadLog(string cPath)
 		{
@@ -1322,22 +1322,13 @@ namespace MCXVPortConnector
 						// decode line
 						string[] cSplit = cLine.Split(' ');
 						DateTime date;
-						// The time is a clock time (TimeFormat 3), a time since load such as
-						// "1.500 s" or "12 ms" (1, 2), or blank (0, taken as the load time); the hex
-						// field follows it. Lines with two tokens or fewer, or without the "|" that
-						// ends the hex field, are skipped.
-						int iBar = Array.IndexOf(cSplit, "|");
-						int iUnit = Array.FindIndex(cSplit, 0, Math.Max(iBar, 0), s => s == "s" || s == "ms");
-						double elapsed = 0;
-						if (iUnit > 0)
-							double.TryParse(cSplit[iUnit - 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out elapsed);
-						if (!DateTime.TryParse(cSplit[0], out date))
-							date = LogStartTime.AddMilliseconds(iUnit > 0 && cSplit[iUnit] == "s" ? elapsed * 1000 : elapsed);
-						if (cSplit.Length > 2 && iBar > 0)
+						// Lines with two tokens or fewer, or whose first token is not a date, are
+						// skipped.
+						if (cSplit.Length > 2 && DateTime.TryParse(cSplit[0], out date))
 						{
 							List<byte> dataList = new List<byte>();
 							byte error = 0;
-							for (int i = Math.Max(1, iUnit + 1); i < cSplit.Length; i++)
+							for (int i = 1; i < cSplit.Length; i++)
 							{
 								if (!string.IsNullOrEmpty(cSplit[i]))
 								{
