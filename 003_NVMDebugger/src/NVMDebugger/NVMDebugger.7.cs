@@ -500,12 +500,7 @@ namespace NVMDebugger {
 										newUser.Mail = webUserList[j].Mail;
 
 										TMyWebAuth.UserList.Add(newUser);
-										TWebAuthentication.UserWithSessionID slot = new TWebAuthentication.UserWithSessionID();
-										slot.Name = newUser.Name;
-										slot.Password = newUser.Password;
-										slot.Level = newUser.Level;
-										slot.sSessionID = TMyWebAuth.NewSessionID();
-										TMyWebAuth.UserListSessionId.Insert(TMyWebAuth.baseAut++, slot);
+										TMyWebAuth.AddUserSlot(newUser);
 									}
 								}
 

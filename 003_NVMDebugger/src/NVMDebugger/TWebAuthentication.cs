@@ -24,7 +24,7 @@ namespace NVMDebugger
 
         private static readonly RandomNumberGenerator sessionRng = new RNGCryptoServiceProvider();
 
-        public long NewSessionID()
+        private long NewSessionID()
         {
             byte[] buf = new byte[4];
             long id;
@@ -223,24 +223,29 @@ namespace NVMDebugger
             }
             else
             {
-                UserWithSessionID tmp;
                 int i = 0;
 
                 while (i < UserList.Count)
                 {
-                    tmp = new UserWithSessionID();
-                    tmp.Name = UserList[i].Name;
-                    tmp.Password = UserList[i].Password;
-                    tmp.Level = UserList[i].Level;
-                    tmp.inactiveTime = new DateTime();
-
-                    tmp.sSessionID = NewSessionID();
-                    UserListSessionId.Add(tmp);
+                    AddUserSlot(UserList[i]);
                     i++;
-                    baseAut++;
 
                 }
             }
+        }
+
+        /// <summary>Gives a configured or saved user its slot at baseAut in UserListSessionId, with a new session id.</summary>
+        public void AddUserSlot(User user)
+        {
+            UserWithSessionID tmp = new UserWithSessionID();
+            tmp.Name = user.Name;
+            tmp.Password = user.Password;
+            tmp.Level = user.Level;
+            tmp.inactiveTime = new DateTime();
+
+            tmp.sSessionID = NewSessionID();
+            UserListSessionId.Insert(baseAut, tmp);
+            baseAut++;
 
 
 
