@@ -42,7 +42,9 @@ namespace AllaNex {
             }
 
             // Arguments pass to firmware
-            UIProcess.StartInfo.Arguments += " " + String.Join(" ", args);
+            foreach (string arg in args) {
+                UIProcess.StartInfo.Arguments += " " + QuoteArgument(arg);
+            }
             UIProcess.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
             UIProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             // Without a terminal the simulator gets an input of its own, open while it runs (on Windows it has its own console)
@@ -103,6 +105,17 @@ namespace AllaNex {
             return true;
         }
         
+        private static string QuoteArgument(string arg) {
+            if (arg.IndexOf(' ') < 0 && arg.IndexOf('\t') < 0) {
+                return arg;
+            }
+            string escaped = arg.Replace("\"", "\\\"");
+            if (escaped.EndsWith("\\")) {
+                escaped += "\\";
+            }
+            return "\"" + escaped + "\"";
+        }
+
         private static Process UIProcess = new Process();
         private static bool stop = false;    
     }
