@@ -111,14 +111,13 @@ namespace AllaNex {
         }
         public virtual void InvokeSetLog(string LogFile, Int16 DetailLevel)
         {
-            if (m_log != null) return;
-            SetLog(null, LogFile, DetailLevel);
+            SetLog(m_log, LogFile, DetailLevel);
             return;
         }
         public virtual bool InvokeReset()
         {
             Reset();
-            return false;
+            return true;
         }
         public virtual int InvokeGetThreadID()
         {
@@ -221,8 +220,8 @@ namespace AllaNex {
             }
             else
             {
-                ReadBacktraceStack((int)memType, address, len, retBuff, sp0);
-                return true;
+                bool iFlag = (ReadBacktraceStack((int)memType, address, len, retBuff, sp0) == 0) ? false : true;
+                return iFlag;
             }
         }
         public int UpdateAppStatus(int ThreadID, AppStatusEvent appEvent)
