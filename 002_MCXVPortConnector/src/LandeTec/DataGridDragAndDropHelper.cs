@@ -47,7 +47,9 @@ namespace LandeTec
         public void EnableDrop(DataGridView grd)
         {
             // Release these events first so that multiple subscibers are not added erroneously
+            grd.DragEnter -= new DragEventHandler(grd_DragEnter);
             grd.DragOver -= new DragEventHandler(grd_DragOver);
+            grd.DragLeave -= new EventHandler(grd_DragLeave);
             grd.DragDrop -= new DragEventHandler(grd_DragDrop);
 
             grd.AllowDrop = true;
