@@ -477,12 +477,12 @@ namespace LandeTec
                 }
                 else
                 {
-                    return method.Method.Invoke(method.Target, args);
+                    return method.DynamicInvoke(args);
                 }
             }
             else
             {
-                return method.Method.Invoke(method.Target, args);
+                return method.DynamicInvoke(args);
             }
         }
 
@@ -506,12 +506,12 @@ namespace LandeTec
                 }
                 else
                 {
-                    method.Method.Invoke(method.Target, args);
+                    method.DynamicInvoke(args);
                 }
             }
             else
             {
-                method.Method.Invoke(method.Target, args);
+                method.DynamicInvoke(args);
             }
         }
 
@@ -529,7 +529,7 @@ namespace LandeTec
                     Image hi = System.Drawing.Image.FromFile(fname);
                     Image im = new System.Drawing.Bitmap(hi.Width, hi.Height);
                     Graphics g = Graphics.FromImage(im);
-                    g.DrawImage(hi, 0, 0);
+                    g.DrawImage(hi, 0, 0, hi.Width, hi.Height);
                     g.Dispose();
                     hi.Dispose();
                     hi = null;
@@ -585,17 +585,23 @@ namespace LandeTec
             /// <returns></returns>
             public bool HaveBeenChanged()
             {
-                if (FileHaveBeenChanged)
+                lock (this)
                 {
-                    FileHaveBeenChanged = false;
-                    return true;
+                    if (FileHaveBeenChanged)
+                    {
+                        FileHaveBeenChanged = false;
+                        return true;
+                    }
                 }
                 return false;
             }
 
             private static void OnChanged(object source, FileSystemEventArgs e)
             {
-                ((TCheckUpdateFile)source).FileHaveBeenChanged = true;
+                lock (source)
+                {
+                    ((TCheckUpdateFile)source).FileHaveBeenChanged = true;
+                }
             }
         }
 
