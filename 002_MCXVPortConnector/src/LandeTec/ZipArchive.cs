@@ -55,7 +55,7 @@ namespace LandeTec
                         zip.SetLevel(ComprLevel);
                         zip.Password = Password;
 
-                        int nFirstNameChar = cBasePath.Length + (cBasePath.EndsWith("\\") ? 0 : 1);
+                        int nFirstNameChar = cBasePath.Length + (cBasePath.Length == 0 || cBasePath.EndsWith("\\") ? 0 : 1);
 
                         foreach (string FilePath in FileList)
                         {
@@ -145,8 +145,7 @@ namespace LandeTec
                     {
                         string RelativeFilePath = entry.Name;
                         byte[] buffer = new byte[4096];
-                        Stream zipStream = file.GetInputStream(entry);
-                        string FileOutpPath = Path.Combine(cOutputPath, RelativeFilePath);
+                        string FileOutpPath = Path.Combine(cOutputPath ?? "", RelativeFilePath);
                         if (!Path.GetFullPath(FileOutpPath).StartsWith(OutputFullPath, StringComparison.OrdinalIgnoreCase))
                             throw new IOException("Entry '" + entry.Name + "' lies outside the output folder.");
                         string FileOutpDir = Path.GetDirectoryName(FileOutpPath);
@@ -156,6 +155,7 @@ namespace LandeTec
 
                         ProgressDescr = "extracting " + entry.Name + "...";
 
+                        using (Stream zipStream = file.GetInputStream(entry))
                         using (FileStream output = File.Create(FileOutpPath))
                         {
                             StreamUtils.Copy(zipStream, output, buffer, progress_handler, new TimeSpan(1000), this, "ExtractZip");
@@ -200,7 +200,8 @@ namespace LandeTec
                 using (FileStream file = File.OpenRead(cZipFileName))
                 {
                     ZipEntry DirItem;
-                    ExtractZipFile(file, cFileName, out DirItem, out Content);
+                    if (ExtractZipFile(file, cFileName, out DirItem, out Content) < 0)
+                        return -1;
                 }
             }
             catch
@@ -241,7 +242,7 @@ namespace LandeTec
                             Content = new byte[entry.Size];
 
                             Stream zipStream = file.GetInputStream(entry);
-                            zipStream.Read(Content, 0, Content.Length);
+                            StreamUtils.ReadFully(zipStream, Content);
                             zipStream.Close();
                             DirItem = entry;
                             break;
