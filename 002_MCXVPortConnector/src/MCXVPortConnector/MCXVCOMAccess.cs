@@ -191,7 +191,7 @@ namespace MCXVPortConnector
                             AllaNex.AllaNexInterface.WriteToVCom(com485toVcom, rx, tmpdata);
                             if (comMyKtoVcom != 0 && comMyKtoVcom == com485toVcom)
                             {
-                                MyK.RS485Write((byte)rx, tmpdata);
+                                RS485WriteAll(rx, tmpdata);
                             }
                             if (cbCOMLogger != null)
                                 cbCOMLogger(rx, tmpdata, 0);
@@ -296,9 +296,8 @@ namespace MCXVPortConnector
         {
             while (comCan2Com.BytesToRead > 0)
             {
-                if (comCan2Com.BytesToRead % 14 != 0)
+                if (comCan2Com.BytesToRead < 14)
                 {
-                    comCan2Com.DiscardInBuffer();
                     return;
                 }
                 byte[] frame = new byte[14];
@@ -398,15 +397,15 @@ namespace MCXVPortConnector
 
             if (comMyKtoVcom != 0)
             {
-                MyK.RS485Write((byte)data.Length, data);
+                RS485WriteAll(data.Length, data);
             }
             if (com485toVcom != 0 && comX.IsOpen)
             {
                 while (comX.BytesToWrite > 0)
                     System.Threading.Thread.Sleep(1); // do not make comX interpacket time too frequent
-                comX.Write(data, 0, (byte)data.Length);
+                comX.Write(data, 0, data.Length);
             }
-            TelnetServer.Write(data, 0, (byte)data.Length);
+            TelnetServer.Write(data, 0, data.Length);
             if (cbCOMLogger != null)
                 cbCOMLogger(data.Length, data, 0);
             COM1BytesTx += data.Length;
@@ -457,6 +456,16 @@ namespace MCXVPortConnector
             CanWrite(0, new byte[] { 0x81, 0 }, false);
             System.Threading.Thread.Sleep(1000);
             return true;
+        }
+        private void RS485WriteAll(int len, byte[] data)
+        {
+            for (int off = 0; off < len; off += 255)
+            {
+                int n = Math.Min(255, len - off);
+                byte[] chunk = new byte[n];
+                Array.Copy(data, off, chunk, 0, n);
+                MyK.RS485Write((byte)n, chunk);
+            }
         }
         private void CanWriteAndRepeatMsg(UInt32 CobID, byte[] Data, bool Extended)
         {
