@@ -34,6 +34,13 @@ namespace MCXVPortConnector
                 frm = new TCANSpy();
                 frm.Icon = ico;
             }
+            else if (frm.CommDriver != drv)
+            {
+                frm.CommDriver.OnReceivedCANframe -= new TCommDriver.ReceivedCANframeEventHandler(frm.CommDriver_OnReceivedCANframe);
+                frm.CommDriver.OnSentCANframe -= new TCommDriver.ReceivedCANframeEventHandler(frm.CommDriver_OnReceivedCANframe);
+                drv.OnReceivedCANframe += new TCommDriver.ReceivedCANframeEventHandler(frm.CommDriver_OnReceivedCANframe);
+                drv.OnSentCANframe += new TCommDriver.ReceivedCANframeEventHandler(frm.CommDriver_OnReceivedCANframe);
+            }
             frm.CommDriver = drv;
             frm.Show();
         }
