@@ -998,6 +998,8 @@ namespace MCXVPortConnector
 		{
 			// Creates the totals row on the first packet.
 			TDeviceStats TotalComDevice = AddDeviceStatistics(0);
+			// The type set below changes the decoded text, so any cached text is rebuilt.
+			p.DecodedTime = null;
 
 			// Check for invalid packet, CRC Error
 			if (p.Error != 0)
@@ -1366,8 +1368,9 @@ namespace MCXVPortConnector
 				// pause to let GUI a time to refresh
 				System.Threading.Thread.Sleep(5000);
 			}
-			catch (Exception )
+			catch (Exception ex)
 			{
+				MessageBox.Show(ex.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 			// Runs after the catch, so the cursor is restored even when reading fails.
 			this.Cursor = Cursors.Default;
