@@ -283,6 +283,7 @@ namespace MCXVPortConnector
                     string[] words = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (words.Length >= 3 && words[1].ToLower()== MMIFile ) {
                         if (words[2].Length < 4 || !int.TryParse(words[2].Substring(words[2].Length - 2, 2), out BiosVer)) {
+                            BiosVer = -1;
                             break;
                         }
                         int Ver=0;
