@@ -340,7 +340,7 @@ namespace MCXVPortConnector
             {
                 byte[] data;
                 data = File.ReadAllBytes(file);
-                if (!isApp && !TMCXDevicesInfo.IsValidCALTATRABiosFile(file)) data = new byte[0];
+                if (!isApp && !TMCXDevicesInfo.IsValidCALTATRABiosFile(file)) { MessageBox.Show("Invalid file!"); return false; }
                 // A non-application .bin file goes to 0x1F0401, after 0 is written to 0x1F0501 and
                 // a short pause.
                 if (!isApp && file.ToLower().EndsWith(".bin"))
