@@ -354,7 +354,10 @@ namespace MCXVPortConnector
                     else
                         MessageBox.Show("Error", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     if (RestartAcq)
+                    {
                         myk.StartAcq();
+                        RestartAcq = false;
+                    }
                     Utils.CallDelegateThreadSafeAsync(TaskCompleted);
                     RefreshDeviceListReq = true;
                 }
