@@ -68,6 +68,7 @@ namespace MCXVPortConnector
         private void TVarBrowser_FormClosing(object sender, FormClosingEventArgs e)
         {
             can.ClearRequestList();
+            can.OnRequestCompleted -= new TCANopenMng.EventHandlerRequestCompleted(can_OnRequestCompleted);
         }
 
         private void grdValues_UserDeletedRow(object sender, DataGridViewRowEventArgs e)
