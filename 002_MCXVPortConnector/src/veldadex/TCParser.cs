@@ -146,7 +146,7 @@ namespace veldadex {
 				do {
 					j = res.IndexOf('\\', j);
 					if ((j >= 0) && (j + 1 < res.Length)) {
-						if ((j + 3 < res.Length) && (res[j + 1] == 'x')) {
+						if ((j + 3 < res.Length) && (res[j + 1] == 'x') && Uri.IsHexDigit(res[j + 2]) && Uri.IsHexDigit(res[j + 3])) {
 							int val = Convert.ToInt32(res.Substring(j + 2, 2), 16);
 							res = res.Substring(0, j) + (char)val + res.Substring(j + 4);
 						} else if (res[j + 1] == 'n') {
@@ -606,14 +606,14 @@ namespace veldadex {
 			TokenDef[(int)TTokenType.TOKEN_SPACE] = "[ \\t]+";
 			TokenDef[(int)TTokenType.TOKEN_NEWLINE] = "\\n+";
 			TokenDef[(int)TTokenType.TOKEN_COMMENT] = "(//[^\\n]*|/\\*(.*?)\\*/)";
-			TokenDef[(int)TTokenType.TOKEN_DOUBLE] = "[-|+]?[0-9]+\\.[0-9]+";
-			TokenDef[(int)TTokenType.TOKEN_INTEGER] = "(0x[0-9A-Fa-f]+|0b[01]+|[-|+]?[0-9]+)";
+			TokenDef[(int)TTokenType.TOKEN_DOUBLE] = "[-+]?[0-9]+\\.[0-9]+";
+			TokenDef[(int)TTokenType.TOKEN_INTEGER] = "(0x[0-9A-Fa-f]+|0b[01]+|[-+]?[0-9]+)";
 			// Inside a string, a doubled quote and a backslash-quote do not end it; GetString
 			// later undoes both forms.
-			TokenDef[(int)TTokenType.TOKEN_STRING] = "\"(\"\"|\\\\\"|[^\"])*\"";
+			TokenDef[(int)TTokenType.TOKEN_STRING] = "\"(\"\"|\\\\.|[^\"])*\"";
 			TokenDef[(int)TTokenType.TOKEN_WORD] = "[a-zA-Z_]+[a-zA-Z_0-9]*";
 			TokenDef[(int)TTokenType.TOKEN_SYMBOL] = "(\\+\\+|\\-\\-|>=|<=|\\+=|\\-=|\\*=|/=|%=|\\^=|!=|==|&&|\\|\\||<<|>>|[/!%&=@#<>,:;~\\-\\\\\\$\\*\\+\\?\\^\\.\\|])";
-			TokenDef[(int)TTokenType.TOKEN_CHAR] = "'(\\\\'|[^'])*'";
+			TokenDef[(int)TTokenType.TOKEN_CHAR] = "'(\\\\.|[^'])*'";
 			TokenDef[(int)TTokenType.TOKEN_OPEN_BRACKET] = "[\\(\\[\\{]";
 			TokenDef[(int)TTokenType.TOKEN_CLOSE_BRACKET] = "[\\)\\]\\}]";
 		}
