@@ -111,7 +111,7 @@ namespace veldadex
                             break;
                     }
                 }
-                while ((ptr - 1) > CurrPos && Source[ptr - 1] == '\\');
+                while (ptr < Source.Length && isEscaped(ptr));
 
                 ptr++;
 
@@ -182,6 +182,13 @@ namespace veldadex
             if (c >= 'a' && c <= 'z')
                 return (char)(c - 'a' + 'A');
             return c;
+        }
+        bool isEscaped(int pos)
+        {
+            int n = 0;
+            while ((pos - 1 - n) > CurrPos && Source[pos - 1 - n] == '\\')
+                n++;
+            return (n % 2) == 1;
         }
         bool isHexDigit(char c)
         {
