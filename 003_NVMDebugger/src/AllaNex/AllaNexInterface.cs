@@ -165,13 +165,12 @@ namespace AllaNex
       }
       public virtual void InvokeSetLog(string LogFile, short DetailLevel)
       {
-          if (m_log == null)
-             SetLog(null, LogFile, DetailLevel);
+          SetLog(m_log, LogFile, DetailLevel);
       }
       public virtual bool InvokeReset()
       {
          Reset();
-         return false;
+         return true;
       }
       public virtual int InvokeGetThreadID()
       {
@@ -258,12 +257,12 @@ namespace AllaNex
       }
       public virtual int InvokeGetMaxWatchpoints()
       {
-         int retVal = GetMaxBreakpoints();
+         int retVal = GetMaxWatchpoints();
          return retVal;
       }
       public virtual bool InvokeClearAllWatchpoints()
       {
-         ClearAllBreakpoints();
+         ClearAllWatchpoints();
          return true;
       }
       public virtual int InvokeGetBacktrace(out int[] pc, out int[] sf)
@@ -277,8 +276,7 @@ namespace AllaNex
       {
           if (sp0 != -1)
           {
-              ReadBacktraceStack((int) memType, address, len, retBuff, sp0);
-              return true;
+              return ReadBacktraceStack((int) memType, address, len, retBuff, sp0) != 0;
           }
           // sp0 == -1
           int iRetVal = ReadMemory((int)memType, address, len, retBuff);
@@ -307,7 +305,7 @@ namespace AllaNex
          int NSamples, int NPeriod, int ScanMode, UInt32 [] VarID, out int[] OutputBuffer)
       {
          OutputBuffer = new int[NSamples * VarID.Length];
-         return ReadHisData(cFileName, (uint)iFileID, (uint)StartDate, (uint)EndDate, (ushort)NSamples, (uint)NPeriod, (byte)ScanMode, (byte)VarID.Length, VarID, OutputBuffer);
+         return ReadHisData(cFileName, (uint)iFileID, (uint)StartDate, (uint)EndDate, (uint)NSamples, (uint)NPeriod, (byte)ScanMode, (byte)VarID.Length, VarID, OutputBuffer);
       }
 
       #endregion
