@@ -119,7 +119,7 @@ namespace GarneTra
             }
             set
             {
-                if (value > 0)
+                if (value >= 0)
                 {
                     m_AnnotationLevel = value;
                 }
@@ -483,9 +483,9 @@ namespace GarneTra
             {
                 bool blnReturnValue = false;
 
-                if (this.Name.Equals(other.Name))
+                if (string.Equals(this.Name, other.Name))
                 {
-                    if (this.NoOfDimensions.Equals(other.NoOfDimensions) && this.TypeName.Equals(other.TypeName))
+                    if (this.NoOfDimensions.Equals(other.NoOfDimensions) && string.Equals(this.TypeName, other.TypeName))
                     {
                         blnReturnValue = true;
                     }
