@@ -55,7 +55,7 @@ namespace GarneTra
             m_CommandProcessor.AddCommand("quit", ParseCommandWithNoArguments, ExecuteQuitCommand);
             m_CommandProcessor.AddCommand("s", ParseCommandWithNoArguments, ExecuteStepCommand);
             m_CommandProcessor.AddCommand("step", ParseGenericCommand, ExecuteStepCommand);
-            m_CommandProcessor.AddCommand("nexti", ParseGenericCommand, ExecuteStepCommand);
+            m_CommandProcessor.AddCommand("nexti", ParseGenericCommand, ExecuteNextCommand);
             m_CommandProcessor.AddCommand("stepi", ParseGenericCommand, ExecuteStepCommand);
             m_CommandProcessor.AddCommand("finish", ParseCommandWithNoArguments, ExecuteFinishCommand);
             m_CommandProcessor.AddCommand("c", ParseCommandWithNoArguments, ExecuteContinueCommand);
