@@ -274,6 +274,10 @@ namespace GarneTra
                 throw (new TooManyParametersException("set command takes two arguments."));
             }
 
+            if (userCommand.Length < 2)
+            {
+                throw (new InsufficientArgumentsException("set command requires at least two arguments."));
+            }
             SetCommandType uSetCmd = GetSetCommandType(userCommand[1]);
             if (uSetCmd != SetCommandType.Args && userCommand.Length < 3)
             {
@@ -411,7 +415,7 @@ namespace GarneTra
             }
             if (args.Length == 1)
             {
-                if (regexRemoveArrayIndexes.IsMatch(userCommand[1]))
+                if (regexRemoveArrayIndexes.IsMatch(userCommand[userCommand.Length - 1]))
                 {
                     // print command without any array index
                     printCommandArgs = new Object[2];
@@ -423,7 +427,7 @@ namespace GarneTra
                     {
                         printCommandArgs[0] = GetPrintFormatType(userCommand[1]);
                     }
-                    printCommandArgs[1] = userCommand[1];
+                    printCommandArgs[1] = userCommand[userCommand.Length - 1];
                 }
                 else
                 {
@@ -494,6 +498,10 @@ namespace GarneTra
                 else
                 {
                     strAddress = userCommand[2];
+                    if (userCommand[1].Length < 2)
+                    {
+                        throw new InvalidArgumentsException("Invalid argument " + userCommand[1]);
+                    }
                     uDisplayUnitSize = GetUnitSize(userCommand[1].Substring(userCommand[1].Length - 1, 1));
                     if (uDisplayUnitSize == DisplayUnitSize.InvalidUnitSize)
                     {
@@ -506,7 +514,7 @@ namespace GarneTra
                     }
                     try
                     {
-                        iDisplayRange = int.Parse(userCommand[1].Substring(0, userCommand[1].Length - 2));
+                        iDisplayRange = userCommand[1].Length > 2 ? int.Parse(userCommand[1].Substring(0, userCommand[1].Length - 2)) : 1;
                     }
                     catch (Exception e)
                     {
@@ -825,7 +833,7 @@ namespace GarneTra
                     //First print the frame number, function name and parameters passed to the function
 					if (GlobalProperties.AnnotationLevel >= 2)
 					{
-						fStr = fStr + GlobalProperties.AnnotationString + "frame-begin " + i + " 0x"+currAppFP[i].ToString("X") + "\n";
+						fStr = fStr + GlobalProperties.AnnotationString + "frame-begin " + i + " 0x"+currAppPC[i].ToString("X") + "\n";
 						fStr = fStr + "#"+i;
 						fStr = fStr + "\n" + GlobalProperties.AnnotationString + "frame-function-name\n";
 						fStr = fStr + currSourceLCTInfo.MethodName;
@@ -956,7 +964,7 @@ namespace GarneTra
                     commandBuider.Append(" ");
                 }
                 commandBuider.Replace("\"", "");
-                destinationDirectory = commandBuider.ToString();
+                destinationDirectory = commandBuider.ToString().Trim();
             }
             destinationDirectory = destinationDirectory.Replace(@"\\", @"\");
 
