@@ -179,6 +179,8 @@ namespace GarneTra
 				}
 			}
 			
+			streamReader.Close();
+			
 			GlobalProperties.LineCount = toLine;
 			
 			GlobalProperties.PrintOutputWithoutAnnotation(listCommandOutput);
@@ -831,7 +833,11 @@ namespace GarneTra
 				filename = (string) breakpointCommandParameters[1];
 				lineNo = (int) breakpointCommandParameters[2];
 				
-				sourceLineInfo = m_XmlHandler.GetSourceLineInstructionInfo (lineNo, filename);
+				sourceLineInfo = new GlobalProperties.SourceLineInstructionInfo();
+				for (int i = 0; i < m_XmlHandlers.Length && sourceLineInfo.SrcRow == 0x00; i++)
+				{
+					sourceLineInfo = m_XmlHandlers[i].GetSourceLineInstructionInfo (lineNo, filename);
+				}
 				
 				if (sourceLineInfo.SrcRow == 0x00)
 				{
@@ -887,7 +893,11 @@ namespace GarneTra
 				filename = (string) breakpointCommandParameters[1];
 				lineNo = (int) breakpointCommandParameters[2];
 				
-				sourceLineInfo = m_XmlHandler.GetSourceLineInstructionInfo (lineNo, filename);
+				sourceLineInfo = new GlobalProperties.SourceLineInstructionInfo();
+				for (int i = 0; i < m_XmlHandlers.Length && sourceLineInfo.SrcRow == 0x00; i++)
+				{
+					sourceLineInfo = m_XmlHandlers[i].GetSourceLineInstructionInfo (lineNo, filename);
+				}
 				
 				if (sourceLineInfo.SrcRow == 0x00)
 				{
@@ -1079,7 +1089,7 @@ namespace GarneTra
 
             if (setCommandParameters.Length >= 2)
             {
-                if ((string) setCommandParameters[1] == "prompt")
+                if ((setCommandParameters[1] as string) == "prompt")
                 {
                     GlobalProperties.DebuggerPrompt = (string) setCommandParameters[2];
                     setCommandOutput = null;
@@ -1268,7 +1278,7 @@ namespace GarneTra
                         binaryText = string.Empty;
                         foreach (byte dataByte in data)
                         {
-                            binaryText += Convert.ToString(dataByte, 2);
+                            binaryText += Convert.ToString(dataByte, 2).PadLeft(8, '0');
                         }
                         GlobalProperties.PrintOutputWithoutAnnotation(binaryText);
                         xCommandOutput = null;
@@ -1302,7 +1312,7 @@ namespace GarneTra
                     try
                     {
                         result = GetVariableValueFromByteArray("signed_long", data);
-                        unsignedResult = Convert.ToUInt32(result.ToString());
+                        unsignedResult = unchecked((uint)result);
                         GlobalProperties.PrintOutputWithoutAnnotation(unsignedResult.ToString());
                         xCommandOutput = null;
                     }
