@@ -148,7 +148,6 @@ namespace GarneTra
                 parseArguments();
                 checkNumArguments(1, "-break-disable");
                 bkptNum = LastGDBMIArgumentsAsIntArray[0];
-                if (bkptNum > 1) bkptNum--;
                 commandString = "disable break " + bkptNum;
             }
             else if (commandString.StartsWith("-break-enable"))
@@ -157,7 +156,6 @@ namespace GarneTra
                 parseArguments();
                 checkNumArguments(1, "-break-enable");
                 bkptNum = LastGDBMIArgumentsAsIntArray[0];
-                if (bkptNum > 1) bkptNum--;
                 commandString = "enable break " + bkptNum;
             }
             else if (commandString.StartsWith("-break-delete"))
@@ -242,8 +240,8 @@ namespace GarneTra
                 else
                 {
                     commandExecutionOutput = getVariableValueFromVarObject(lastVarObject, currentVarname);
+                    varDictionary.Remove(lastVarObject.varObjectName);
                 }
-                varDictionary.Remove(lastVarObject.varObjectName);
             }
             else if (LastGDBMICommand == "-var-update")
                 commandExecutionOutput = new string[1] { gdbmi_token + "^done,changelist=[]" };
@@ -377,6 +375,8 @@ namespace GarneTra
 
             parseArguments();
             parseStackTrace(commandExecutionOutput);
+            numStackFrames = stackArgumensAsGDBFrames.Length;
+            idxTo = numStackFrames-1;
 
             if (LastGDBMIArgumentsAsIntArray.Length > 0)
             {
@@ -418,6 +418,8 @@ namespace GarneTra
 
             parseArguments();
             parseStackTrace(commandExecutionOutput);
+            numStackFrames = stackTraceAsGDBFrames.Length;
+            idxTo = numStackFrames - 1;
 
             if (LastGDBMIArgumentsAsIntArray.Length > 1)
             {
@@ -452,6 +454,8 @@ namespace GarneTra
             {
                 if (LastGDBMIArgumentsArray[i].StartsWith("\""))
                     LastGDBMIArgumentsArray[i] = LastGDBMIArgumentsArray[i].Substring(1, LastGDBMIArgumentsArray[i].Length - 1).Trim();
+                if (LastGDBMIArgumentsArray[i].EndsWith("\""))
+                    LastGDBMIArgumentsArray[i] = LastGDBMIArgumentsArray[i].Substring(0, LastGDBMIArgumentsArray[i].Length - 1).Trim();
             }
             LastGDBMIArgumentsAsIntArray = new int[LastGDBMIArgumentsArray.Length];
             for (int i = 0; i < LastGDBMIArgumentsArray.Length; i++)
@@ -555,10 +559,10 @@ namespace GarneTra
                     {
                         name = name.Substring(b2 + 1);
                     }
+                    if (name.IndexOf('(') >= 0)
+                        name = truncateVarName(name);
                 }
             }
-            if (name.IndexOf('(') >= 0)
-                name = truncateVarName(name);
             // Remove scope
             b1 = name.IndexOf("::");
             if (b1 >= 0)
