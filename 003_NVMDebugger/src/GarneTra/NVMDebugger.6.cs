@@ -143,7 +143,7 @@ namespace GarneTra
                 {
                     string fn = ri.GetParamValue("file","");
                     byte[] fd = ri.GetParamValueBin("data");
-                    if (fn != "" && fn.StartsWith("/"))
+                    if (fn != "" && fn.StartsWith("/") && !fn.Contains(".."))
                     {
                         if (fn.StartsWith("//")) fn = "/../" + fn.Substring(2);
 
@@ -177,7 +177,7 @@ namespace GarneTra
                 else if (ri.File == "/cgi-bin/readfile.cgi")
                 {
                     string fn = ri.GetParamValue("file","");
-                    if (fn != "" && fn.StartsWith("/"))
+                    if (fn != "" && fn.StartsWith("/") && !fn.Contains(".."))
                     {
                         if (fn.StartsWith("//")) fn = "/../" + fn.Substring(2);
 
@@ -269,7 +269,7 @@ namespace GarneTra
 
                         res += "<dir>\r\n";
 
-                        if (path != "")
+                        if (path != "" && !path.Contains(".."))
                         {
                             if (path.EndsWith("/")) path = path.Substring(0, path.Length - 1);
 
@@ -628,7 +628,7 @@ namespace GarneTra
                             }
 
                         }
-                        if (ri.Params.Count  > 2)
+                        if (ri.Params.Count  > 2 && TMyWebAuth.checkSessionID(sessionID))
                         {
                             listUser.Add(user);
                             i = 0;
@@ -640,8 +640,7 @@ namespace GarneTra
                                 exists = false;
                                 for (int j2 = 0; j2 < TMyWebAuth.UserList.Count; j2++)
                                 {
-                                    if (TMyWebAuth.UserList[j2].Name == listUser[i].Name &&
-                                       TMyWebAuth.UserList[j2].Password == listUser[i].Password)
+                                    if (TMyWebAuth.UserList[j2].Name == listUser[i].Name)
                                     {
                                         exists = true;
                                         if (listUser[i].action == 0) // modify
