@@ -406,8 +406,8 @@ namespace GarneTra
             commandOutput[0] += variableToBeDisplayed.Name + "\n";
             commandOutput[0] += GlobalProperties.AnnotationString + "display-expression-end\n";
             commandOutput[0] += " = \n";
-            commandOutput[0] += GlobalProperties.AnnotationString + "display-expression\n";
-            commandOutput[0] += GetVarValueTextOrThis(variableToBeDisplayed.Name, m_dllInterface.InvokeGetAppPC(), PrintValueDisplayMode.SignedDecimal) + "\n";
+            commandOutput[0] += GlobalProperties.AnnotationString + "display-value\n";
+            commandOutput[0] += GetVarValueTextOrThis(variableToBeDisplayed.Name, m_dllInterface.InvokeGetAppPC(), variableDisplayMode) + "\n";
             commandOutput[0] += "\n";
             commandOutput[0] += GlobalProperties.AnnotationString + "display-end\n";
         }
@@ -764,7 +764,7 @@ namespace GarneTra
                         {
                             shortRetVal = (short)((shortRetVal << 8) | retBuff[i]);
                         }
-                        uint unsignedRetVal = Convert.ToUInt32(shortRetVal);
+                        uint unsignedRetVal = (ushort)shortRetVal;
                         retVal = (int)unsignedRetVal;
                     }
                     break;
@@ -776,7 +776,7 @@ namespace GarneTra
                         {
                             shortRetVal = (short)((shortRetVal << 8) | retBuff[i]);
                         }
-                        retVal = shortRetVal;
+                        retVal = (retBuff.Length == 1) ? (sbyte)shortRetVal : shortRetVal;
                     }
                     break;
 
@@ -816,7 +816,7 @@ namespace GarneTra
             GlobalProperties.PrintOutputWithoutAnnotation(varToBeDisplayed);
             GlobalProperties.PrintOutput("display-expression-end");
             GlobalProperties.PrintOutputWithoutAnnotation(" =");
-            GlobalProperties.PrintOutput("display-expression");
+            GlobalProperties.PrintOutput("display-value");
         }
     }
 }
