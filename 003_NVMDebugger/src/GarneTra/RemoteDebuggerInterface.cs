@@ -120,6 +120,8 @@ namespace GarneTra
       public override bool InvokeReadMemory(AllaNex.MemoryType memType, int address, int len, [Out] byte[] retBuff)
       {
          int val, i=0;
+         lock (typeof(RemoteDebuggerInterface))
+         {
          for (; i < len ; i += 4) {
             val = SendDebugCommand(DebugCommand.DBG_READMEM4, memType, (int)address + i, 4, 0);
             retBuff[i] = (byte) val;
@@ -131,12 +133,16 @@ namespace GarneTra
                retBuff[i+3] = (byte) (val >> 24);
          }
          return CommError;
+         }
       }
       public override bool InvokeWriteMemory(AllaNex.MemoryType memType, int address, int len, byte[] writeBuff)
       {
+         lock (typeof(RemoteDebuggerInterface))
+         {
          for (int i = 0; i < len; i++)
             SendDebugCommand(DebugCommand.DBG_WRITEMEM1, memType, (int)address + i, writeBuff[i], (byte)memType);
          return CommError;
+         }
       }
       public override bool InvokeRun(AllaNex.RunMode runMode, int romAddress, int len)
       {
@@ -158,7 +164,7 @@ namespace GarneTra
       public override bool InvokeClearAllWatchpoints()
       {
          int i = InvokeGetMaxWatchpoints();
-         while (--i > 0)
+         while (--i >= 0)
             InvokeSetWatchpoint(i, 0, 0, 0, 0);
          return true;
       }
