@@ -61,6 +61,7 @@ namespace GarneTra
             catch (Exception ex)
             {
                 System.Windows.Forms.MessageBox.Show("Serialize: " + ex.Message);
+                throw;
             }
             finally
             {
@@ -139,7 +140,7 @@ namespace GarneTra
                    iRetVal = 0;
 
            }
-           catch (System.IO.FileNotFoundException)
+           catch (Exception)
            {
                iRetVal = 0;
            }
