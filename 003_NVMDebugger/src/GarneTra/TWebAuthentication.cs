@@ -62,6 +62,7 @@ namespace GarneTra
 
         }
         public List<UserWithSessionID> UserListSessionId = new List<UserWithSessionID>();
+        private readonly object sessionLock = new object();
         public long BaseSessionID = 2864434397;//0xAABBCCDD
 
         private static readonly RNGCryptoServiceProvider sessionRng = new RNGCryptoServiceProvider();
@@ -92,6 +93,7 @@ namespace GarneTra
         //Get the session ID of the user with this username and password
         public string getSessionID(string name, string Passwd)
         {
+            lock (sessionLock)
             for (int i = 0; i < UserListSessionId.Count; i++)
                 if ((UserListSessionId[i].Name == name) && (UserListSessionId[i].Password == Passwd))
                 {
@@ -118,6 +120,7 @@ namespace GarneTra
         public string getLevelBySessionID(string sessID)
         {
            
+            lock (sessionLock)
             for (int i = 0; i < UserListSessionId.Count; i++)
              if (UserListSessionId[i].sSessionID.ToString() == sessID)
             {
@@ -130,6 +133,7 @@ namespace GarneTra
         //Check if this session ID is defined by a user
         public bool checkSessionID(string sessID)
         {
+            lock (sessionLock)
             for (int i = 0; i < UserListSessionId.Count; i++)
                 if (UserListSessionId[i].sSessionID.ToString() == sessID)
                 {
@@ -142,6 +146,7 @@ namespace GarneTra
         //Remove a session ID from the list
         public bool removeSessionID(string sessID)
         {
+            lock (sessionLock)
             for (int i = 0; i < UserListSessionId.Count; i++)
                 if (UserListSessionId[i].sSessionID.ToString() == sessID)
                 {
@@ -154,6 +159,7 @@ namespace GarneTra
         //Get the index of this session in UserListSessionId
         public int getIndexSessionID(string sessID)
         {
+            lock (sessionLock)
             for (int i = 0; i < UserListSessionId.Count; i++)
                 if (UserListSessionId[i].sSessionID.ToString() == sessID)
                 { return i; }
@@ -169,15 +175,16 @@ namespace GarneTra
             DateTime t2 = DateTime.Now;
             DateTime t1 = t2;
 
+            lock (sessionLock)
             while (i < UserListSessionId.Count)
             {
                 if (i  > baseAut - 1) //Keep the session IDs of the configured users
                 {
                     t1 = UserListSessionId[i].inactiveTime;
-                    t1.AddSeconds(60);
+                    t1 = t1.AddSeconds(60);
 
-                    timeOfInactivity1 = t1.DayOfYear * 24 * 3600 + t1.Hour * 3600 + t1.Minute * 60 + t1.Second;
-                    timeOfInactivity2 = t2.DayOfYear * 24 * 3600 + t2.Hour * 3600 + t2.Minute * 60 + t2.Second;
+                    timeOfInactivity1 = t1.Ticks / TimeSpan.TicksPerSecond;
+                    timeOfInactivity2 = t2.Ticks / TimeSpan.TicksPerSecond;
                     if ((timeOfInactivity1 + 30) < timeOfInactivity2)
                     {
                         if (i < UserListSessionId.Count)
@@ -209,6 +216,7 @@ namespace GarneTra
               user.sSessionID = NewSessionID();
 
              
+              lock (sessionLock)
               UserListSessionId.Add(user);
               i++;
              baseAut++;
@@ -260,6 +268,7 @@ namespace GarneTra
             catch (Exception e)
             {
                 MessageBox.Show("Serialize: "+e.Message);
+                throw;
             }
 
             finally
@@ -293,7 +302,7 @@ namespace GarneTra
                     val = 0;
 
              }
-            catch (FileNotFoundException)
+            catch (Exception)
            {
             val = 0;
             }
