@@ -103,7 +103,7 @@ namespace GarneTra
             if (argStr.Length <= idx + 2)
             {
                 argArray = new VariableValueNode[0] { };
-                return argStr.Length;
+                return idx;
             }
 
             while (argStr[idx] != '}')
@@ -158,7 +158,7 @@ namespace GarneTra
                 case '{':
                     nextArg.type = VarType.Struct;
                     string newHead = head + "." + nextArg.name;
-                    idxEndValue = parseArgList(idx, argStr, newHead, out nextArg.structValue);
+                    idxEndValue = (string.CompareOrdinal(argStr, idx, "{...}", 0, 5) == 0) ? idx + 4 : parseArgList(idx, argStr, newHead, out nextArg.structValue);
                     idxEndValue += 1; // Move past closing '}'
                     break;
 
@@ -186,24 +186,13 @@ namespace GarneTra
             {
                 return idxStart;
             }
-            int idx = argStr.IndexOf('\\', idxStart);
-            while (idx > 0)
+            int idx = idxStart;
+            while (idx < argStr.Length && argStr[idx] != '"')
             {
-                // skip escaped backslash
-                if (argStr[idx + 1] == '\\')
-                {
-                    idx += 2;
-                }
-                else if (argStr[idx + 1] == '"')
-                {
-                    idx += 2;
-                }
-                idx += 2;
-                idxStart = idx;
-                idx = argStr.IndexOf('\\', idx);
+                // skip escaped character after a backslash
+                idx += (argStr[idx] == '\\') ? 2 : 1;
             }
-            idx = argStr.IndexOf('"', idxStart);
-            return idx;
+            return (idx < argStr.Length) ? idx : -1;
 
         }
         public override string ToString()
@@ -231,7 +220,7 @@ namespace GarneTra
                         {
                             temp = "{...}";
                         }
-                        returnString += temp;
+                        returnString += temp.Replace("\\", "\\\\").Replace("\"", "\\\"");
                         break;
                     case VarType.String:
                         returnString += args[idx].stringValue;
