@@ -332,6 +332,8 @@ namespace GarneTra
 
             m_DebuggerXMLDocReader = new XmlTextReader(fileName);
             m_DebuggerXMLDocReader.XmlResolver = null;
+            try
+            {
             while (m_DebuggerXMLDocReader.Read())
             {                
                 switch (m_DebuggerXMLDocReader.NodeType)
@@ -370,7 +372,11 @@ namespace GarneTra
                 }
                 
             }
-            m_DebuggerXMLDocReader.Close();
+            }
+            finally
+            {
+                m_DebuggerXMLDocReader.Close();
+            }
             return true;
         }
         /*--------------------------------------------------------------------------
@@ -599,7 +605,6 @@ namespace GarneTra
 
                 //Calculate the FunctionStartAddr and the FunctionEndAddr
                 m_FunctionName = (string)dataRow["name"];
-                m_SrcFile = (string)dataRow["SrcFile"];
 
                 try
                 {
@@ -634,6 +639,7 @@ namespace GarneTra
                     }
                     dataRow["SrcFile"] = srcPath;
                 }
+                m_SrcFile = dataRow["SrcFile"] as string;
                 if (m_DebuggerXMLDocReader.Name.Equals("funct"))
                 {
                     dataRow["Type"] = (int)MethodType.Function;
@@ -769,7 +775,7 @@ namespace GarneTra
             m_VariableDetails.Rows.Add(dataRow);
 
             //save the additional dimentional values in case of array variables
-            if (m_DebuggerXMLDocReader.GetAttribute("typename").Equals("Array"))
+            if ("Array".Equals(m_DebuggerXMLDocReader.GetAttribute("typename")))
             {
                 m_DebuggerXMLDocReader.ReadToDescendant("ArrayItem");
                 while (true)
@@ -785,9 +791,10 @@ namespace GarneTra
                     }
 
                     string maxlen = m_DebuggerXMLDocReader.GetAttribute("maxlen");
-                    int imaxlen = Convert.ToInt32(maxlen);
+                    int imaxlen;
                     if (maxlen != string.Empty)
                     {
+                        imaxlen = Convert.ToInt32(maxlen);
                         dataRow1["maxlen"] = imaxlen;
                     }
                     else
@@ -1436,7 +1443,9 @@ namespace GarneTra
                 {
                     if(variableInfo.Name == "super")
                     {
-                        GetClassFields(variableInfo.TypeName);
+                        List<GlobalProperties.VariableInfo> fieldList = variableInfoList;
+                        fieldList.AddRange(GetClassFields(variableInfo.TypeName));
+                        variableInfoList = fieldList;
                     }
                     else
                     {
@@ -1566,8 +1575,10 @@ namespace GarneTra
             m_VariableDetails.Clear();
             m_MethodDetails.Clear();
             m_ClassDetails.Clear();
+            m_ArrayVariableDetails.Clear();
+            DefineList.Clear();
             m_sourceFileName = string.Empty;
-            m_ClassName = string.Empty;
+            m_ClassName = null;
             m_FunctionName = string.Empty;
             m_SrcFile = string.Empty;
             
