@@ -64,7 +64,7 @@ namespace LandeTec
             {
                 try
                 {
-                    Process.Start("mailto:" + DestEMail + "?subject=Crash%20report&body=" + SecurityElement.Escape(CrashReportText).Replace("\r\n", "|"));
+                    Process.Start("mailto:" + DestEMail + "?subject=Crash%20report&body=" + Uri.EscapeDataString(CrashReportText.Replace("\r\n", "|")));
                 }
                 catch
                 { }
