@@ -35,7 +35,11 @@ namespace LandeTec
             {
                 trans = File.ReadAllText(TranslationFile);
             }
-            catch { }
+            catch
+            {
+                TrText = new Dictionary<string, string>();
+                return -1;
+            }
             return SetLanguage(trans, iLanguageID);
         }
 
@@ -146,7 +150,7 @@ namespace LandeTec
                         String c = repdef.Substring(a, b - a);
                         c = TranslateText(c);
                         repdef = repdef.Substring(0, a) + c + repdef.Substring(b);
-                        a = a + c.Length;
+                        a = a + c.Length + 1;
                     }
                     else break;
                 }
