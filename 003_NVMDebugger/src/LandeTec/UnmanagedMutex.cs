@@ -10,7 +10,7 @@ namespace LandeTec
         [DllImport("kernel32", SetLastError = true)]
         private static extern bool CloseHandle(IntPtr handle);
 
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern SafeWaitHandle CreateMutex(IntPtr lpMutexAttributes,
                                                          bool bInitialOwner, string lpName);
 
@@ -59,6 +59,7 @@ namespace LandeTec
 
             if (handleValue != null)
             {
+                handleValue.Dispose();
                 handleValue = null;
             }
         }
