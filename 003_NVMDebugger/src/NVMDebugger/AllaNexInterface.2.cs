@@ -70,8 +70,10 @@ namespace NVMDebugger {
             return base.InvokeLoadBin(binFileName);
         }
         public override bool InvokeReset() {
+            lock (typeof(RemoteDebuggerInterface)) {
             SendDebugCommand(DebugCommand.DBG_RESET, 0, 0, 0);
             return CommError;
+            }
         }
         public override int InvokeGetThreadID() {
             return SendDebugCommand(DebugCommand.DBG_GETTHREADID, 0, 0, 0);
@@ -103,6 +105,7 @@ namespace NVMDebugger {
         public override bool InvokeReadMemory(MemoryType memType, int address, int len, [Out] Byte[] retBuff) {
             // read 4 memory bytes at a time
             int hi;
+            lock (typeof(RemoteDebuggerInterface)) {
             for (int i = 0; i < len; i += 4) {
                 hi = SendDebugCommand(DebugCommand.DBG_READMEM4, memType, address + i, 4, 0);
                 retBuff[i] = (byte)hi;
@@ -113,13 +116,16 @@ namespace NVMDebugger {
 
 
             return CommError;
+            }
         }
         public override bool InvokeWriteMemory(MemoryType memType, int address, int len, Byte[] writeBuff) {
+            lock (typeof(RemoteDebuggerInterface)) {
             for (int i = 0; i < len; i++) {
 
                 SendDebugCommand(DebugCommand.DBG_WRITEMEM1, memType, address + i, writeBuff[i], (Byte)memType);
             }
             return CommError;
+            }
         }
         public override bool InvokeRun(RunMode runMode, int romAddress, int len) {
             int threadID = InvokeGetThreadID();
@@ -135,7 +141,7 @@ namespace NVMDebugger {
         }
         public override bool InvokeClearAllWatchpoints() {
             int i;
-            for (i = InvokeGetMaxWatchpoints(); --i > 0; )
+            for (i = InvokeGetMaxWatchpoints(); --i >= 0; )
                 InvokeSetWatchpoint(i, 0, 0, 0, 0);
             return true;
         }
@@ -233,7 +239,7 @@ namespace LandeTec {
         private const int FILE_MAP_WRITE = 0x0002;
 
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Auto)]
-        private static extern IntPtr CreateFileMapping(uint hFile, IntPtr lpAttributes, int flProtect, int dwMaximumSizeLow, int dwMaximumSizeHigh, string lpName);
+        private static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr lpAttributes, int flProtect, int dwMaximumSizeLow, int dwMaximumSizeHigh, string lpName);
         [DllImport("kernel32", SetLastError = true)]
         private static extern IntPtr MapViewOfFile(IntPtr hFileMappingObject, int dwDesiredAccess, int dwFileOffsetHigh, int dwFileOffsetLow, int dwNumBytesToMap);
         [DllImport("kernel32", SetLastError = true)]
@@ -276,10 +282,11 @@ namespace LandeTec {
             Mutex.Create(cName + "_mutex", false);
             LockRW();
             // try to create memory mapped file
-            hMapObject = CreateFileMapping((UInt32)0xFFFFFFFF, IntPtr.Zero, 0x00000004, 0, iSize, cName);
+            hMapObject = CreateFileMapping(new IntPtr(-1), IntPtr.Zero, 0x00000004, 0, iSize, cName);
             if (hMapObject == IntPtr.Zero)
             {
                 UnLock();
+                Mutex.Free();
                 return; // failed
             }
             bool mustInit = (Marshal.GetLastWin32Error() != ERROR_ALREADY_EXISTS);
