@@ -227,13 +227,13 @@ namespace NVMDebugger
 
         public virtual void InvokeSetLog(string LogFile, short DetailLevel)
         {
-            if (m_log == null) SetLog(null, LogFile, DetailLevel);
+            SetLog(m_log, LogFile, DetailLevel);
         }
 
         public virtual bool InvokeReset()
         {
             Reset();
-            return false;
+            return true;
         }
 
         public virtual void InvokeRebootApp(int ResetE2P)
@@ -454,7 +454,7 @@ namespace NVMDebugger
             else
             {
                 int x = ReadBacktraceStack((int)memType, (int)address, (int)len, retBuff, (int)sp0);
-                ret = true;
+                ret = x != 0;
             }
             return (ret);
         }
@@ -484,7 +484,7 @@ namespace NVMDebugger
             OutputBuffer = new int[VarID.Length * NSamples];
 
             return (ReadHisData(cFileName, (uint)iFileID, (uint)StartDate, (uint)EndDate
-                                , (ushort)NSamples, (uint)NPeriod, (byte)ScanMode, (byte)VarID.Length, VarID, OutputBuffer));
+                                , (uint)NSamples, (uint)NPeriod, (byte)ScanMode, (byte)VarID.Length, VarID, OutputBuffer));
         }
 
         public int UpdateAppStatus(int ThreadID,AppStatusEvent appEvent )
