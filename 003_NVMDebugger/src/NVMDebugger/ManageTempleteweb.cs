@@ -74,6 +74,7 @@ namespace NVMDebugger
                     catch(Exception ex)
                     {
                         MessageBox.Show("Serialize: " + ex.Message);
+                        throw;
                     }
                     finally
                     {
@@ -200,6 +201,18 @@ namespace NVMDebugger
             catch (FileNotFoundException /*e*/)
             {
                 retVal = 0;   //not correct formated xml file or file not found 
+            }
+            catch (DirectoryNotFoundException /*e*/)
+            {
+                retVal = 0;
+            }
+            catch (XmlException /*e*/)
+            {
+                retVal = 0;
+            }
+            catch (InvalidOperationException /*e*/)
+            {
+                retVal = 0;
             }
             finally
             {
