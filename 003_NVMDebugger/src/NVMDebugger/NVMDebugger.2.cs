@@ -681,7 +681,7 @@ namespace NVMDebugger
                     {
                         outFrame = outFrame + GlobalProperties.AnnotationString + "frame-begin " 
                              + i.ToString() + " 0x" 
-                             + stackFrames[i].ToString("X") + "\n";
+                             + programCounters[i].ToString("X") + "\n";
                         outFrame = outFrame + "#" + i;
                         outFrame = outFrame + "\n" + GlobalProperties.AnnotationString + "frame-function-name\n";
                         outFrame = outFrame + currInst.MethodName;
@@ -787,7 +787,7 @@ namespace NVMDebugger
             }
 
 
-            if (cdCommandParameters.Length < 1)
+            if (null == cdCommandParameters || cdCommandParameters.Length < 1)
             {
                 throw new InsufficientArgumentsException("cd command requires" +
                                                          " one argument.");
@@ -809,7 +809,7 @@ namespace NVMDebugger
                     sb.Append(" ");
                 }
                 sb.Replace("\"", "");
-                path = sb.ToString();
+                path = sb.ToString().Trim();
             }
             path = path.Replace(@"\\", @"\");
             path = path.TrimEnd(new char[] { '\\' });
@@ -858,6 +858,12 @@ namespace NVMDebugger
             {
                 throw new ApplicationException
                     ("A file is already loaded for execution.");
+            }
+
+            if (null == fileCommandParameters)
+            {
+                throw new InsufficientArgumentsException("file command requires" +
+                                                         " one argument.");
             }
 
             if (fileCommandParameters.Length == 1)
