@@ -291,6 +291,11 @@ namespace NVMDebugger
                 arguments = Utils.ArrayPartialCopy<String>(arguments, 1, 1);
             }
 
+            if (arguments.Length < 2)
+            {
+                throw new InsufficientArgumentsException("set command requires at least one argument.");
+            }
+
             setCommand = GetSetCommandType(arguments[1]);
             if (setCommand != SetCommandType.Args)
             {
@@ -519,7 +524,7 @@ namespace NVMDebugger
                 {
                     throw new InvalidArgumentsException("Unit size can be only one of b(byte),h(half word),w(word),g(giant word)");
                 }
-                displayFormat = GetPrintFormatType(arguments[1].Substring(arguments[1].Length - 2, 1));
+                displayFormat = arguments[1].Length < 2 ? PrintValueDisplayMode.SignedDecimal : GetPrintFormatType(arguments[1].Substring(arguments[1].Length - 2, 1));
                 if (displayFormat == PrintValueDisplayMode.InvalidDisplayMode)
                 {
                     throw new InvalidArgumentsException("Print format can be only one of d(signed decimal), u(unsigned decimal)," +
@@ -527,7 +532,7 @@ namespace NVMDebugger
                 }
                 try
                 {
-                    n = int.Parse(arguments[1].Substring(0, arguments[1].Length - 2));
+                    n = arguments[1].Length > 2 ? int.Parse(arguments[1].Substring(0, arguments[1].Length - 2)) : 1;
                 }
                 catch
                 {
@@ -896,9 +901,9 @@ namespace NVMDebugger
             commandOutput[0] = commandOutput[0] + variableToBeDisplayed.Name + '\n';
             commandOutput[0] = commandOutput[0] + GlobalProperties.AnnotationString + "display-expression-end" + '\n';
             commandOutput[0] = commandOutput[0] + " = " + '\n';
-            commandOutput[0] = commandOutput[0] + GlobalProperties.AnnotationString + "display-expression" + '\n';
+            commandOutput[0] = commandOutput[0] + GlobalProperties.AnnotationString + "display-value" + '\n';
 
-            commandOutput[0] = commandOutput[0] + GetVarValueTextOrThis(variableToBeDisplayed.Name, m_dllInterface.InvokeGetAppPC(), PrintValueDisplayMode.SignedDecimal) + '\n';
+            commandOutput[0] = commandOutput[0] + GetVarValueTextOrThis(variableToBeDisplayed.Name, m_dllInterface.InvokeGetAppPC(), variableDisplayMode) + '\n';
             commandOutput[0] = commandOutput[0] + '\n';
             commandOutput[0] = commandOutput[0] + GlobalProperties.AnnotationString + "display-end" + '\n';
         }
