@@ -73,10 +73,10 @@ namespace NVMDebugger
 						bool firstItem = true;
 						foreach (VariableValueTree.VariableValueNode v in varValueSubTree.structValue)
 						{
+							if (!firstItem) infoString += ",";
 							infoString += "child={";
 							infoString += v.getOneVarListChildrenString(argument);
 							infoString += "}";
-							if (firstItem) infoString += ",";
 							firstItem = false;
 						}
 					}
@@ -290,7 +290,8 @@ namespace NVMDebugger
 						else //Bit and RBit
 							VarInfo.Address += ByteIndex;
 
-						ret = VarInfo;
+						if (ret == null)
+							ret = VarInfo;
 					}
 					else
 					{
@@ -872,12 +873,14 @@ namespace NVMDebugger
 
 		private partial class TMyWebServer : WebServer.TWebServer
 		{
+			private readonly object logWriteLock = new object();
+
 			public override void LogWriteLine(string cMsg)
 			{
 				if (!LogActive)
 					return;
 
-				lock (Log)
+				lock (logWriteLock)
 				{
 					if (Log.Length > 500000)
 					{
