@@ -186,19 +186,13 @@ namespace NVMDebugger
             else if (commandString.StartsWith("-break-disable")) {
                 parseArguments();
                 checkNumArguments(1, "-break-disable");
-                // in Eclipse the first breakpoint seems to have the number zero ...
                 int breakpointNo = LastGDBMIArgumentsAsIntArray[0];
-                if (breakpointNo > 1)
-                    breakpointNo--;
                 commandString="disable break " + breakpointNo;
             }
             else if (commandString.StartsWith("-break-enable")) {
                 parseArguments();
                 checkNumArguments(1, "-break-enable");
-                // in Eclipse the first breakpoint seems to have the number zero ...
                 int breakpointNo = LastGDBMIArgumentsAsIntArray[0];
-                if (breakpointNo > 1)
-                    breakpointNo--;
                 commandString = "enable break " + breakpointNo;
             }
             else if (commandString.StartsWith("-break-delete"))
@@ -292,8 +286,8 @@ namespace NVMDebugger
                 }
                 else {
                     commandExecutionOutput = getVariableValueFromVarObject(lastVarObject, currentVarname);
+                    varDictionary.Remove(lastVarObject.varObjectName);
                 }
-                varDictionary.Remove(lastVarObject.varObjectName);
             }
             else if (LastGDBMICommand == "-var-update") {
                 commandExecutionOutput = new String[] { gdbmi_token + "^done,changelist=[]" };
@@ -414,9 +408,9 @@ namespace NVMDebugger
 
 
         private String[] convertStackFramesToArgumentsOutput(String[] commandExecutionOutput, String gdbmi_token) {
-            int stackSize = commandExecutionOutput.Length;
             parseArguments();
             parseStackTrace(commandExecutionOutput);
+            int stackSize = stackArgumensAsGDBFrames.Length;
             int printValues = 1;
             int topFrame = 0;
             int bottomFrame = stackSize - 1;
@@ -453,9 +447,9 @@ namespace NVMDebugger
         
 
         private String[] convertStackFramesToFramesOutput(String[] commandExecutionOutput, String gdbmi_token) {
-            int stackSize = commandExecutionOutput.Length;
             parseArguments();
             parseStackTrace(commandExecutionOutput);
+            int stackSize = stackTraceAsGDBFrames.Length;
             int topFrame = 0;
             int bottomFrame = stackSize - 1;
             if (LastGDBMIArgumentsAsIntArray.Length > 1) {
@@ -486,8 +480,8 @@ namespace NVMDebugger
             LastGDBMIArguments = LastGDBMIArguments.Trim();
             LastGDBMIArgumentsArray = LastGDBMIArguments.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < LastGDBMIArgumentsArray.Length; i++) {
-                if (LastGDBMIArgumentsArray[i].StartsWith("\"")) {
-                    LastGDBMIArgumentsArray[i] = LastGDBMIArgumentsArray[i].Substring(1, LastGDBMIArgumentsArray[i].Length - 1).Trim();
+                if (LastGDBMIArgumentsArray[i].StartsWith("\"") || LastGDBMIArgumentsArray[i].EndsWith("\"")) {
+                    LastGDBMIArgumentsArray[i] = LastGDBMIArgumentsArray[i].Trim('"').Trim();
                 }
             }
             LastGDBMIArgumentsAsIntArray = new int[LastGDBMIArgumentsArray.Length];
@@ -576,6 +570,7 @@ namespace NVMDebugger
         private String truncateVarName(String name) {
             if (name.Length < 1)
                 return name;
+            String before = name;
             int i = name.IndexOf('(');
             if (i >= 0) {
                 int matching = matchOpenBracket(i, name);
@@ -588,7 +583,7 @@ namespace NVMDebugger
                     }
                 }
             }
-            if (name.IndexOf('(') >= 0)
+            if (name.IndexOf('(') >= 0 && name != before)
                 name = truncateVarName(name);
             i = name.IndexOf("::");
             if (i >= 0) {
