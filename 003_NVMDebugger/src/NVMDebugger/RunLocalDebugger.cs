@@ -16,9 +16,10 @@ namespace NVMDebugger
 
         public static int RunLocal(string LocalExe, string[] args)
         {
+            if (p != null) p.Dispose();
             p = new Process();
             p.StartInfo.FileName = LocalExe;
-            p.StartInfo.Arguments = String.Join(" ",  args);
+            p.StartInfo.Arguments = String.Join(" ", args.Select(a => a.IndexOf(' ') < 0 && a.IndexOf('\t') < 0 ? a : "\"" + a.Replace("\"", "\\\"") + (a.EndsWith("\\") ? "\\" : "") + "\""));
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardInput = false;
             p.StartInfo.RedirectStandardOutput = false;
@@ -32,6 +33,7 @@ namespace NVMDebugger
             }
             catch(Exception)
             {
+                p.Dispose();
                 p = null;
             }
             return -1;
