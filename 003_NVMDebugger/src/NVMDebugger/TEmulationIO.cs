@@ -108,6 +108,7 @@ namespace NVMDebugger
                 if (!CALTATRAStatus.isConnected()) return;
             }
             WriteI_ToFile();
+            if (CALTATRAStatus == null) return;
             CALTATRAStatus.LockRW();
             CALTATRAStatus.WriteUInt8(0, (byte)(CALTATRAStatus.ReadUInt8(0) & ~0x02));
             CALTATRAStatus.UnLock();
@@ -196,7 +197,7 @@ namespace NVMDebugger
                 a = 71;
                 for (var i = 1; i < AI.Length; i++, a += 4) AI[i] = CALTATRAStatus.ReadInt32(a);
                 a = 7;
-                for (var i = 1; i < DI.Length; i++, a += 4) DI[i] = CALTATRAStatus.ReadInt8(a);
+                for (var i = 1; i < DI.Length; i++) DI[i] = CALTATRAStatus.ReadInt8(a++);
             }
             a = 199;
             for (var i = 1; i < AO.Length; i++, a += 4) AO[i] = CALTATRAStatus.ReadInt32(a);
@@ -206,7 +207,7 @@ namespace NVMDebugger
         {
             if (!CALTATRAStatus.isConnected()) return -1;
             CALTATRAStatus.LockRW();
-            TimerSec = CALTATRAStatus.ReadUInt32(1) * 1000u + CALTATRAStatus.ReadUInt32(5);
+            TimerSec = CALTATRAStatus.ReadUInt32(1) * 1000u + CALTATRAStatus.ReadUInt16(5);
             Int32 a = 7;
             for (var i = 1; i < DI.Length; i++) CALTATRAStatus.WriteInt8(a++, DI[i]);
             a = 71;
@@ -520,6 +521,7 @@ namespace NVMDebugger
         public Image GetDisplayImage(int XYScale = 2, bool ApplyBrightness = true)
         {
             Image im = new Bitmap(DisplayW * XYScale, DisplayH * XYScale);
+            Image src = im;
             Graphics g = Graphics.FromImage(im);
             for (var vDisplayH = 0; vDisplayH < DisplayH; vDisplayH++)
                 for (var vDisplayW = 0; vDisplayW < DisplayW; vDisplayW++)
@@ -531,6 +533,8 @@ namespace NVMDebugger
             if (ApplyBrightness && !BacklightAlwaysOn)
                 im = AdjustBrightness((Bitmap)im, Brightness);
             g.DrawImage(im, 0, 0, im.Size.Width, im.Size.Height);
+            g.Dispose();
+            if (!ReferenceEquals(src, im)) src.Dispose();
             return im;
         }
         public static Bitmap AdjustBrightness(Bitmap Image, int Value) // 0 = black 100 = normal > 100 = White
