@@ -18,6 +18,7 @@ namespace NVMDebugger
 
         public List<User> UserList = new List<User>();
         public List<UserWithSessionID> UserListSessionId = new List<UserWithSessionID>();
+        private readonly object sessionLock = new object();
 
 
         private System.Timers.Timer aTimer;
@@ -53,6 +54,7 @@ namespace NVMDebugger
         public string getSessionID(string name, string Passwd)
         {
             int i = 0;
+            lock (sessionLock)
             while (i < UserListSessionId.Count)
             {
                 if (UserListSessionId[i].Name == name && UserListSessionId[i].Password == Passwd)  //find a user with the same name and password
@@ -80,6 +82,7 @@ namespace NVMDebugger
         public string getLevelBySessionID(string sessID)
         {
             int i = 0;
+            lock (sessionLock)
             while (i < UserListSessionId.Count)
             {
                 if (UserListSessionId[i].sSessionID.ToString() == sessID)
@@ -97,6 +100,7 @@ namespace NVMDebugger
         public bool checkSessionID(string sessID)
         {
             int i = 0;
+            lock (sessionLock)
             while (i < UserListSessionId.Count)
             {
                 if ( UserListSessionId[i].sSessionID.ToString() == sessID ) 
@@ -113,6 +117,7 @@ namespace NVMDebugger
         public bool removeSessionID(string sessID)
         {
             int i = 0;
+            lock (sessionLock)
             while (i < UserListSessionId.Count)
             {
                 if ( UserListSessionId[i].sSessionID.ToString() == sessID ) 
@@ -131,6 +136,7 @@ namespace NVMDebugger
         public int getIndexSessionID(string sessID)
         {
             int i = 0;
+            lock (sessionLock)
             while (i < UserListSessionId.Count)
             {
                 if ( UserListSessionId[i].sSessionID.ToString() == sessID ) 
@@ -166,16 +172,17 @@ namespace NVMDebugger
 
             DateTime inactiveTime=dt;
 
+            lock (sessionLock)
             while (i < UserListSessionId.Count)
             {
               if (i>(baseAut-1))  //do not remove users authenticated on BeforeRequest(webProxy.cs)
               {
-                // If it's been over 30 seconds since the session was inactive, remove
+                // If it's been over 90 seconds since the session was inactive, remove
                 inactiveTime = UserListSessionId[i].inactiveTime;
-                inactiveTime.AddSeconds(60);
+                inactiveTime = inactiveTime.AddSeconds(60);
                 
-                t0= inactiveTime.DayOfYear * 24 * 3600+ inactiveTime.Hour * 3600 + inactiveTime.Minute * 60 + inactiveTime.Second;
-                t1=dt.DayOfYear*24*3600+dt.Hour * 3600 + dt.Minute * 60 + dt.Second;
+                t0= inactiveTime.Ticks / TimeSpan.TicksPerSecond;
+                t1=dt.Ticks / TimeSpan.TicksPerSecond;
                 
                 if(t0+30<t1)
                 {
@@ -244,6 +251,7 @@ namespace NVMDebugger
             tmp.inactiveTime = new DateTime();
 
             tmp.sSessionID = NewSessionID();
+            lock (sessionLock)
             UserListSessionId.Insert(baseAut, tmp);
             baseAut++;
 
@@ -331,7 +339,7 @@ namespace NVMDebugger
                     retVal = 0;
                 }
             }
-            catch (FileNotFoundException /*e*/)
+            catch (Exception /*e*/)
             {
                 retVal = 0;   //not correct formated xml file or file not found 
             }
