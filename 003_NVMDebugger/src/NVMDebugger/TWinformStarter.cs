@@ -41,15 +41,16 @@ namespace NVMDebugger
 
         public static void Quit()
         {
-            if (t != null && MainForm != null)
+            Form f = MainForm;
+            if (t != null && f != null)
             {
-                closefrm x = new closefrm(MainForm.Close);
-                if (MainForm.InvokeRequired)
+                closefrm x = new closefrm(f.Close);
+                if (f.InvokeRequired)
                 {
-                    IAsyncResult ar = MainForm.BeginInvoke(x);
+                    IAsyncResult ar = f.BeginInvoke(x);
                     ar.AsyncWaitHandle.WaitOne(2000);
                 }
-                else MainForm.Invoke(x);
+                else f.Invoke(x);
                 if (t.IsAlive) t.Join(2000);
                 Application.Exit();
             }
@@ -82,7 +83,7 @@ namespace NVMDebugger
                         System.Threading.Thread.Sleep(30);
                         continue;
                     }
-                ConsoleKeyInfo cki = Console.ReadKey(true);
+                ConsoleKeyInfo cki = inputRedirected ? KeyFromChar(Console.In.Read()) : Console.ReadKey(true);
                 if (cki.Key == ConsoleKey.Enter)
                 {
                     Console.WriteLine();
@@ -107,6 +108,13 @@ namespace NVMDebugger
             return null;
         }
 
+
+        private static ConsoleKeyInfo KeyFromChar(int c)
+        {
+            if (c == '\n') return new ConsoleKeyInfo('\n', ConsoleKey.Enter, false, false, false);
+            if (c == '\r' || c < 0) return new ConsoleKeyInfo((char)0, (ConsoleKey)0, false, false, false);
+            return new ConsoleKeyInfo((char)c, (ConsoleKey)0, false, false, false);
+        }
 
         public static bool IsInputRedirected()
         {
