@@ -153,7 +153,7 @@ namespace NVMDebugger
             {
                 //{ }の場合
                 argArray = new VariableValueNode[0];
-                return argStr.Length;
+                return idx;
             }
 
             while (argStr[idx] != '}')
@@ -196,6 +196,13 @@ namespace NVMDebugger
                     break;
                 case '{':
                     //構造体（arrayも含む）
+                    if (string.CompareOrdinal(argStr, idx, "{...}", 0, 5) == 0)
+                    {
+                        nextArg.type = VarType.String;
+                        nextArg.stringValue = "{...}";
+                        idxNewGarbage = idx + 5;
+                    }
+                    else
                     {
                         nextArg.type = VarType.Struct;
                         nextHeadName = head + "." + nextArg.name;
@@ -232,22 +239,15 @@ namespace NVMDebugger
                 return idxStart;
             }
             int idxEscape = argStr.IndexOf('\\', idxStart);
+            int idxQuote = argStr.IndexOf('"', idxStart);
 
-            while (idxEscape > 0)
+            while (idxEscape >= 0 && idxEscape < idxQuote)
             {
-                if (argStr[idxEscape + 1] == '\\')
-                {
-                    idxEscape += 2;
-                }
-                else if (argStr[idxEscape + 1] == '"')
-                {
-                    idxEscape += 2;
-                }
-                idxEscape += 2;
-                idxStart = idxEscape;
-                idxEscape = argStr.IndexOf('\\', idxEscape);
+                idxStart = idxEscape + 2;
+                idxEscape = argStr.IndexOf('\\', idxStart);
+                idxQuote = argStr.IndexOf('"', idxStart);
             }
-            idxEscape = argStr.IndexOf('"', idxStart);
+            idxEscape = idxQuote;
 
             return idxEscape;
         }
@@ -279,7 +279,7 @@ namespace NVMDebugger
                         string subinfo;
                         subinfo = myToString(args[i].structValue);
                         if (subinfo.Length > 1000) { subinfo = "{...}"; }
-                        toStr += subinfo;
+                        toStr += subinfo.Replace("\\", "\\\\").Replace("\"", "\\\"");
                         break;
 
                     case VarType.String:
