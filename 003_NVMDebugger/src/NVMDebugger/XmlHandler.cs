@@ -257,6 +257,8 @@ namespace NVMDebugger
 
             m_DebuggerXMLDocReader = new XmlTextReader(fileName);
 
+            try
+            {
             while (m_DebuggerXMLDocReader.Read() && !GlobalProperties.QuitApp)
             {
                 switch (m_DebuggerXMLDocReader.NodeType)
@@ -275,8 +277,11 @@ namespace NVMDebugger
                 }
 
             }
-
-            m_DebuggerXMLDocReader.Close();
+            }
+            finally
+            {
+                m_DebuggerXMLDocReader.Close();
+            }
             return true;
         }
 
@@ -456,7 +461,6 @@ namespace NVMDebugger
                         methodData[column] = DBNull.Value;
                 }
                 m_FunctionName = (string)methodData["name"];
-                m_SrcFile = (string)methodData["SrcFile"];
                 try
                 {
                     FunctionStartAddr = (int)methodData["CodeAddress"];
@@ -485,6 +489,7 @@ namespace NVMDebugger
                         tmp = tmp.ToLower();
                     methodData["SrcFile"] = tmp;
                 }
+                m_SrcFile = methodData["SrcFile"] as string;
 
                 if (m_DebuggerXMLDocReader.Name.Equals("funct"))
                 {
@@ -616,9 +621,9 @@ namespace NVMDebugger
                         arrData["name"] = "::" + varData["name"];
 
                     attribute = m_DebuggerXMLDocReader.GetAttribute("maxlen");
-                    val = Convert.ToInt32(attribute);
                     if (attribute != string.Empty)
                     {
+                        val = Convert.ToInt32(attribute);
                         arrData["maxlen"] = val;
                     }
                     else
@@ -1248,7 +1253,10 @@ namespace NVMDebugger
                 {
                     if (variableInfo.Name == "super")
                     {
+                        List<GlobalProperties.VariableInfo> ownFields = variableInfoList;
                         GlobalProperties.VariableInfo[] tempVarInfoArray = GetClassFields(variableInfo.TypeName);
+                        variableInfoList = ownFields;
+                        variableInfoList.AddRange(tempVarInfoArray);
                     }
                     else
                         variableInfoList.Add(variableInfo);
@@ -1372,8 +1380,10 @@ namespace NVMDebugger
             m_VariableDetails.Clear();
             m_MethodDetails.Clear();
             m_ClassDetails.Clear();
+            m_ArrayVariableDetails.Clear();
+            DefineList.Clear();
             m_sourceFileName = string.Empty;
-            m_ClassName = string.Empty;
+            m_ClassName = null;
             m_FunctionName = string.Empty;
             m_SrcFile = string.Empty;
         }
