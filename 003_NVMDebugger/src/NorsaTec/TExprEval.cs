@@ -217,7 +217,7 @@ namespace veldadex
 
             if (Priority == 80)
             {
-                op_type = op == "!" ? 2 : 1;
+                op_type = (op == "!" || op == "~") ? 2 : 1;
             }
             else
             {
@@ -239,7 +239,8 @@ namespace veldadex
             }
             else if (tk.Type == TTokenType.TOKEN_INTEGER)
             {
-                ret = (int)tk.GetInt64();
+                long v = tk.GetInt64();
+                ret = (v >= int.MinValue && v <= uint.MaxValue) ? (object)(int)v : (object)v;
             }
             else if (tk.IsString())
             {
@@ -289,7 +290,7 @@ namespace veldadex
                         {
                             if (pars[0] is string)
                             {
-                                ret = (string)pars[0] + (string)pars[1];
+                                ret = (string)pars[0] + pars[1];
                             }
                             else if ((pars[0] is double) || (pars[1] is double))
                             {
