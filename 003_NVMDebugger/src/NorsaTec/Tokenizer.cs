@@ -56,9 +56,9 @@ namespace NorsaTec
                     pos = str.IndexOf('\\', pos);
                     if ((pos >= 0) && (pos + 1 < str.Length))
                     {
-                        if ((pos + 3 < str.Length) && (str[pos + 1] == 'x'))
+                        int v;
+                        if ((pos + 3 < str.Length) && (str[pos + 1] == 'x') && int.TryParse(str.Substring(pos + 2, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out v))
                         {
-                            int v = Convert.ToInt32(str.Substring(pos + 2, 2), 16);
                             str = str.Substring(0, pos) + (char)v + str.Substring(pos + 4);
                         }
                         else if (str[pos + 1] == 'n')
@@ -379,13 +379,13 @@ namespace NorsaTec
             TokenDef[(int)TTokenType.TOKEN_COMMENT] = "(//[^\\n]*|/\\*(.*?)\\*/)";
 
             // -- For C/C++/C#/Pascal/Basic/SQL etc.
-            TokenDef[(int)TTokenType.TOKEN_DOUBLE] = "[-|+]?[0-9]+\\.[0-9]+";
-            TokenDef[(int)TTokenType.TOKEN_INTEGER] = "(0x[0-9A-Fa-f]+|0b[01]+|[-|+]?[0-9]+)";
-            TokenDef[(int)TTokenType.TOKEN_STRING] = "\"(\"\"|\\\\\"|[^\"])*\"";
+            TokenDef[(int)TTokenType.TOKEN_DOUBLE] = "[-+]?[0-9]+\\.[0-9]+";
+            TokenDef[(int)TTokenType.TOKEN_INTEGER] = "(0x[0-9A-Fa-f]+|0b[01]+|[-+]?[0-9]+)";
+            TokenDef[(int)TTokenType.TOKEN_STRING] = "\"(\"\"|\\\\.|[^\"])*\"";
             TokenDef[(int)TTokenType.TOKEN_WORD] = "[a-zA-Z_]+[a-zA-Z_0-9]*";
             TokenDef[(int)TTokenType.TOKEN_SYMBOL] = @"(\+\+|\-\-|>=|<=|\+=|\-=|\*=|/=|%=|\^=|!=|==|&&|\|\||<<|>>|[/!%&=@#<>,:;~\-\\\$\*\+\?\^\.\|])";
 
-            TokenDef[(int)TTokenType.TOKEN_CHAR] = @"'(\\'|[^'])*'";
+            TokenDef[(int)TTokenType.TOKEN_CHAR] = @"'(\\.|[^'])*'";
 
             TokenDef[(int)TTokenType.TOKEN_OPEN_BRACKET] = @"[\(\[\{]";
             TokenDef[(int)TTokenType.TOKEN_CLOSE_BRACKET] = @"[\)\]\}]";
@@ -510,9 +510,12 @@ namespace NorsaTec
                 {
                     p++;
                     while ((p < this.Source.Length) && (this.Source[p] != c) && (this.Source[p] != '\n')) p++;
+                    if (p >= this.Source.Length) break;
                     if (p - 1 > CurrPos)
                     {
-                        if (this.Source[p - 1] == '\\') continue;
+                        int bs = p - 1;
+                        while ((bs > CurrPos) && (this.Source[bs] == '\\')) bs--;
+                        if ((p - 1 - bs) % 2 == 1) continue;
                         if (this.Source[p - 1] == c) continue;
                     }
                     if ((p + 1 < this.Source.Length) && (this.Source[p + 1] == c))
