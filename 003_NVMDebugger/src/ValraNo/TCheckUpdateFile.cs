@@ -20,16 +20,22 @@ namespace ValraNo
 		}
 		public bool HaveBeenChanged()
 		{
-			if(FileHaveBeenChanged)
+			lock(this)
 			{
-				FileHaveBeenChanged = false;
-				return true;
+				if(FileHaveBeenChanged)
+				{
+					FileHaveBeenChanged = false;
+					return true;
+				}
+				return false;
 			}
-			return false;
 		}		
 		private static void OnChanged( object source, FileSystemEventArgs e )
 		{
-			((TCheckUpdateFile)source).FileHaveBeenChanged = true;
+			lock(source)
+			{
+				((TCheckUpdateFile)source).FileHaveBeenChanged = true;
+			}
 		}		
 	}
 }
