@@ -17,7 +17,7 @@ namespace ValraNo
 
         public void OpenFile(string INIPath)
         {
-            if (INIPath.IndexOf(":", 1, 2) > 0 || INIPath.StartsWith("\\") || INIPath.StartsWith("/"))
+            if ((INIPath.Length > 1 && INIPath.IndexOf(":", 1, Math.Min(2, INIPath.Length - 1)) > 0) || INIPath.StartsWith("\\") || INIPath.StartsWith("/"))
             {
                 path = INIPath;
             }
@@ -49,9 +49,10 @@ namespace ValraNo
         public long GetINILong(string Section, string Key, long Default)
         {
             string Value = GetINIString(Section, Key);
-            if (Value != "")
+            long Res;
+            if (Value != "" && long.TryParse(Value, out Res))
             {
-                return long.Parse(Value);
+                return Res;
             }
             else
             {
