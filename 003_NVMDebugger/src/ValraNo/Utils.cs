@@ -9,7 +9,7 @@ namespace ValraNo
     {
         public static object[] RemoveFromArray(object[] sourceArray, int RemoveStart, int RemoveCount)
         {
-            object[] res = new string[sourceArray.Length - RemoveCount];
+            object[] res = (object[])Array.CreateInstance(sourceArray.GetType().GetElementType(), sourceArray.Length - RemoveCount);
             Array.Copy(sourceArray, 0, res, 0, RemoveStart);
             Array.Copy(sourceArray, RemoveStart + RemoveCount, res, RemoveStart, res.Length - RemoveStart);
             return res;
