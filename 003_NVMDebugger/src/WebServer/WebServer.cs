@@ -132,14 +132,17 @@ namespace WebServer
       thServer.Join(waittime);
       if (thServer.IsAlive) rage = true;
       thServer.Abort();
-      foreach(Thread th in thConnections)
+      lock (thConnections)
       {
-        if (th.IsAlive) rage = true;
-        th.Abort();
+        foreach(Thread th in thConnections)
+        {
+          if (th.IsAlive) rage = true;
+          th.Abort();
+        }
       }
       if (rage) Thread.Sleep(waittime); // wait until all connections are closed
       thServer = null;
-      thConnections.Clear();
+      lock (thConnections) thConnections.Clear();
     }
 
     public virtual void LogWriteLine(string cMsg)
@@ -171,7 +174,7 @@ namespace WebServer
         catch (SocketException e)
         {
           LogWriteLine("Web server can not be started: " + e.ToString());
-          ServerCloseReq = false;
+          ServerCloseReq = true;
         }
         
 
@@ -190,7 +193,11 @@ namespace WebServer
           {
             LogWriteLine("Client Connected. IP:" + s.RemoteEndPoint);
             Thread thClient = new Thread(ProcessRequest);
-            thConnections.Add(thClient);
+            lock (thConnections)
+            {
+              thConnections.RemoveAll(delegate(Thread t) { return !t.IsAlive; });
+              thConnections.Add(thClient);
+            }
             thClient.Start(s);
           }
         }
@@ -290,7 +297,7 @@ namespace WebServer
       string cMod = GetHeaderValue("If-Modified-Since", ri.Header);
       if (cMod != null) ri.IfModifiedSince = DateTime.Parse(cMod).ToLocalTime();
 
-      pos = cRawData.IndexOf("HTTP", 1);
+      pos = cRawData.IndexOf(" HTTP/") + 1;
       cHTTP = cRawData.Substring(pos, 8);
       cRequest = cRawData.Substring(0, pos - 1);
 
@@ -533,6 +540,8 @@ namespace WebServer
 
       LogWriteLine("  Opening redirected client");
       Socket sk_redirected = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
+      try
+      {
       sk_redirected.Connect(RedirectedHost, RedirectedPort);
 
       int timeunconnected = traversetimeout;
@@ -546,6 +555,7 @@ namespace WebServer
         }
         else
         {
+          timeunconnected = traversetimeout;
           byte[] data;
           data = new byte[sk.Available];
           if (data.Length > 0)
@@ -565,8 +575,12 @@ namespace WebServer
           }
         }
       }
+      }
+      finally
+      {
       LogWriteLine("  Closing redirected client");
       sk_redirected.Close();
+      }
     }
   }
 }
