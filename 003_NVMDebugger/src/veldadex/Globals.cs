@@ -90,7 +90,7 @@ namespace veldadex
 				{
 					i = str.IndexOf( '\\', i );
 					if ( i < 0 || i + 1 >= str.Length ) break;
-					if ( i + 3 < str.Length && str[i+1] == 'x' )
+					if ( i + 3 < str.Length && str[i+1] == 'x' && Uri.IsHexDigit( str[i+2] ) && Uri.IsHexDigit( str[i+3] ) )
 					{
 						Int32 num = Convert.ToInt32( str.Substring( i + 2, 2 ), 16 );
 						str = str.Substring( 0, i ) + (char)num + str.Substring( i + 4 );
@@ -430,12 +430,12 @@ namespace veldadex
 			TokenDef[1] = @"[ \t]+";				// TOKEN_SPACE
 			TokenDef[2] = @"\n+";					// TOKEN_NEWLINE
 			TokenDef[3] = @"(//[^\n]*|/\*(.*?)\*/)";	// COMMENT // ... | /* ... */
-			TokenDef[9] = @"[-|+]?[0-9]+\.[0-9]+";			// DOUBLE+ =	[ '-%' ]  Digit {Digit} . Digit {Digit}
-			TokenDef[10] = @"(0x[0-9A-Fa-f]+|0b[01]+|[-|+]?[0-9]+)";	// INTEGER = [ '-%' ]  Digit {Digit} | [ '0x%' | '0b%' ]  HexDigit {HexDigit}
-			TokenDef[11] = @"""(""""|\\""|[^""])*""";					// STRING, keeps backslashed quotemarks
+			TokenDef[9] = @"[-+]?[0-9]+\.[0-9]+";			// DOUBLE+ =	[ '-%' ]  Digit {Digit} . Digit {Digit}
+			TokenDef[10] = @"(0x[0-9A-Fa-f]+|0b[01]+|[-+]?[0-9]+)";	// INTEGER = [ '-%' ]  Digit {Digit} | [ '0x%' | '0b%' ]  HexDigit {HexDigit}
+			TokenDef[11] = @"""(""""|\\.|[^""])*""";					// STRING, keeps backslashed quotemarks
 			TokenDef[12] = @"[a-zA-Z_]+[a-zA-Z_0-9]*";		// VAR/FUNCTION: Letter { Letter | Digit }
 			TokenDef[15] = @"(\+\+|\-\-|>=|<=|\+=|\-=|\*=|/=|%=|\^=|!=|==|&&|\|\||<<|>>|[/!%&=@#<>,:;~\-\\\$\*\+\?\^\.\|])";			// SYMBOL: // + - * / = > < ! % & @ . : ; 
-			TokenDef[16] = @"'(\\'|[^'])*'";		// CHAR -- same as with STRING
+			TokenDef[16] = @"'(\\.|[^'])*'";		// CHAR -- same as with STRING
 			TokenDef[13] = @"[\(\[\{]";			// OPENBRACKET: ( [ { ...
 			TokenDef[14] = @"[\)\]\}]"; 			// CLOSEBRACKET: ) ] } ...
 		}
@@ -529,7 +529,10 @@ namespace veldadex
 				{
 					i++;
 					while ( i < Source.Length && Source[i] != c && Source[i] != '\n' ) i++;
-					if ( i-1 > CurrPos && Source[i-1] == '\\' ) // and again backslash is escape, so \" gets skipped
+					if ( i >= Source.Length ) break;
+					int bs = 0;
+					while ( i-1-bs > CurrPos && Source[i-1-bs] == '\\' ) bs++;
+					if ( bs % 2 == 1 ) // and again backslash is escape, so \" gets skipped
 					{ }
 					else break;
 				}
