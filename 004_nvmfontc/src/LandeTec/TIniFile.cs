@@ -28,7 +28,7 @@ namespace LandeTec
 
         public void OpenFile( string INIPath )
         {
-            if ( ( INIPath.IndexOf( ":", 1, 2 ) > 0 ) || INIPath.StartsWith( "\\" ) || INIPath.StartsWith( "/" ) )
+            if ( ( INIPath.Length > 1 && INIPath.IndexOf( ":", 1, Math.Min( 2, INIPath.Length - 1 ) ) > 0 ) || INIPath.StartsWith( "\\" ) || INIPath.StartsWith( "/" ) )
             {
                 path = INIPath;
                 return;
@@ -63,7 +63,11 @@ namespace LandeTec
             string      val = GetINIString( Section, Key );
             if ( val != "" )
             {
-                return( long.Parse( val ) );
+                long        res;
+                if ( long.TryParse( val, out res ) )
+                {
+                    return( res );
+                }
             }
             return( Default );
         }
