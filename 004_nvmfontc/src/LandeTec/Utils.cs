@@ -232,6 +232,7 @@ namespace LandeTec
         public class TCheckUpdateFile : FileSystemWatcher
         {
             private bool        FileHaveBeenChanged;
+            private readonly object ChangedLock = new object( );
 
             public void SetFileName( string cFileName )
             {
@@ -246,17 +247,24 @@ namespace LandeTec
 
             public bool HaveBeenChanged( )
             {
-                if ( FileHaveBeenChanged )
+                lock ( ChangedLock )
                 {
-                    FileHaveBeenChanged = false;
-                    return( true );
+                    if ( FileHaveBeenChanged )
+                    {
+                        FileHaveBeenChanged = false;
+                        return( true );
+                    }
                 }
                 return( false );
             }
 
             private static void OnChanged( object source, FileSystemEventArgs e )
             {
-                ( (TCheckUpdateFile) source ).FileHaveBeenChanged = true;
+                TCheckUpdateFile    watcher = (TCheckUpdateFile) source;
+                lock ( watcher.ChangedLock )
+                {
+                    watcher.FileHaveBeenChanged = true;
+                }
             }
         }
     }
