@@ -27,6 +27,7 @@ namespace nvmfontc
 
       Font font = new Font(cFont, nFontSize, xStyle, GraphicsUnit.Point);
       g.DrawString(cCharacter, font, Brushes.Black, new Point(0, 0));
+      font.Dispose();
       g.Dispose();
     }
 
@@ -76,6 +77,7 @@ namespace nvmfontc
                     Width, Height,
                     GraphicsUnit.Pixel,
                     imageAttr);
+        bmpFont.Dispose();
       }
       g.Dispose();
     }
