@@ -27,6 +27,7 @@ namespace nvmfontc
 		{
 			string FULLNAME = "font_list/font";
 			string fname = "";
+			bool DefaultUseDll = UseDll;
 
 			using( XmlTextReader rx = new XmlTextReader( InputFile ) )
 			{
@@ -67,6 +68,8 @@ namespace nvmfontc
 							}
 							if (XMLTools.CNull( rx.GetAttribute("lowdetails"), "0") != "0"){
 								UseDll = false;		// Font Chars are generated without the DLL function, resulting with low details chars
+							} else {
+								UseDll = DefaultUseDll;
 							}
 
 							BmpFontFile = XMLTools.CNull(rx.GetAttribute("bmpintegrate"), ""); 
@@ -173,15 +176,15 @@ namespace nvmfontc
 		public int AddFontFromFontFile(string InputFontFile)
 		{
             int FontIndex = 0;
-            int n = InputFontFile.IndexOf(":");
-            if (n > 0)
+            int n = InputFontFile.LastIndexOf(":");
+            if (n > 0 && InputFontFile.IndexOfAny(new char[] { '\\', '/' }, n) < 0)
             {
                 try
                 {
                     FontIndex = (int)decimal.Parse(InputFontFile.Substring(n + 1));
                 }
                 catch
-                { }
+                { throw new Exception("Invalid font index: " + InputFontFile); }
 
                 InputFontFile = InputFontFile.Substring(0, n);
 
