@@ -249,8 +249,9 @@ namespace nvmfontc
 		private Byte[] CompileImage(string cFile, bool neg)
 		{
 
-			Image cimg = Image.FromFile (cFile);
-			Bitmap bmp = new Bitmap (cimg);
+			Bitmap bmp;
+			using (Image cimg = Image.FromFile (cFile))
+				bmp = new Bitmap (cimg);
 			
 			int idx = 2;
 			Byte[] Data = new Byte[idx + (bmp.Size.Width * ((bmp.Size.Height + 7) / 8))];
@@ -282,6 +283,7 @@ namespace nvmfontc
 			}
 			}
 			
+			bmp.Dispose();
 			return Data;
 		}
 
