@@ -367,6 +367,8 @@ namespace NVMDebugger
                     lineNo = (int)breakpointCommandParameters[2];
 
                     sourceLineInfo = m_XmlHandler.GetSourceLineInstructionInfo(lineNo, fileName);
+                    for (int i = 0; sourceLineInfo.SrcRow == 0 && i < m_XmlHandlers.Length; i++)
+                        sourceLineInfo = m_XmlHandlers[i].GetSourceLineInstructionInfo(lineNo, fileName);
                     if (sourceLineInfo.SrcRow == 0)
                         lineNo = -1;
                     else
@@ -415,6 +417,8 @@ namespace NVMDebugger
                     lineNo = (int)breakpointCommandParameters[2];
 
                     sourceLineInfo = m_XmlHandler.GetSourceLineInstructionInfo(lineNo, fileName);
+                    for (int i = 0; sourceLineInfo.SrcRow == 0 && i < m_XmlHandlers.Length; i++)
+                        sourceLineInfo = m_XmlHandlers[i].GetSourceLineInstructionInfo(lineNo, fileName);
                     if (sourceLineInfo.SrcRow == 0)
                         lineNo = -1;
                     else
@@ -740,7 +744,7 @@ namespace NVMDebugger
                     {
                         string sBitString = string.Empty;
                         foreach (byte value in bMemoryValue)
-                            sBitString +=  Convert.ToString(value, 2);
+                            sBitString +=  Convert.ToString(value, 2).PadLeft(8, '0');
 
                         GlobalProperties.PrintOutputWithoutAnnotation(sBitString);
                         xCommandOutput = null;
@@ -773,7 +777,7 @@ namespace NVMDebugger
                     try
                     {
                         iValue = GetVariableValueFromByteArray("signed_long", bMemoryValue);
-                        uiValue = Convert.ToUInt32(iValue.ToString());
+                        uiValue = unchecked((uint)iValue);
 
                         GlobalProperties.PrintOutputWithoutAnnotation(uiValue.ToString());
                         xCommandOutput = null;
