@@ -516,7 +516,7 @@ namespace NVMDebugger
         public static int AnnotationLevel
         {
             get { return GlobalProperties.m_AnnotationLevel; }
-            set {if (value > 0)
+            set {if (value >= 0)
                 {
                     m_AnnotationLevel = value;
                 }
