@@ -110,6 +110,21 @@ namespace Tests.nvmdebugger
         }
 
         [Fact]
+        public void ExamineShowsTheMemoryInEachFormat()
+        {
+            using (var g = new Gdb("-startedbysim app.pk", Gdb.App(Run.NewDir())))
+            {
+                g.Do("break main.c:4");
+                g.Do("run", "main.c:4:0:beg");
+                g.Do("set variable counter=258");
+                Assert.Contains("0000000100000010", g.Do("x/2tb 10"));
+                Assert.Contains("102", g.Do("x/xh 10"));
+                g.Do("set variable counter=-1");
+                Assert.Contains("4294901760", g.Do("x/1uw 10"));
+            }
+        }
+
+        [Fact]
         public void SettingsFolderListHelpLoggingAndQuit()
         {
             string dir = Run.NewDir();
@@ -158,6 +173,31 @@ namespace Tests.nvmdebugger
                 g.Do("6-exec-next", "6^");
                 Assert.Contains("main.c\",line=\"5\"", g.Do("7-stack-list-frames", "7^"));
                 g.Do("8-exec-finish", "*stopped,reason=\"exited-normally\"");
+            }
+        }
+
+        [Fact]
+        public void AnnotatedFramesGiveTheirPCAndSetAnnotate0EndsTheAnnotations()
+        {
+            using (var g = new Gdb("-startedbysim -annotate=2 app.pk", Gdb.App(Run.NewDir())))
+            {
+                g.Do("break main.c:4");
+                g.Do("run", A + "stopped");
+                Assert.Contains(A + "frame-begin 0 0x68\n", g.Do("bt"));
+                g.Do("set annotate 0");
+                Assert.DoesNotContain(A, g.Do("bt"));
+            }
+        }
+
+        [Fact]
+        public void CdTakesAFolderWithSpacesInItsName()
+        {
+            string dir = Run.NewDir();
+            Gdb.App(Path.Combine(dir, "my proj"));
+            using (var g = new Gdb("-startedbysim", dir))
+            {
+                Assert.Contains("Working Directory my proj\n", g.Do("cd my proj"));
+                Assert.Contains("done.", g.Do("file app.pk"));
             }
         }
 
