@@ -21,5 +21,22 @@ namespace Tests.nvmdebugger
                 g.Do("run", "main.c:4:0:beg:0x0068");       // the controller is reset: it starts again
             }
         }
+
+        [Fact]
+        public void DefinesAreEvaluatedAsExpressions()
+        {
+            string dir = Gdb.App(Run.NewDir());
+            string sym = System.IO.Path.Combine(dir, "app.pk.sym");
+            System.IO.File.WriteAllText(sym, System.IO.File.ReadAllText(sym).Replace("<define ",
+                "<define name=\"NOT\">~5</define><define name=\"CAT\">\"ab\" + 7</define><define name=\"BIG\">0x100000000</define>"
+                + "<define name=\"STR\">\"a\\\\\" + \"\\x41\\xZZ\"</define><define "));
+            using (var g = new Gdb("-startedbysim app.pk", dir))
+            {
+                Assert.Contains("-6", g.Do("output NOT"));
+                Assert.Contains("ab7", g.Do("output CAT"));
+                Assert.Contains("4294967296", g.Do("output BIG"));
+                Assert.Contains("a\\AxZZ", g.Do("output STR"));
+            }
+        }
     }
 }
