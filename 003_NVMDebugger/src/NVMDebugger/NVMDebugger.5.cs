@@ -339,7 +339,7 @@ namespace NVMDebugger
             GlobalProperties.PrintOutputWithoutAnnotation(varToBeDisplayed);
             GlobalProperties.PrintOutput("display-expression-end");
             GlobalProperties.PrintOutputWithoutAnnotation(" =");
-            GlobalProperties.PrintOutput("display-expression");
+            GlobalProperties.PrintOutput("display-value");
         }
 
         #endregion
@@ -385,7 +385,7 @@ namespace NVMDebugger
             m_CommandProcessor.AddCommand("quit", ParseCommandWithNoArguments, ExecuteQuitCommand);
             m_CommandProcessor.AddCommand("s", ParseCommandWithNoArguments, ExecuteStepCommand);
             m_CommandProcessor.AddCommand("step", ParseGenericCommand, ExecuteStepCommand);
-            m_CommandProcessor.AddCommand("nexti", ParseGenericCommand, ExecuteStepCommand);
+            m_CommandProcessor.AddCommand("nexti", ParseGenericCommand, ExecuteNextCommand);
             m_CommandProcessor.AddCommand("stepi", ParseGenericCommand, ExecuteStepCommand);
             m_CommandProcessor.AddCommand("finish", ParseCommandWithNoArguments, ExecuteFinishCommand);
             m_CommandProcessor.AddCommand("c", ParseCommandWithNoArguments, ExecuteContinueCommand);
@@ -444,7 +444,7 @@ namespace NVMDebugger
 
                 FileInfo nvmDebuggerInfo = new FileInfo(NVMDebuggerLog);
 
-                m_dllInterface.InvokeSetLog(nvmDebuggerInfo.DirectoryName + @"\" + NVMDebugDLLLog, 80);
+                m_dllInterface.InvokeSetLog(Path.Combine(nvmDebuggerInfo.DirectoryName, NVMDebugDLLLog), 80);
                 m_dllInterface.InvokeReset();
 
                 m_dllInterface.statusChangedHandler += new AllaNexInterface.DllEventHandler(WaitForStatusChange);
