@@ -34,7 +34,7 @@ namespace LandeTec
                     {
                         zipOutputStream.SetLevel(ComprLevel); // 0 - store only to 9 - means best compression
                         zipOutputStream.Password = Password;
-                        int folderOffset = cBasePath.Length + (cBasePath.EndsWith("\\") || cBasePath.EndsWith("/") ? 0 : 1);
+                        int folderOffset = cBasePath.Length + (cBasePath.Length == 0 || cBasePath.EndsWith("\\") || cBasePath.EndsWith("/") ? 0 : 1);
 
                         foreach (string file in FileList)
                         {
@@ -78,7 +78,8 @@ namespace LandeTec
             {
                 using (FileStream fs = File.OpenRead(cZipFileName))
                 {
-                    ExtractZip(fs, cOutputPath);
+                    if (ExtractZip(fs, cOutputPath) < 0)
+                        return -1;
                 }
             }
             catch
@@ -111,8 +112,8 @@ namespace LandeTec
                     byte[] buffer = new byte[4096];     // 4K is optimum
                     Stream zipStream = zf.GetInputStream(zipEntry);
 
-                    String fullZipToPath = Path.Combine(cOutputPath, entryFileName);
-                    string baseFullPath = Path.GetFullPath(cOutputPath.Length == 0 ? "." : cOutputPath);
+                    String fullZipToPath = Path.Combine(cOutputPath ?? "", entryFileName);
+                    string baseFullPath = Path.GetFullPath(String.IsNullOrEmpty(cOutputPath) ? "." : cOutputPath);
                     if (!baseFullPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
                         baseFullPath += Path.DirectorySeparatorChar;
@@ -130,6 +131,7 @@ namespace LandeTec
                     // Unzip file in buffered chunks. This is just as fast as unpacking to a buffer the full size
                     // of the file, but does not waste memory.
                     // The "using" will close the stream even if an exception occurs.
+                    using (zipStream)
                     using (FileStream streamWriter = File.Create(fullZipToPath))
                     {
                         StreamUtils.Copy(zipStream, streamWriter, buffer);
@@ -162,7 +164,8 @@ namespace LandeTec
                 ZipEntry DummyItem;
                 using (FileStream fs = File.OpenRead(cZipFileName))
                 {
-                    ExtractZipFile(fs, cFileName, out DummyItem, out Content);
+                    if (ExtractZipFile(fs, cFileName, out DummyItem, out Content) < 0)
+                        return -1;
                 }
             }
             catch
@@ -194,7 +197,7 @@ namespace LandeTec
                     Content = new byte[zipEntry.Size];
 
                     Stream zipStream = zf.GetInputStream(zipEntry);
-                    zipStream.Read(Content, 0, Content.Length);
+                    StreamUtils.ReadFully(zipStream, Content);
                     zipStream.Close();
                     DirItem = zipEntry;
                     break;
