@@ -25,7 +25,7 @@ namespace Tests.portconnector
         /// <summary>Drops file onto the first row of the network browser.</summary>
         static void Drop(Form nb, ListView lst, string file)
         {
-            nb.Invoke(new Action(() =>
+            nb.BeginInvoke(new Action(() =>
             {
                 Point p = lst.PointToScreen(lst.Items[0].Bounds.Location + new Size(5, 3));
                 App.Call(nb, "lstNetwork_DragDrop", lst, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, p.X, p.Y, DragDropEffects.Copy, DragDropEffects.Copy));
@@ -201,6 +201,10 @@ namespace Tests.portconnector
                 Form nb;
                 ListView lst = Browser(app, out nb);
                 Assert.Equal("1 Controller 08|1|Controller 08|5|1.00(red)|080G8042|1001|0", App.Row(lst, 0));   // older than 1.40
+                string text = Path.Combine(Run.NewDir(), "caltatra08.bin");   // the model's name, but no bios in it
+                File.WriteAllText(text, "a text file, not the firmware of a node");
+                Drop(nb, lst, text);
+                Assert.Equal("Invalid file!", App.Box());
                 app.Ui(() => lst.Items[0].Selected = true);
                 App.Click(nb, "mnuUpdateBios");   // the model's bios file
                 App.Until(() => App.Read(1, 0x1F0401) == 27 && App.Read(1, 0x1F0501) == 1);
