@@ -40,7 +40,7 @@ public class TIniFile
     // A colon at index 1 or 2, or a leading slash or backslash, keeps the path as given. Anything
     // else goes under the current directory, so "C:\a.ini" stays as it is while "a.ini" becomes
     // CurrentDirectory + "/a.ini".
-    if((INIPath.IndexOf(":",1,2) > 0) || INIPath.StartsWith("\\") || INIPath.StartsWith("/"))
+    if((INIPath.Length > 1 && INIPath.IndexOf(":",1,Math.Min(2,INIPath.Length - 1)) > 0) || INIPath.StartsWith("\\") || INIPath.StartsWith("/"))
       path = INIPath;
     else
       path = Environment.CurrentDirectory + "/" + INIPath;
@@ -73,10 +73,10 @@ public class TIniFile
   public long GetINILong(string Section, string Key, long Default)
   {
     string s = GetINIString(Section, Key);
-    // Empty text counts as absent and returns Default, while non-numeric text makes Int64.Parse
-    // throw.
-    if (s != "")
-      return Int64.Parse(s);
+    // Empty or non-numeric text counts as absent and returns Default.
+    long res;
+    if (s != "" && Int64.TryParse(s, out res))
+      return res;
     else
       return Default;
   }
