@@ -167,5 +167,15 @@ namespace Tests.simulator
                 w.WaitFor(() => w.Find("AO1 ---: 1116") != null, "AO1 at 1116 ohm");
             }
         }
+
+        [Fact]
+        public void ASettingThatIsNoNumberTakesItsDefault()
+        {
+            using (var w = new Window(Gdb.App(Run.NewDir()), "[Simulator]\nSimulatePhysicalIO=1\n[IOSettings]\nAIScaledInput1=Pt1000\n"))
+            {
+                w.Do(() => w.Get<NumericUpDown[]>("numAI")[0].Value = 255);    // sent as it is
+                w.WaitFor(() => w.Find("AO1 ---: 255") != null, "AO1 at 255");
+            }
+        }
     }
 }
