@@ -36,17 +36,23 @@ namespace LandeTec
 
       public bool HaveBeenChanged()
       {
-        if (FileHaveBeenChanged)
+        lock (this)
         {
-          FileHaveBeenChanged = false;
-          return true;
+          if (FileHaveBeenChanged)
+          {
+            FileHaveBeenChanged = false;
+            return true;
+          }
         }
         return false;
       }
 
       private static void OnChanged(object source, FileSystemEventArgs e)
       {
-        ((TCheckUpdateFile)source).FileHaveBeenChanged = true;
+        lock (source)
+        {
+          ((TCheckUpdateFile)source).FileHaveBeenChanged = true;
+        }
       }
     }
 
@@ -353,12 +359,12 @@ namespace LandeTec
         }
         else
         {
-          return method.Method.Invoke(method.Target, args);
+          return method.DynamicInvoke(args);
         }
       }
       else
       {
-        return method.Method.Invoke(method.Target, args);
+        return method.DynamicInvoke(args);
       }
     }
 
@@ -376,12 +382,12 @@ namespace LandeTec
         }
         else
         {
-          method.Method.Invoke(method.Target, args);
+          method.DynamicInvoke(args);
         }
       }
       else
       {
-        method.Method.Invoke(method.Target, args);
+        method.DynamicInvoke(args);
       }
     }
 
@@ -394,7 +400,7 @@ namespace LandeTec
           Image objImage = Image.FromFile(fname);
           Image newImage = new System.Drawing.Bitmap(objImage.Width, objImage.Height);
           Graphics graph = Graphics.FromImage(newImage);
-          graph.DrawImage(objImage, 0, 0);
+          graph.DrawImage(objImage, 0, 0, objImage.Width, objImage.Height);
           graph.Dispose();
           objImage.Dispose(); objImage = null;
           return newImage;
