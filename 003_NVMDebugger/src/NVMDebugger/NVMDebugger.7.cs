@@ -458,7 +458,7 @@ namespace NVMDebugger {
 							i++;
 						}
 
-						if (ri.Params.Count > 2) {
+						if (ri.Params.Count > 2 && TMyWebAuth.checkSessionID(sessionId)) {
 							webUserList.Add(user);
 							i = 0;
 							int j = 0;
@@ -467,8 +467,7 @@ namespace NVMDebugger {
 								i = 0;
 								exist = false;
 								while (i < TMyWebAuth.UserList.Count) {
-									if (TMyWebAuth.UserList[i].Name == webUserList[j].Name &&
-										TMyWebAuth.UserList[i].Password == webUserList[j].Password) {
+									if (TMyWebAuth.UserList[i].Name == webUserList[j].Name) {
 										exist = true;
 										if (webUserList[j].action == 0) {
 
@@ -480,6 +479,7 @@ namespace NVMDebugger {
 											TMyWebAuth.UserList[i].Phone = webUserList[j].Phone;
 											TMyWebAuth.UserList[i].Mail = webUserList[j].Mail;
 											TMyWebAuth.UserListSessionId[i].Level = webUserList[j].Level;
+											TMyWebAuth.UserListSessionId[i].Password = webUserList[j].Password;
 										} else if (webUserList[j].action == 1) {
 											TMyWebAuth.UserList.Remove(TMyWebAuth.UserList[i]);
 											TMyWebAuth.UserListSessionId.Remove(TMyWebAuth.UserListSessionId[i]);
