@@ -128,6 +128,24 @@ namespace Tests.webserver
         }
 
         [Fact]
+        public void AUserChangesItsPasswordAndAnIdleSessionStaysAliveAMinute()
+        {
+            int port;
+            string dir = Site(out port), auth = "/cgi-bin/authentication.cgi?rq=";
+            Func<string, string> login = q => "Cookie: mcxauth=" + Regex.Match(Http(port, auth + "0x0001&" + q), "mcxauth=([0-9]+)").Groups[1].Value + "\r\n";
+            using (var g = new Gdb("-startedbysim", dir))
+            {
+                string admin = login("user=admin&pwd=admin");
+                Http(port, auth + "0x0004&user0=admin&pwd0=secret&level0=3&action0=0", admin);
+                Assert.Single(Regex.Matches(File.ReadAllText(Path.Combine(dir, "CALTATRAWeb", "config", "authentication.xml")), "<Name>admin</Name>"));
+                Assert.Contains("<level>-1</level>", Http(port, auth + "0x0001&user=admin&pwd=admin"));
+                Assert.Contains("<level>3</level>", Http(port, auth + "0x0002", login("user=admin&pwd=secret")));
+                Thread.Sleep(45000);    // idle, within the 90 s a session lives unused
+                Assert.Contains("<level>3</level>", Http(port, auth + "0x0002", admin));
+            }
+        }
+
+        [Fact]
         public void StartsOnlyWithAuthenticationAndRefusesPathsOutsideItsFolder()
         {
             int port;
