@@ -27,7 +27,7 @@ namespace NVMDebugger {
 				if (ri.File == "/cgi-bin/mcxweblog.cgi") {
 					LogActive = true;
 					for (; !ServerCloseReq && ri.sk.Connected; Thread.Sleep(100)) {
-						lock (Log) {
+						lock (logWriteLock) {
 							if (Log.Length > 0) {
 								ri.sk.Send(Encoding.UTF8.GetBytes(Log));
 								Log = "";
