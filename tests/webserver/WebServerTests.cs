@@ -84,6 +84,7 @@ namespace Tests.webserver
                 Assert.Contains("<addr>0x01101700</addr><val>1000</val><err>0</err>", vals);
                 string his = Http(port, "/cgi-bin/hisdata.cgi?startt=0&endt=10&speriod=5&nsamples=9&addr0=0x00550005&addr1=0x01101700");
                 Assert.Equal(3, Regex.Matches(his, "<samples>\n<value>42</value><value>1000</value>").Count);
+                Assert.Equal(2, Regex.Matches(Http(port, "/cgi-bin/hisdata.cgi?startt=0&endt=1&speriod=1&nsamples=65537&addr0=0x00550005"), "<samples>").Count);
                 Assert.Equal(2, Regex.Matches(Http(port, "/cgi-bin/eldata.cgi?StartT=0&EndT=600&MaxEvents=2"), "<event>").Count);
 
                 Assert.Contains("<err>0</err>", Http(port, "/cgi-bin/writefile.cgi", "", "file", "/notes.txt", "data", "hello"));
