@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -62,6 +63,25 @@ namespace Tests.portconnector
                 byte[] answer = null;
                 App.Until(() => (answer = Modbus.Read(can, 14)).Take(4).SequenceEqual(new byte[] { 0, 0, 0x82, 0x81 }));
                 Assert.Equal(new byte[] { 1, 8, 0x43, 0x20, 0x10, 0x84, 0xE9, 3, 0, 0 }, answer.Skip(4));
+            }
+        }
+
+        [Fact]
+        public void CanToComTakesFramesThatComeInPieces()
+        {
+            using (var p = new Proc())
+            {
+                var can = p.Pty("can");
+                p.Config("<Can2ComPort>" + Path.Combine(p.Dir, "can") + "</Can2ComPort>");
+                p.Start("-start");
+                Modbus.Read(can, 14, 20000);
+                // two SDO reads from node 5, the second cut after its seventh byte
+                byte[] read = { 0, 0, 0x40, 0x85, 1, 8, 0x40, 0x20, 0x10, 0x84, 0, 0, 0, 0 };
+                can.Write(read.Concat(read.Take(7)).ToArray(), 0, 21);
+                Thread.Sleep(500);
+                can.Write(read, 7, 7);
+                int answers = 0;
+                App.Until(() => (answers += Modbus.Read(can, 14).Take(4).SequenceEqual(new byte[] { 0, 0, 0x82, 0x81 }) ? 1 : 0) == 2);
             }
         }
 

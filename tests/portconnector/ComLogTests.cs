@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -56,6 +57,25 @@ namespace Tests.portconnector
                 log.Invoke(new Action(() => App.Call(log, "picHelpCom_Click", null, EventArgs.Empty)));
                 Form help = App.WaitForm("HelpForm");
                 Assert.Contains("$mb <ident> 0x06 <addr> <val1>", help.Invoke(new Func<string>(() => help.Controls[0].Text)) as string);
+            }
+        }
+
+        [Fact]
+        public void ALongTextCommandReachesTheTelnetClientWhole()
+        {
+            using (var app = new App())
+            {
+                app.Ui(() => ((Button)App.Get(app.Main, "btnStart")).PerformClick());
+                using (var s = Modbus.Telnet())
+                {
+                    Modbus.Exchange(s, Modbus.Frame(1, 3, 0, 20, 0, 1), 7);   // the client is served
+                    app.Menu("mnuComLog");
+                    Form log = App.WaitForm("TComLog");
+                    var box = (ComboBox)App.Get(log, "txtSendCom");
+                    string text = new string('a', 300);
+                    log.Invoke(new Action(() => { box.Text = text; App.Call(log, "txtSendCom_KeyPress", box, new KeyPressEventArgs('\r')); }));
+                    Assert.Equal(Encoding.ASCII.GetBytes(text + "\r\n"), Modbus.Read(s, 302));
+                }
             }
         }
     }
