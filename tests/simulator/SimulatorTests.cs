@@ -93,6 +93,22 @@ namespace Tests.simulator
         }
 
         [Fact]
+        public void TheLauncherPassesAPathWithASpaceWhole()
+        {
+            string parent = Run.NewDir(), dir = Gdb.App(Path.Combine(parent, "my apps"));
+            Task<string> output;
+            Process p = Launch(parent, out output, "\"" + Path.Combine(dir, "app.pk") + "\" \"--cd=" + dir + "\"");
+            try
+            {
+                WaitActive(dir, "1");     // the simulator went to that folder
+            }
+            finally
+            {
+                End(p, dir);
+            }
+        }
+
+        [Fact]
         public void KeysAndInputsOfTheWindowReachTheLibraryWhoseOutputsAndDisplayItShowsAndKeepsForItsNextStart()
         {
             string dir = Gdb.App(Run.NewDir());
