@@ -160,8 +160,7 @@ namespace AllaNex
       }
       public virtual bool InvokeLoadBin(string binFileName)
       {
-         bool bRetVal = LoadBin(binFileName) == 0;
-         return bRetVal;
+         return LoadBin(binFileName) == 0;
       }
       public virtual void InvokeSetLog(string LogFile, short DetailLevel)
       {
@@ -184,18 +183,11 @@ namespace AllaNex
 
       public virtual bool InvokeSetBreakpoint(int index, int Task, long romAddress)
       {
-         bool bRetVal = false;
-         int iRetVal = SetBreakpoint(index, Task, (int)romAddress);
-         if (iRetVal == 0)
-            bRetVal = true;
-         else
-            bRetVal = false;
-         return bRetVal;
+         return SetBreakpoint(index, Task, (int)romAddress) == 0;
       }
       public virtual int InvokeGetMaxBreakpoints()
       {
-         int retVal = GetMaxBreakpoints();
-         return retVal;
+         return GetMaxBreakpoints();
       }
       public virtual bool InvokeClearAllBreakpoints()
       {
@@ -205,60 +197,33 @@ namespace AllaNex
 
       public virtual AppStatusEvent InvokeGetAppStatus()
       {
-         AppStatusEvent retVal = (AppStatusEvent)GetAppStatus();
-         return retVal;
+         return (AppStatusEvent)GetAppStatus();
       }
       public virtual int InvokeGetAppPC()
       {
-         int appPC = GetAppPC();
-         return appPC;
+         return GetAppPC();
       }
 
       public virtual bool InvokeReadMemory(MemoryType memType, int address, int len, [Out] byte[] retBuff)
       {
-         bool retVal;
-         int iRetVal = ReadMemory((int)memType, address, len, retBuff);
-         if(iRetVal != 0)
-            retVal = true;
-         else
-            retVal = false;
-         return retVal;
+         return ReadMemory((int)memType, address, len, retBuff) != 0;
       }
       public virtual bool InvokeWriteMemory(MemoryType memType, int address, int len, byte[] writeBuff)
       {
-         bool retVal = false;
-         int iRetVal = WriteMemory((int)memType, address, len, writeBuff);
-         if (iRetVal != 0)
-            retVal = false;
-         else
-            retVal = true;
-         return retVal;
+         return WriteMemory((int)memType, address, len, writeBuff) == 0;
       }
       public virtual bool InvokeRun(RunMode runMode, int romAddress, int len)
       {
-         bool retVal;
-         int iRetVal = Run((int)runMode, romAddress, len);
-         if (iRetVal != 0)
-            retVal = true;
-         else
-            retVal = false;
-         return retVal;
+         return Run((int)runMode, romAddress, len) != 0;
       }
 
       public virtual bool InvokeSetWatchpoint(int index, int Task, int memType, int address, int len)
       {
-         bool retVal;
-         int iRetVal = SetWatchpoint(index, Task, (int) memType, address, len);
-         if (iRetVal != 0)
-            retVal = true;
-         else
-            retVal = false;
-         return retVal;
+         return SetWatchpoint(index, Task, memType, address, len) != 0;
       }
       public virtual int InvokeGetMaxWatchpoints()
       {
-         int retVal = GetMaxWatchpoints();
-         return retVal;
+         return GetMaxWatchpoints();
       }
       public virtual bool InvokeClearAllWatchpoints()
       {
@@ -269,8 +234,7 @@ namespace AllaNex
       {
          pc = new int[100];
          sf = new int[100];
-         int retVal = GetBacktrace(pc.Length, pc, sf);
-         return retVal;
+         return GetBacktrace(pc.Length, pc, sf);
       }
       public virtual bool InvokeReadBacktraceStack(MemoryType memType, int address, int len, [Out] byte[] retBuff, [Out] int sp0)
       {
@@ -279,13 +243,7 @@ namespace AllaNex
               return ReadBacktraceStack((int) memType, address, len, retBuff, sp0) != 0;
           }
           // sp0 == -1
-          int iRetVal = ReadMemory((int)memType, address, len, retBuff);
-            bool retVal;
-            if (iRetVal != 0)
-                retVal = true;
-            else
-                retVal = false;
-            return retVal;
+          return ReadMemory((int)memType, address, len, retBuff) != 0;
       }
 
       public virtual int InvokeGetNodeID()
