@@ -89,8 +89,7 @@ namespace GarneTra
       }
       public override bool InvokeSetBreakpoint(int index, int Task, long romAddress)
       {
-         int iRetVal = SendDebugCommand(DebugCommand.DBG_SETBRKPT, (int)romAddress, (byte)index, (byte)Task);
-         return (iRetVal == 0);
+         return SendDebugCommand(DebugCommand.DBG_SETBRKPT, (int)romAddress, (byte)index, (byte)Task) == 0;
 
       }
       public override int InvokeGetMaxBreakpoints()
@@ -123,7 +122,7 @@ namespace GarneTra
          lock (typeof(RemoteDebuggerInterface))
          {
          for (; i < len ; i += 4) {
-            val = SendDebugCommand(DebugCommand.DBG_READMEM4, memType, (int)address + i, 4, 0);
+            val = SendDebugCommand(DebugCommand.DBG_READMEM4, memType, address + i, 4, 0);
             retBuff[i] = (byte) val;
             if (i+1 < len)
                retBuff[i+1] = (byte) (val >> 8);
@@ -140,7 +139,7 @@ namespace GarneTra
          lock (typeof(RemoteDebuggerInterface))
          {
          for (int i = 0; i < len; i++)
-            SendDebugCommand(DebugCommand.DBG_WRITEMEM1, memType, (int)address + i, writeBuff[i], (byte)memType);
+            SendDebugCommand(DebugCommand.DBG_WRITEMEM1, memType, address + i, writeBuff[i], (byte)memType);
          return CommError;
          }
       }
@@ -154,8 +153,7 @@ namespace GarneTra
 
       public override bool InvokeSetWatchpoint(int index, int Task, int memType, int address, int len)
       {
-         bool retVal = false;
-         return retVal;
+         return false;
       }
       public override int InvokeGetMaxWatchpoints()
       {
@@ -197,7 +195,7 @@ namespace GarneTra
          {
             byte[] buff = new byte[8];
             buff[0] = (byte)cmd;
-            buff[1] = (byte)iParam3;
+            buff[1] = iParam3;
             buff[2] = (byte)(iParam2 >> 8);
             buff[3] = (byte)(iParam2);
             buff[4] = (byte)(iParam1 >> 24);
