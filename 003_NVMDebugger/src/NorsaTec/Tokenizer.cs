@@ -361,8 +361,7 @@ namespace NorsaTec
 
         public void AddParseError(int severity, string msg)
         {
-            TParseError newerror = new TParseError(CurrFile, CurrLine, CurrColumn, severity, msg);
-            ParseErrors.Add(newerror);
+            ParseErrors.Add(new TParseError(CurrFile, CurrLine, CurrColumn, severity, msg));
         }
     }
 
@@ -558,8 +557,7 @@ namespace NorsaTec
                 {
                     string MultiSymbolChars = "    .   ++  --  $   [   !   ~   -   +   *   /   %   >=  <=  ==  >   <   !=  &   |   ^   &&  ||  =   +=  -=  *=  /=  %=  ^=  <<  >>  ";
                     string Search = " " + c + nc + " ";
-                    int xc = MultiSymbolChars.IndexOf(Search);
-                    if (xc >= 0) p++;
+                    if (MultiSymbolChars.IndexOf(Search) >= 0) p++;
                 }
             }
             if (p > this.Source.Length)
@@ -581,17 +579,14 @@ namespace NorsaTec
         {
             if ((c >= 'a') && (c <= 'z'))
             {
-                return (char)((int)(c) - 97 + 65);
+                return (char)(c - 97 + 65);
             }
             else return c;
         }
 
         private bool isHexDigit(char c)
         {
-            if ((c >= '0') && (c <= '9') || (Uppercase(c) >= 'A') && (Uppercase(c) <= 'F'))
-                return true;
-            else
-                return false;
+            return (c >= '0') && (c <= '9') || (Uppercase(c) >= 'A') && (Uppercase(c) <= 'F');
         }
     }
 }
