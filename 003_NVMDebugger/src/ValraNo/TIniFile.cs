@@ -83,7 +83,7 @@ namespace ValraNo
         }
         public int GetINIInt(string Section, string Key, int Default)
         {
-            return (int)GetINILong(Section, Key, (long)Default);
+            return (int)GetINILong(Section, Key, Default);
         }
 
         public void SetINIBool(string Section, string Key, bool Value)
