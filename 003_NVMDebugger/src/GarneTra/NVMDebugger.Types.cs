@@ -125,8 +125,7 @@ namespace GarneTra
 
             public override string ToString()
             {
-                string result = "name=\"" + varObjectName + "\",numchild=\"" + numChilds + "\",type=\"" + type + "\"";
-                return result;
+                return "name=\"" + varObjectName + "\",numchild=\"" + numChilds + "\",type=\"" + type + "\"";
             }
 
             public string getInfoExpressionString(string argument)

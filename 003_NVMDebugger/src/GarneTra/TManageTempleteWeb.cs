@@ -26,7 +26,7 @@ namespace GarneTra
                     break;
                 // invio di variables list filtrata  
                 case TypeOfSelection.authentication:
-                    int tmpVal = ReadFileTempWeb(filename);
+                    ReadFileTempWeb(filename);
                     if (tempWeb == null)
                         return null;
                     accessTempWeb = new Template();
@@ -72,7 +72,7 @@ namespace GarneTra
        public int getAccessLevel(string ssID, TWebAuthentication TMyWebAuth)
         {
             int i, iiLevel;
-            int sLevel = (int)-1;
+            int sLevel = -1;
 
             for (i = 0; i < TMyWebAuth.UserListSessionId.Count; i++)
             {
