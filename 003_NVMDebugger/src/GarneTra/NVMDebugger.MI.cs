@@ -215,8 +215,8 @@ namespace GarneTra
                 commandExecutionOutput = new string[1] { gdbmi_token + "^done,status=noneditable" };
             else if (LastGDBMICommand == "-stack-info-depth")
             {
-                int tmp = commandExecutionOutput.Length;
-                commandExecutionOutput = new string[1] { gdbmi_token + "^done,depth=\"" + tmp + "\"" };
+                int depth = commandExecutionOutput.Length;
+                commandExecutionOutput = new string[1] { gdbmi_token + "^done,depth=\"" + depth + "\"" };
             }
             else if (LastGDBMICommand == "-stack-list-frames")
                 commandExecutionOutput = convertStackFramesToFramesOutput(commandExecutionOutput, gdbmi_token);
@@ -224,8 +224,8 @@ namespace GarneTra
                 commandExecutionOutput = convertStackFramesToArgumentsOutput(commandExecutionOutput, gdbmi_token);
             else if (LastGDBMICommand == "-stack-list-locals")
             {
-                string tmp = getLocalVarsFromFrame(currentStackFramenumber);
-                commandExecutionOutput = new string[1] { gdbmi_token + "^done,locals=[" + tmp + "]" };
+                string locals = getLocalVarsFromFrame(currentStackFramenumber);
+                commandExecutionOutput = new string[1] { gdbmi_token + "^done,locals=[" + locals + "]" };
             }
             else if (LastGDBMICommand == "-var-create")
                 commandExecutionOutput = new string[1] { gdbmi_token + "^done," + lastVarObject.ToString() };
@@ -251,15 +251,15 @@ namespace GarneTra
                 commandExecutionOutput = new string[1] { gdbmi_token + "^done,register-names=[]" };
             else if (LastGDBMICommand == "-var-list-children")
             {
-                string tmp;
+                string children;
                 evaluateVarObject(lastVarObject);
-                tmp = lastVarObject.getVarListChildrenString(LastGDBMIArgumentsArray[0]);
-                commandExecutionOutput = new string[1] { gdbmi_token + "^done," + tmp };
+                children = lastVarObject.getVarListChildrenString(LastGDBMIArgumentsArray[0]);
+                commandExecutionOutput = new string[1] { gdbmi_token + "^done," + children };
             }
             else if (LastGDBMICommand == "-var-info-expression")
             {
-                string tmp = lastVarObject.getInfoExpressionString(LastGDBMIArgumentsArray[0]);
-                commandExecutionOutput = new string[1] { gdbmi_token + "^done," + tmp };
+                string expression = lastVarObject.getInfoExpressionString(LastGDBMIArgumentsArray[0]);
+                commandExecutionOutput = new string[1] { gdbmi_token + "^done," + expression };
             }
             else if ((commandExecutionOutput == null) || (commandExecutionOutput[0] == null))
                 commandExecutionOutput = new string[1] { gdbmi_token + "^done" };
