@@ -1172,15 +1172,15 @@ namespace GarneTra
                 case SetCommandType.SetVariableValue:
                     setCommandParameters[0] = "";
                     string outputs = "";
-                    foreach (string zzTemp in setCommandParameters)
+                    foreach (string parameter in setCommandParameters)
                     {
-                        outputs += zzTemp + " ";
+                        outputs += parameter + " ";
                     }
 
                     setCommandOutput = new string[1];
-                    string z = (string)setCommandParameters[1];
-                    z = z.Replace(".[", "[");
-                    setCommandOutput[0] = EvaluateExpr(z + "=" + setCommandParameters[2], m_dllInterface.InvokeGetAppPC(), PrintValueDisplayMode.SetValue);
+                    string varName = (string)setCommandParameters[1];
+                    varName = varName.Replace(".[", "[");
+                    setCommandOutput[0] = EvaluateExpr(varName + "=" + setCommandParameters[2], m_dllInterface.InvokeGetAppPC(), PrintValueDisplayMode.SetValue);
 
                     break;
 
