@@ -142,8 +142,7 @@ namespace GarneTra
                     {
                         string[] args2 = (lastArg.Substring(pos + 1)).Split(' ');
                         commandLineArguments[commandLineArguments.Length - 1] = lastArg.Substring(0, pos);
-                        string[] arg3 = (string[])Utils.ArrayMerge(commandLineArguments, args2);
-                        commandLineArguments = arg3;
+                        commandLineArguments = (string[])Utils.ArrayMerge(commandLineArguments, args2);
                     }
                 }
 
