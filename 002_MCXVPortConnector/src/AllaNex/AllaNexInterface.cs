@@ -106,8 +106,7 @@ namespace AllaNex {
         }
         public virtual bool InvokeLoadBin(string binFileName)
         {
-            bool iFlag = ((LoadBin(binFileName) == 0) ? true : false);
-            return iFlag;
+            return LoadBin(binFileName) == 0;
         }
         public virtual void InvokeSetLog(string LogFile, Int16 DetailLevel)
         {
@@ -129,18 +128,11 @@ namespace AllaNex {
         }
         public virtual bool InvokeSetBreakpoint(int index, int Task, Int64 romAddress)
         {
-            bool iRet;
-            int iFlag = SetBreakpoint(index, Task, (int)romAddress);
-            if (iFlag == 0)
-                iRet = true;
-            else
-                iRet = false;
-            return iRet;
+            return SetBreakpoint(index, Task, (int)romAddress) == 0;
         }
         public virtual int InvokeGetMaxBreakpoints()
         {
-            int iNumBreakpoints = GetMaxBreakpoints();
-            return iNumBreakpoints;
+            return GetMaxBreakpoints();
         }
         public virtual bool InvokeClearAllBreakpoints()
         {
@@ -149,34 +141,19 @@ namespace AllaNex {
         }
         public virtual AppStatusEvent InvokeGetAppStatus()
         {
-            AppStatusEvent appStatus;
-            appStatus = (AppStatusEvent)GetAppStatus();
-            return appStatus;
+            return (AppStatusEvent)GetAppStatus();
         }
         public virtual int InvokeGetAppPC()
         {
-            int iAppPC = GetAppPC();
-            return iAppPC;
+            return GetAppPC();
         }
         public virtual bool InvokeReadMemory(MemoryType memType, int address, int len, [Out] byte[] retBuff)
         {
-            bool iFlag;
-            int iRet = ReadMemory((int)memType, address, len, retBuff);
-            if (iRet != 0)
-                iFlag = true;
-            else
-                iFlag = false;
-            return iFlag;
+            return ReadMemory((int)memType, address, len, retBuff) != 0;
         }
         public virtual bool InvokeWriteMemory(MemoryType memType, int address, int len, byte[] writeBuff)
         {
-            bool iRet = false;
-            int iFlag = WriteMemory((int)memType, address, len, writeBuff);
-            if (iFlag != 0)
-                iRet = false;
-            else
-                iRet = true;
-            return iRet; ;
+            return WriteMemory((int)memType, address, len, writeBuff) == 0;
         }
         /// <summary>
         /// for CTL and BL and Runs until AppEvent 
@@ -185,18 +162,15 @@ namespace AllaNex {
         /// <param name="romAddress">PC value for BL live register value for CTL but is applicable for SRB</param>
         public virtual bool InvokeRun(RunMode runMode, int romAddress, int len)
         {
-            bool iFlag = ((Run((int)runMode, romAddress, len) == 0) ? false : true);
-            return iFlag;
+            return Run((int)runMode, romAddress, len) != 0;
         }
         public virtual bool InvokeSetWatchpoint(int index, int Task, int memType, int address, int len)
         {
-            bool iRet = ((SetWatchpoint(index, Task, memType, address, len) == 0) ? false : true);
-            return iRet;
+            return SetWatchpoint(index, Task, memType, address, len) != 0;
         }
         public virtual int InvokeGetMaxWatchpoints()
         {
-            int iNumBreakpoints = GetMaxWatchpoints();
-            return iNumBreakpoints;
+            return GetMaxWatchpoints();
         }
         public virtual bool InvokeClearAllWatchpoints()
         {
@@ -207,21 +181,17 @@ namespace AllaNex {
         {
             pc = new int[100];
             sf = new int[100];
-            int iRet;
-            iRet = GetBacktrace(pc.Length, pc, sf);
-            return iRet;
+            return GetBacktrace(pc.Length, pc, sf);
         }
         public virtual bool InvokeReadBacktraceStack(MemoryType memType, int address, int len, [Out] byte[] retBuff, [Out] int sp0)
         {
             if (sp0 == -1)
             {
-                bool iFlag = (ReadMemory((int)memType, address, len, retBuff) == 0) ? false : true;
-                return iFlag;
+                return ReadMemory((int)memType, address, len, retBuff) != 0;
             }
             else
             {
-                bool iFlag = (ReadBacktraceStack((int)memType, address, len, retBuff, sp0) == 0) ? false : true;
-                return iFlag;
+                return ReadBacktraceStack((int)memType, address, len, retBuff, sp0) != 0;
             }
         }
         public int UpdateAppStatus(int ThreadID, AppStatusEvent appEvent)
