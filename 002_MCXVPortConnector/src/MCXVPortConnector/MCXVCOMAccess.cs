@@ -251,11 +251,11 @@ namespace MCXVPortConnector
                     {
                         {
                             uint cobid;
-                            byte rtr, len;
-                            int rx = AllaNex.AllaNexInterface.ReadFromVCAN(out cobid, out rtr, out len, tmpdata);
+                            byte ext, len;
+                            int rx = AllaNex.AllaNexInterface.ReadFromVCAN(out cobid, out ext, out len, tmpdata);
                             if (rx > 0)
                             {
-                                CanWrite2(1, cobid, rtr != 0, len, tmpdata);
+                                CanWrite2(1, cobid, ext != 0, len, tmpdata);
                                 bNothingToSleep = false;
                             }
                         }
