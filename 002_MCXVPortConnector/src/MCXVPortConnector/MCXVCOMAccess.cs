@@ -432,18 +432,18 @@ namespace MCXVPortConnector
                 return false;
             if (!IsAlive(TargetNode) || IsAlive(NewNodeID))   // device must be parked and new node must not be used
                 return false;
-            UInt32[] Res1038 = new UInt32[4];
+            UInt32[] Res1018 = new UInt32[4];
             for (int i = 0; i < 4; i++)
             {
-                if (!MyK.ReadVar((byte)TargetNode, 0x1018, (byte)(i + 1), ref Res1038[i]))
+                if (!MyK.ReadVar((byte)TargetNode, 0x1018, (byte)(i + 1), ref Res1018[i]))
                     return false;
             }
-            if (Res1038[0] == 0x100008d && Res1038[1] == 0x2000 && Res1038[2] == 0)
-                Res1038[2] = 0x00000001;
+            if (Res1018[0] == 0x100008d && Res1018[1] == 0x2000 && Res1018[2] == 0)
+                Res1018[2] = 0x00000001;
 
             for (int i = 0; i < 4; i++)
             {
-                UInt32 en = Res1038[i];
+                UInt32 en = Res1018[i];
                 CanWrite(0x7e5, new byte[] { (byte)(0x40 | i), (byte)(en), (byte)(en >> 8), (byte)(en >> 16), (byte)(en >> 24), 0, 0, 0, }, false);
                 System.Threading.Thread.Sleep(100);
             }
