@@ -34,7 +34,7 @@ namespace nvmfontc
             bool list_files = false;
             int parameter_mode = ModeDefault;
             string font_options_file = "";
-            string march_list = "";
+            string dir_prefix = "";
             bool save_updated_file = false;
 
             List<string> req_march = new List<string>();
@@ -167,7 +167,7 @@ namespace nvmfontc
                         CreateDefines = true;
                         break;
                     case "-p":
-                        march_list = GetStringOption(args, iArg++);
+                        dir_prefix = GetStringOption(args, iArg++);
                         break;
                     default:
                         if (args[iArg - 1].StartsWith("-march="))
@@ -425,7 +425,7 @@ namespace nvmfontc
                     {
                         compiler_image.DefinesFile = new System.IO.FileInfo(output_file_name).DirectoryName + "\\AGF_resources.c";
                     }
-                    compiler_image.DirPrefix = march_list;
+                    compiler_image.DirPrefix = dir_prefix;
                     compiler_image.Compile(input_file_name, output_file_name);
                 }
                 else if (parameter_mode == ModeDescriptor)
