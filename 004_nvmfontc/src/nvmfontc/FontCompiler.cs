@@ -210,8 +210,8 @@ namespace nvmfontc
 		private int ReadFontFromFontFile(out Byte[] fontbin, string FontFileName, int FontIdx) 
 		{
 			Byte[] DefsBin;
-			int chridx;
-			int fontidx, numchars;
+			int fontpos;
+			int fontlen, numfonts;
 			
             FileStream stFile;
             BinaryReader brReader;
@@ -231,23 +231,23 @@ namespace nvmfontc
 			}
 
 			// Calculate how many fonts are in this file, then which one we're looking for..
-			numchars =  (DefsBin[4]<<8) + DefsBin[5];
-			if ((FontIdx >= numchars) || (FontIdx < 0) ) {
+			numfonts =  (DefsBin[4]<<8) + DefsBin[5];
+			if ((FontIdx >= numfonts) || (FontIdx < 0) ) {
 				fontbin = new Byte[0];
 				return -1;
 			}
 
 			// Calculate the location of the wanted font..
-			chridx = (DefsBin[6 + FontIdx*2]<<8) + DefsBin[7 + FontIdx*2];
+			fontpos = (DefsBin[6 + FontIdx*2]<<8) + DefsBin[7 + FontIdx*2];
 
 			//Calculate the size of the font structure
-			int Xsize = DefsBin[chridx];
-			int Ysize = DefsBin[chridx+1];
+			int Xsize = DefsBin[fontpos];
+			int Ysize = DefsBin[fontpos+1];
             int XYsize = Xsize * ((Ysize + 7) / 8);
-			fontidx = XYsize * (DefsBin[chridx + 3] - DefsBin[chridx + 2] + 1) + 4;	// Each Char = SizeX * ((SizeY+7)/8)
+			fontlen = XYsize * (DefsBin[fontpos + 3] - DefsBin[fontpos + 2] + 1) + 4;	// Each Char = SizeX * ((SizeY+7)/8)
 			
-			fontbin = new Byte[fontidx];
-			Array.Copy(DefsBin, chridx, fontbin, 0, fontidx);
+			fontbin = new Byte[fontlen];
+			Array.Copy(DefsBin, fontpos, fontbin, 0, fontlen);
 		
 			return 1;
 		}
