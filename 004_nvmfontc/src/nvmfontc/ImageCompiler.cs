@@ -54,7 +54,7 @@ namespace nvmfontc
 							TImageInfo im = new TImageInfo();
 							
 							im.id		= int.Parse(XMLTools.CNull(rx.GetAttribute("id"), "-1"));
-							im.negative = (int.Parse(XMLTools.CNull(rx.GetAttribute("negative"), "0")) == 0)? false:true;
+							im.negative = int.Parse(XMLTools.CNull(rx.GetAttribute("negative"), "0")) != 0;
 							im.src    = DirPrefix + XMLTools.CNull(rx.GetAttribute("src"), "");
 							im.SourceLine = rx.LineNumber;
 							
@@ -270,7 +270,7 @@ namespace nvmfontc
 			for( x=0; x < bmp.Size.Width; x++ )
 			{
 				j = (bmp.GetPixel( x, y).ToArgb() & 0x00ffffff);
-				b = ( j == 0x00ffffff ) ? true : false;
+				b = ( j == 0x00ffffff );
 			
 				if( neg ) {
 					b =  !b;

@@ -10,8 +10,7 @@ namespace nvmfontc
             int n = cPath.LastIndexOf(cDelimiter, cPath.Length - 2, cPath.Length - 1);
             if (n >= 0)
             {
-                string sss = cPath.Substring(0, n + 1);
-                return sss;
+                return cPath.Substring(0, n + 1);
             }
 
             return "";
