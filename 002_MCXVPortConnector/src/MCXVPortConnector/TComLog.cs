@@ -1212,12 +1212,12 @@ namespace MCXVPortConnector
 						int ObjectCount = 1;
 						// Response time in milliseconds between the two timestamps; merged chunks
 						// keep the time of their first chunk.
-						double dif1 = (p.Time - PendingRequestP.Time).TotalMilliseconds / ObjectCount;
-						ModbusDevice.TotalReadResponseTime += dif1;
-						if (ModbusDevice.MaxReadResponseTime < dif1)
-							ModbusDevice.MaxReadResponseTime = dif1;
-						if (TotalComDevice.MaxReadResponseTime < dif1)
-							TotalComDevice.MaxReadResponseTime = dif1;
+						double ResponseTime = (p.Time - PendingRequestP.Time).TotalMilliseconds / ObjectCount;
+						ModbusDevice.TotalReadResponseTime += ResponseTime;
+						if (ModbusDevice.MaxReadResponseTime < ResponseTime)
+							ModbusDevice.MaxReadResponseTime = ResponseTime;
+						if (TotalComDevice.MaxReadResponseTime < ResponseTime)
+							TotalComDevice.MaxReadResponseTime = ResponseTime;
 					}
 					else if (PendingRequestP.PacketType == TComPacket.PacketTypeEnum.WriteBroadcastRequest)
 					{
@@ -1228,12 +1228,12 @@ namespace MCXVPortConnector
 					else if (PendingRequestP.PacketType == TComPacket.PacketTypeEnum.WriteRequest)
 					{
 						int ObjectCount = 1;
-						double dif2 = (p.Time - PendingRequestP.Time).TotalMilliseconds / ObjectCount;
-						ModbusDevice.TotalWriteResponseTime += dif2;
-						if (ModbusDevice.MaxWriteResponseTime < dif2)
-							ModbusDevice.MaxWriteResponseTime = dif2;
-						if (TotalComDevice.MaxWriteResponseTime < dif2)
-							TotalComDevice.MaxWriteResponseTime = dif2;
+						double ResponseTime = (p.Time - PendingRequestP.Time).TotalMilliseconds / ObjectCount;
+						ModbusDevice.TotalWriteResponseTime += ResponseTime;
+						if (ModbusDevice.MaxWriteResponseTime < ResponseTime)
+							ModbusDevice.MaxWriteResponseTime = ResponseTime;
+						if (TotalComDevice.MaxWriteResponseTime < ResponseTime)
+							TotalComDevice.MaxWriteResponseTime = ResponseTime;
 					}
 				}
 			}
