@@ -123,24 +123,24 @@ namespace WebServer
     public void StopListening()
     {
       const int waittime = 2000; // 2s
-      bool rage = false;
+      bool anyAlive = false;
 
       LogWriteLine("Stopping web server...");
       if (thServer == null) return;
 
       ServerCloseReq = true;
       thServer.Join(waittime);
-      if (thServer.IsAlive) rage = true;
+      if (thServer.IsAlive) anyAlive = true;
       thServer.Abort();
       lock (thConnections)
       {
         foreach(Thread th in thConnections)
         {
-          if (th.IsAlive) rage = true;
+          if (th.IsAlive) anyAlive = true;
           th.Abort();
         }
       }
-      if (rage) Thread.Sleep(waittime); // wait until all connections are closed
+      if (anyAlive) Thread.Sleep(waittime); // wait until all connections are closed
       thServer = null;
       lock (thConnections) thConnections.Clear();
     }
