@@ -270,10 +270,10 @@ namespace WebServer
         cRawData += sBuff;
 
         post_data_start = cRawData.IndexOf("\n\n");
-        int x = cRawData.IndexOf("\r\n\r\n");
-        if (post_data_start < 0 || (x >= 0 && x < post_data_start))
+        int crlfHeaderEnd = cRawData.IndexOf("\r\n\r\n");
+        if (post_data_start < 0 || (crlfHeaderEnd >= 0 && crlfHeaderEnd < post_data_start))
         {
-          post_data_start = x;
+          post_data_start = crlfHeaderEnd;
           if (post_data_start >= 0) post_data_start += 4;
         }
         else
