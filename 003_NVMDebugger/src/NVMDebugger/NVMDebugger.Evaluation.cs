@@ -251,7 +251,7 @@ namespace NVMDebugger
 				byte[] Data;
 				int tmp, i;
 				float f;
-				byte[] tmp2;
+				byte[] floatBytes;
 				int StringLength, StringLengthMax;
 				System.Text.ASCIIEncoding ascii;
 				string tmpstr;
@@ -337,10 +337,10 @@ namespace NVMDebugger
 						else if ((VarInfo.ByteSize == 4) && (VarInfo.TypeName == "float"))
 						{
 							float tmpf = (float)(veldadex.TExprEval.GetDouble(parlst[1]));
-							tmp2 = BitConverter.GetBytes(tmpf);
+							floatBytes = BitConverter.GetBytes(tmpf);
 							for (i = VarInfo.ByteSize - 1; i >= 0; i--)
 							{
-								Data[i] = tmp2[3 - i];
+								Data[i] = floatBytes[3 - i];
 							}
 							dbg.m_dllInterface.InvokeWriteMemory(VarInfo.MemType,
 												VarInfo.Address, VarInfo.ByteSize, Data);
@@ -489,14 +489,14 @@ namespace NVMDebugger
 				{
 					this.TranslateToStandardType(ref parlst[1]);
 					f = (float)veldadex.TExprEval.GetDouble(parlst[1]);
-					tmp2 = BitConverter.GetBytes(f);
-					ret = BitConverter.ToInt32(tmp2, 0);
+					floatBytes = BitConverter.GetBytes(f);
+					ret = BitConverter.ToInt32(floatBytes, 0);
 				}
 				else if ((cMeth == "FloatUnpack"))
 				{
 					this.TranslateToStandardType(ref parlst[1]);
-					tmp2 = BitConverter.GetBytes(veldadex.TExprEval.GetInt(parlst[1]));
-					ret = BitConverter.ToSingle(tmp2, 0);
+					floatBytes = BitConverter.GetBytes(veldadex.TExprEval.GetInt(parlst[1]));
+					ret = BitConverter.ToSingle(floatBytes, 0);
 				}
 				else if ((cMeth == "IntegerToFloat"))
 				{
@@ -547,7 +547,7 @@ namespace NVMDebugger
 					byte[] Data;
 					int value, i;
 					float f;
-					byte[] tmp2;
+					byte[] floatBytes;
 					int StringLength, StringLengthMax;
 					System.Text.ASCIIEncoding ascii;
 					string tmpstr;
@@ -599,10 +599,10 @@ namespace NVMDebugger
 							Data = new byte[VarInfo.ByteSize];
 							dbg.m_dllInterface.InvokeReadBacktraceStack(VarInfo.MemType,
 											VarInfo.Address, VarInfo.ByteSize, Data, this.StackFrame);
-							tmp2 = new byte[4];
+							floatBytes = new byte[4];
 							for (i = 0; i < VarInfo.ByteSize; i++)
-								tmp2[i] = Data[3 - i];
-							f = BitConverter.ToSingle(tmp2, 0);
+								floatBytes[i] = Data[3 - i];
+							f = BitConverter.ToSingle(floatBytes, 0);
 							o = f;
 						}
 						else if (VarInfo.TypeName == "bit")
