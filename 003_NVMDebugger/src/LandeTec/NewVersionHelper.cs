@@ -259,8 +259,7 @@ public class TNewWebVersionHelper
   private int GetNDays()
   {
     // The integer part of an OLE Automation date is a whole-day count from a fixed epoch.
-    double x = DateTime.Now.ToOADate();
-    return (int)x;
+    return (int)DateTime.Now.ToOADate();
   }
 };
 

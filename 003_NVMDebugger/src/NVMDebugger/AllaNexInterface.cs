@@ -453,8 +453,7 @@ namespace NVMDebugger
             }
             else
             {
-                int x = ReadBacktraceStack((int)memType, (int)address, (int)len, retBuff, (int)sp0);
-                ret = x != 0;
+                ret = ReadBacktraceStack((int)memType, (int)address, (int)len, retBuff, (int)sp0) != 0;
             }
             return (ret);
         }
