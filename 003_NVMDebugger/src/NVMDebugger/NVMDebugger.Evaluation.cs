@@ -139,10 +139,10 @@ namespace NVMDebugger
                     {
                         GlobalProperties.WriteToSoftwareLogFile("Command is : " + line);
                         string command = m_CommandProcessor.ParseCommand(line);
-                        bool qit = m_CommandProcessor.ExecuteCommand(command);
+                        bool executed = m_CommandProcessor.ExecuteCommand(command);
 						if (((command.Equals("quit", StringComparison.OrdinalIgnoreCase))
 								|| (command.Equals("q", StringComparison.OrdinalIgnoreCase)))
-								&& qit)
+								&& executed)
                         {
                             CloseApplication();
                             return;
