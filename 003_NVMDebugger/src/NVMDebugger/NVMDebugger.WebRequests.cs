@@ -428,11 +428,11 @@ namespace NVMDebugger {
 
 						int i = 0;
 						int count = 0;
-						bool firtUser = true;
+						bool firstUser = true;
 						while (i < ri.Params.Count) {
 							if (ri.Params[i].name.Contains("user")) {
-								if (firtUser) {
-									firtUser = false;
+								if (firstUser) {
+									firstUser = false;
 
 								} else {
 									count++;
