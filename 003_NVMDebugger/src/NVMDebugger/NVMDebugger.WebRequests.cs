@@ -577,12 +577,10 @@ namespace NVMDebugger {
 					rq = ri.GetParamValue("rq", "");
 					if (rq == "0x0001") {
 						ri.Mime = "text/xml";
-						byte[] bytesToSendd = Encoding.ASCII.GetBytes("<values><config><err>0</err></config></values>");
-						return bytesToSendd;
+						return Encoding.ASCII.GetBytes("<values><config><err>0</err></config></values>");
 					} else if (rq == "0x0002") {
 						ri.Mime = "text/xml";
-						byte[] bytesToSendd = Encoding.ASCII.GetBytes("<values><config><val>" + ServerName + "</val></config></values>");
-						return bytesToSendd;
+						return Encoding.ASCII.GetBytes("<values><config><val>" + ServerName + "</val></config></values>");
 					}
 				}
 
