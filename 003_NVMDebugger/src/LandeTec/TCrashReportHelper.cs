@@ -32,13 +32,13 @@ namespace LandeTec
 
         public static void GlobalExceptionHandler(object sender, ThreadExceptionEventArgs e)
         {
-            string CrahReportPath = TProgramInfo.GetUserDataPath() + System.IO.Path.DirectorySeparatorChar;
+            string CrashReportPath = TProgramInfo.GetUserDataPath() + System.IO.Path.DirectorySeparatorChar;
             Exception ex = e.Exception;
 
             // Use culture info for English since variuos currency symbols may end up on disk without preserving exact value
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US", false);
 
-            string CrashReportFilename = CrahReportPath + @"crash_report.log";
+            string CrashReportFilename = CrashReportPath + @"crash_report.log";
 
             // Create string to write to the log.
             string CrashReportText = "";
@@ -49,7 +49,7 @@ namespace LandeTec
             CrashReportText += "Application path: " + Application.StartupPath + "\r\n";
             CrashReportText += ex.ToString();
 
-            Directory.CreateDirectory(CrahReportPath);
+            Directory.CreateDirectory(CrashReportPath);
 
             // Write the string to the log file, replacing any earlier report.
             File.WriteAllText(CrashReportFilename, CrashReportText);
@@ -58,7 +58,7 @@ namespace LandeTec
             MessageBox.Show("A crash report have been generated into " + CrashReportFilename + "\n\nPlease send this file to " + DestEMail+".", "Application crash!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 
             // Open root directory for crash report
-            Process.Start(CrahReportPath);
+            Process.Start(CrashReportPath);
 
             if (OpenEMailApp)
             {
