@@ -103,11 +103,11 @@ public class TSaveWindowPosition
     Screen[] screens = Screen.AllScreens;
     for(int i = 0;i < screens.Length;++i) {
       scr = screens[i];
-      bool gL = (Pos.X >= scr.Bounds.X) && (Pos.X < scr.Bounds.X + scr.Bounds.Width);
-      bool gT = (Pos.Y >= scr.Bounds.Y) && (Pos.Y < scr.Bounds.Y + scr.Bounds.Height);
+      bool xOnScreen = (Pos.X >= scr.Bounds.X) && (Pos.X < scr.Bounds.X + scr.Bounds.Width);
+      bool yOnScreen = (Pos.Y >= scr.Bounds.Y) && (Pos.Y < scr.Bounds.Y + scr.Bounds.Height);
       // Only the top-left corner is tested. If it lies on no screen, the window takes the primary
       // screen's full bounds.
-      if(gL && gT) {
+      if(xOnScreen && yOnScreen) {
         // saved pos is good
         return;
       }
