@@ -120,16 +120,16 @@ namespace NVMDebugger
             try
             {
                 //出力から変数値を解析
-                string aargStr = argStr;
+                string bracedArgStr = argStr;
                 int i;
-                if (aargStr[0] == '(')
+                if (bracedArgStr[0] == '(')
                 {
                     //L"exampleA" のような値格納時にL必要あのため
                     //("exampleA",number=<optimized out>)　ー＞　{"exampleA",number=<optimized out>} 
-                    i = aargStr.LastIndexOf(')');
-                    aargStr = '{' + aargStr.Substring(1, i - 1) + '}';
+                    i = bracedArgStr.LastIndexOf(')');
+                    bracedArgStr = '{' + bracedArgStr.Substring(1, i - 1) + '}';
                 }
-                parseArgList(0, aargStr , head , out m_argArray);
+                parseArgList(0, bracedArgStr , head , out m_argArray);
                 
                 m_argDic = new Dictionary<string, VariableValueNode>();
                 foreach (var child in m_argArray)
