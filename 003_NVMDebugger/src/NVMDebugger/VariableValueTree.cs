@@ -174,24 +174,24 @@ namespace NVMDebugger
 
         private int findNextArg(int idx, string argStr, string head, out VariableValueNode nextArg)
         {
-            int idxNewGarbage = -1;
+            int idxArgEnd = -1;
 
             nextArg = new VariableValueNode();
-            idxNewGarbage = argStr.IndexOf(" = ", idx);
-            nextArg.name = argStr.Substring(idx, idxNewGarbage - idx);
+            idxArgEnd = argStr.IndexOf(" = ", idx);
+            nextArg.name = argStr.Substring(idx, idxArgEnd - idx);
             nextArg.headOfName = head;
 
-            idx = idxNewGarbage + 3;
+            idx = idxArgEnd + 3;
             string nextHeadName;
 
             switch (argStr[idx])
             {
                 case '"':
                     {
-                        idxNewGarbage = findNextUnEscapedQuotationmark(idx + 1, argStr);
-                        ++idxNewGarbage;
+                        idxArgEnd = findNextUnEscapedQuotationmark(idx + 1, argStr);
+                        ++idxArgEnd;
                         nextArg.type = VarType.String;
-                        nextArg.stringValue = argStr.Substring(idx + 1, idxNewGarbage - idx - 2);
+                        nextArg.stringValue = argStr.Substring(idx + 1, idxArgEnd - idx - 2);
                     }
                     break;
                 case '{':
@@ -200,14 +200,14 @@ namespace NVMDebugger
                     {
                         nextArg.type = VarType.String;
                         nextArg.stringValue = "{...}";
-                        idxNewGarbage = idx + 5;
+                        idxArgEnd = idx + 5;
                     }
                     else
                     {
                         nextArg.type = VarType.Struct;
                         nextHeadName = head + "." + nextArg.name;
-                        idxNewGarbage = parseArgList(idx, argStr, nextHeadName, out nextArg.structValue);
-                        ++idxNewGarbage;
+                        idxArgEnd = parseArgList(idx, argStr, nextHeadName, out nextArg.structValue);
+                        ++idxArgEnd;
                     }
                     break;
                 default:
@@ -217,13 +217,13 @@ namespace NVMDebugger
                         int idxComma = argStr.IndexOf('}', idx);                      
                         int idxNextComma = argStr.IndexOf(", ", idx);
                         if (idxNextComma < idxComma && idxNextComma >= 0) { idxComma = idxNextComma; }
-                        idxNewGarbage = idxComma;
+                        idxArgEnd = idxComma;
                         nextArg.type = VarType.Number;
-                        nextArg.intValue = argStr.Substring(idx, idxNewGarbage - idx);
+                        nextArg.intValue = argStr.Substring(idx, idxArgEnd - idx);
                     }
                     break;
             }
-            return idxNewGarbage;
+            return idxArgEnd;
         }
 
         /// <summary>
