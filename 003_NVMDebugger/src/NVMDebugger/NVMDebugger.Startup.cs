@@ -472,7 +472,7 @@ namespace NVMDebugger
         public void ProcessCommandLineArguments(string[] commandLineArguments)
         {
             bool bFileNameFound = false;
-            int iaux = 0;
+            int sessionArgNext = 0;
             try
             {
                 GlobalProperties.WriteToSoftwareLogFile(AppVersion);
@@ -536,7 +536,7 @@ namespace NVMDebugger
                         }
                         else if (strArray[0] == "-session") // new argument to find the session ID
                         {
-                            iaux = 1;
+                            sessionArgNext = 1;
                         }
                         else if (strArray[0] == "-mcxremotedbg") // For remote debugging
                         {
@@ -587,10 +587,10 @@ namespace NVMDebugger
                         {
                             // Unknown option
                         }
-                        else if (iaux == 1)
+                        else if (sessionArgNext == 1)
                         {
                             GlobalProperties.SessionID = int.Parse(strArray[0]);
-                            iaux = 0;
+                            sessionArgNext = 0;
                         }
                         else if (!bFileNameFound)
                         {
