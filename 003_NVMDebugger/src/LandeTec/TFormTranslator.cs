@@ -45,7 +45,7 @@ namespace LandeTec
 
         public int SetLanguage(String TranslationText, int iLanguageID)
         {
-            int ii = 0;
+            int lineCount = 0;
             NotFound = new List<string>();
             try
             {
@@ -56,7 +56,7 @@ namespace LandeTec
                     while ((a = sr.ReadLine()) != null)
                     {
                         String[] parts = a.Split('\t');
-                        ii++;
+                        lineCount++;
                         if (parts.Length >= iLanguageID + 1 && parts[0] != "" && parts[iLanguageID] != "") TrText.Add(parts[0].ToUpper(), parts[iLanguageID]);
                     }
                 }
