@@ -44,13 +44,13 @@ namespace NVMDebugger
             Form f = MainForm;
             if (t != null && f != null)
             {
-                closefrm x = new closefrm(f.Close);
+                closefrm close = new closefrm(f.Close);
                 if (f.InvokeRequired)
                 {
-                    IAsyncResult ar = f.BeginInvoke(x);
+                    IAsyncResult ar = f.BeginInvoke(close);
                     ar.AsyncWaitHandle.WaitOne(2000);
                 }
-                else f.Invoke(x);
+                else f.Invoke(close);
                 if (t.IsAlive) t.Join(2000);
                 Application.Exit();
             }
