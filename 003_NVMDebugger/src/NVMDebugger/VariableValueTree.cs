@@ -247,9 +247,8 @@ namespace NVMDebugger
                 idxEscape = argStr.IndexOf('\\', idxStart);
                 idxQuote = argStr.IndexOf('"', idxStart);
             }
-            idxEscape = idxQuote;
 
-            return idxEscape;
+            return idxQuote;
         }
 
         public override string ToString()
