@@ -98,7 +98,8 @@ namespace Tests.webserver
                 Assert.Contains("<Name>op</Name>", File.ReadAllText(Path.Combine(web, "config", "authentication.xml")));
                 string users = Http(port, "/cgi-bin/authentication.cgi?rq=0x0003", cookie);
                 Assert.Contains("<Name>op</Name>", users);               // level 1, below the user's
-                Assert.DoesNotContain("<Name>admin</Name>", users);
+                Assert.Contains("<Name>admin</Name>", users);            // the user's own
+                Assert.DoesNotContain("<Password>op</Password>", users);
                 Assert.Contains("CALTATRAWeb/1.0", Http(port, "/cgi-bin/config.cgi?rq=0x0002"));
                 Http(port, "/cgi-bin/authentication.cgi?rq=0x0000", cookie);
                 Assert.Contains("<level>-1</level>", Http(port, "/cgi-bin/authentication.cgi?rq=0x0002", cookie));
@@ -119,6 +120,8 @@ namespace Tests.webserver
                 string users = Http(port, auth + "0x0003", admin);
                 Assert.Contains("<Name>op</Name>", users);
                 Assert.DoesNotContain("<Name>boss</Name>", users);     // at the viewer's level
+                Http(port, auth + "0x0004&user0=op&pwd0=&level0=2&action0=0", admin);    // as the list, without passwords, gives it back
+                Assert.Contains("<level>2</level>", Http(port, auth + "0x0002", login("user=op&pwd=op")));
 
                 Http(port, auth + "0x0004&user0=op&pwd0=op&action0=1&user1=boss&pwd1=pw&level1=2&action1=0", admin);
                 Assert.Contains("<level>2</level>", Http(port, auth + "0x0002", login("user=boss&pwd=pw")));

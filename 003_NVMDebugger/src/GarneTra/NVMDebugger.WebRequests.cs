@@ -645,6 +645,8 @@ namespace GarneTra
                                         exists = true;
                                         if (listUser[i].action == 0) // modify
                                         {
+                                            if (String.IsNullOrEmpty(listUser[i].Password)) // the user list sent to clients holds no passwords
+                                                listUser[i].Password = TMyWebAuth.UserList[j2].Password;
                                             TMyWebAuth.UserList[j2].Name = listUser[i].Name;
                                             TMyWebAuth.UserList[j2].Password = listUser[i].Password;
                                             TMyWebAuth.UserList[j2].Groups = listUser[i].Groups;

@@ -93,17 +93,18 @@ namespace GarneTra
             List<TWebAuthentication.User> templates = new List<TWebAuthentication.User>();
             
             sLevel = getAccessLevel(ssID, TMyWebAuth);
+            TWebAuthentication.UserWithSessionID session = TMyWebAuth.UserListSessionId.Find(u => u.sSessionID.ToString() == ssID);
 
             int iiLevel;
             for (i = 0; i < TMyWebAuth.UserList.Count; i++)
             {
                 if (int.TryParse(TMyWebAuth.UserList[i].Level, out iiLevel))
                 {
-                    if (iiLevel < sLevel || TMyWebAuth.UserListSessionId[i].sSessionID.ToString() == ssID)
+                    if (iiLevel < sLevel || (session != null && TMyWebAuth.UserList[i].Name == session.Name))
                         templates.Add(TMyWebAuth.UserList[i]);
                 }
             }
-            TMyWebAuth.saveCfgFile(cPathName, templates);
+            TMyWebAuth.saveCfgFile(cPathName, templates, false);
         }
        public void copyAccessData(string ssID, TWebAuthentication TMyWebAuth)
         {

@@ -225,7 +225,7 @@ namespace GarneTra
         }
 
         //Save the list of users in authentication.xml file
-        public void saveCfgFile(string filename, List<User> sUserList)
+        public void saveCfgFile(string filename, List<User> sUserList, bool withPasswords = true)
         {
             XmlTextWriter writer=null;
             int i = 0;
@@ -250,7 +250,7 @@ namespace GarneTra
                     writer.WriteStartElement("User");
                     writer.Formatting = Formatting.None;
                     writer.WriteElementString("Name", sUserList[i].Name);
-                    writer.WriteElementString("Password", sUserList[i].Password);
+                    writer.WriteElementString("Password", withPasswords ? sUserList[i].Password : "");
                     writer.WriteElementString("Mail", sUserList[i].Mail);
                     writer.WriteElementString("Phone", sUserList[i].Phone);
                     writer.WriteElementString("Level", sUserList[i].Level);

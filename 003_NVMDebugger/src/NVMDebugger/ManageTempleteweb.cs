@@ -117,6 +117,7 @@ namespace NVMDebugger
             
             List<TWebAuthentication.User> sUserList = new List<TWebAuthentication.User>();        
             level = getAccessLevel(ssID, TMyWebAuth);
+            TWebAuthentication.UserWithSessionID session = TMyWebAuth.UserListSessionId.Find(u => u.sSessionID.ToString() == ssID);
 
             //on assume que ce pointeur existe deja ou au premier appel 
             while (i < TMyWebAuth.UserList.Count)
@@ -126,7 +127,7 @@ namespace NVMDebugger
 
                 if (Int32.TryParse(TMyWebAuth.UserList[i].Level, out intLevel))
                 {
-                    if (intLevel < level || TMyWebAuth.UserListSessionId[i].sSessionID.ToString() == ssID) //only registreds users
+                    if (intLevel < level || (session != null && TMyWebAuth.UserList[i].Name == session.Name)) //only registreds users
                     {
                        sUserList.Add(TMyWebAuth.UserList[i]);
                     }
@@ -135,7 +136,7 @@ namespace NVMDebugger
               i++;
             }
 
-            TMyWebAuth.saveCfgFile(cPathName,sUserList);
+            TMyWebAuth.saveCfgFile(cPathName,sUserList,false);
 
         }
 

@@ -471,6 +471,8 @@ namespace NVMDebugger {
 										exist = true;
 										if (webUserList[j].action == 0) {
 
+											if (String.IsNullOrEmpty(webUserList[j].Password))	// the user list sent to clients holds no passwords
+												webUserList[j].Password = TMyWebAuth.UserList[i].Password;
 											TMyWebAuth.UserList[i].Name = webUserList[j].Name;
 											TMyWebAuth.UserList[i].Password = webUserList[j].Password;
 											TMyWebAuth.UserList[i].Groups = webUserList[j].Groups;

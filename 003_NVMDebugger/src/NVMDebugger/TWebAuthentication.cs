@@ -260,7 +260,7 @@ namespace NVMDebugger
         }
 
 
-        public void saveCfgFile(string filename,List<TWebAuthentication.User> sUserList)
+        public void saveCfgFile(string filename,List<TWebAuthentication.User> sUserList, bool withPasswords = true)
         {
             XmlTextWriter textWriter = null;
             int i = 0;
@@ -287,7 +287,7 @@ namespace NVMDebugger
                     textWriter.Formatting = Formatting.None;
 
                     textWriter.WriteElementString("Name", sUserList[i].Name);
-                    textWriter.WriteElementString("Password", sUserList[i].Password);
+                    textWriter.WriteElementString("Password", withPasswords ? sUserList[i].Password : "");
                     textWriter.WriteElementString("Mail", sUserList[i].Mail);
                     textWriter.WriteElementString("Phone", sUserList[i].Phone);
                     textWriter.WriteElementString("Level", sUserList[i].Level);
