@@ -193,5 +193,14 @@ namespace Tests.simulator
                 w.WaitFor(() => w.Find("AO1 ---: 255") != null, "AO1 at 255");
             }
         }
+
+        [Fact]
+        public void ATranslationWithAKeyRepeatedInAnotherCaseStillTranslates()
+        {
+            Type t = Window.Type("NVMDebugger").Assembly.GetType("LandeTec.TFormTranslator");
+            object tr = Activator.CreateInstance(t);
+            Assert.Equal(1, t.GetMethod("SetLanguage").Invoke(tr, new object[] { "Open\tApri\nOPEN\tApri\nClose\tChiudi\n", 1 }));
+            Assert.Equal("Chiudi", t.GetMethod("TranslateText").Invoke(tr, new object[] { "Close" }));
+        }
     }
 }

@@ -57,7 +57,7 @@ namespace LandeTec
                     {
                         String[] parts = a.Split('\t');
                         lineCount++;
-                        if (parts.Length >= iLanguageID + 1 && parts[0] != "" && parts[iLanguageID] != "") TrText.Add(parts[0].ToUpper(), parts[iLanguageID]);
+                        if (parts.Length >= iLanguageID + 1 && parts[0] != "" && parts[iLanguageID] != "") TrText[parts[0].ToUpper()] = parts[iLanguageID];
                     }
                 }
 
