@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using Xunit;
 
@@ -9,12 +12,14 @@ namespace Tests.portconnector
 {
     /// <summary>
     /// The bios web site that the code names (updates.example) served from this machine: /etc/hosts points the name
-    /// here while it runs, and python's http.server serves Dir on port 80.
+    /// here while it runs, and python's http.server serves Dir over https on port 443 with a certificate made for the
+    /// site, which the program trusts only while the site is up.
     /// </summary>
     sealed class BiosSite : IDisposable
     {
         public readonly string Dir = Run.NewDir();
         readonly string hosts = File.ReadAllText("/etc/hosts");
+        readonly RemoteCertificateValidationCallback check = ServicePointManager.ServerCertificateValidationCallback;
         Process http;
 
         public BiosSite()
@@ -23,8 +28,12 @@ namespace Tests.portconnector
             {
                 Directory.CreateDirectory(Path.Combine(Dir, "webver"));
                 File.AppendAllText("/etc/hosts", "127.0.0.1 updates.example\n");
-                http = Process.Start(new ProcessStartInfo("python3", "-m http.server 80 --bind 127.0.0.1 --directory " + Dir) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-                App.Until(() => { try { new TcpClient("127.0.0.1", 80).Close(); return true; } catch (SocketException) { return false; } });
+                string pem = Run.NewDir();
+                Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=updates.example -addext subjectAltName=DNS:updates.example -keyout key.pem -out cert.pem") { WorkingDirectory = pem, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }).WaitForExit();
+                string hash = new X509Certificate(Path.Combine(pem, "cert.pem")).GetCertHashString();
+                ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => errors == SslPolicyErrors.None || cert.GetCertHashString() == hash;
+                http = Process.Start(new ProcessStartInfo("python3", "-c \"import http.server, ssl; c = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER); c.load_cert_chain('" + pem + "/cert.pem', '" + pem + "/key.pem'); s = http.server.ThreadingHTTPServer(('127.0.0.1', 443), http.server.SimpleHTTPRequestHandler); s.socket = c.wrap_socket(s.socket, server_side=True); s.serve_forever()\"") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                App.Until(() => { try { new TcpClient("127.0.0.1", 443).Close(); return true; } catch (SocketException) { return false; } });
             }
             catch
             {
@@ -36,6 +45,7 @@ namespace Tests.portconnector
         public void Dispose()
         {
             File.WriteAllText("/etc/hosts", hosts);
+            ServicePointManager.ServerCertificateValidationCallback = check;
             if (http != null && !http.HasExited)
                 http.Kill();
             http?.WaitForExit(5000);
@@ -80,7 +90,7 @@ namespace Tests.portconnector
                 string web = Path.Combine(site.Dir, "webver");
                 Package(web, "bios.zip", "mmimyk.cfg", "!DOWN caltatra08.bin BIOS CHKC 5\n// caltatra08.bin 1.40\n!DOWN mmimyk.bin BIOS CHKC 13\n// mmimyk.bin 4.20\n",
                     "caltatra08.bin", "BIOS 1.40 of the controller", "mmimyk.bin", "BIOS 4.20 of the interface");
-                File.WriteAllText(Path.Combine(web, "ReleasedBios.webver"), "<TWebVersionChecker><Version>140</Version><DownloadUrl>http://updates.example/webver/bios.zip</DownloadUrl></TWebVersionChecker>");
+                File.WriteAllText(Path.Combine(web, "ReleasedBios.webver"), "<TWebVersionChecker><Version>140</Version><DownloadUrl>https://updates.example/webver/bios.zip</DownloadUrl></TWebVersionChecker>");
                 app.Catalogue(Path.Combine(Run.NewDir(), "bios"));
                 app.StartBridge();
                 Form f = app.Tool("mnuUpdateBios", "TUpdateBiosForm");
@@ -108,7 +118,7 @@ namespace Tests.portconnector
             {
                 string web = Path.Combine(site.Dir, "webver");
                 Package(web, "beta.zip", "mmimyk.cfg", "// beta");
-                File.WriteAllText(Path.Combine(web, "BetaBios.webver"), "<TWebVersionChecker><DownloadUrl>http://updates.example/webver/beta.zip</DownloadUrl></TWebVersionChecker>");
+                File.WriteAllText(Path.Combine(web, "BetaBios.webver"), "<TWebVersionChecker><DownloadUrl>https://updates.example/webver/beta.zip</DownloadUrl></TWebVersionChecker>");
                 app.Catalogue(Path.Combine(Run.NewDir(), "bios"));
                 Form f = app.Tool("mnuUpdateBios", "TUpdateBiosForm");
                 f.Invoke(new Action(() =>

@@ -472,7 +472,7 @@ namespace MCXVPortConnector
 
             Force = ForceCheck;
             CheckNewBios.Config = Config.WebVerConfig;
-            CheckNewBios.LatestVersionUrl = "http://updates.example/webver";
+            CheckNewBios.LatestVersionUrl = "https://updates.example/webver";
             CheckNewBios.ProgramName = "ReleasedBios";
             if (chkUseBetaBios.Checked)
                 CheckNewBios.ProgramName = "BetaBios";

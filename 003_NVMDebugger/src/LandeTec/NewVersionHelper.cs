@@ -118,7 +118,7 @@ public class TWebVersionChecker
 public class TNewWebVersionHelper
 {
   public string ProgramName;
-  public string LatestVersionUrl = "http://www.vendor.example";
+  public string LatestVersionUrl = "https://www.vendor.example";
 
   public TConfig Config = new TConfig();
 
