@@ -69,6 +69,10 @@ namespace Tests.nvmdebugger
                 Assert.Contains("next = {...}}}}}\"", g.Do("11-data-evaluate-expression p", "11^"));
                 Assert.Contains("{name=\"p\",value=\"{name=\\\"a\\\",value=\\\"0\\\"}",
                     g.Do("12-stack-list-arguments 1", "12^"));
+                g.Do("13-var-create pv * p", "13^");
+                Assert.Contains("14^done,value=\"0\"", g.Do("14-var-evaluate-expression pv.next.a", "14^"));
+                Assert.Contains("15^done,value=\"0\"", g.Do("15-var-evaluate-expression var1.[1]", "15^"));
+                Assert.Contains("No symbol \\\"p.zz\\\" in current context", g.Do("16-var-evaluate-expression pv.zz", "16^"));
             }
         }
     }

@@ -725,7 +725,7 @@ namespace NVMDebugger
 				}
 			}
 
-			private void Dereference(ref GlobalProperties.VariableInfo VarInfo)
+			internal void Dereference(ref GlobalProperties.VariableInfo VarInfo)
 			{
 				int Address;
 

@@ -112,11 +112,34 @@ namespace NVMDebugger
                     vinfo = m_XmlHandler.GetVarInfo(initialChild, currInst.CodeAddress);
                 }
 
-                GlobalProperties.VariableInfo vinfoClone = vinfo.Clone();
-                value = GetVarValueTextFromVInfo(vinfoClone, PrintValueDisplayMode.SignedDecimal, stackFrames[frame]);
+                // walk to the member or array item as the expression evaluator does
+                TMyExprEvaluator evaluator = new TMyExprEvaluator();
+                evaluator.dbg = this;
+                evaluator.StackFrame = stackFrames[frame];
+                object member = vinfo;
+                for (int i = 0; i < remainingVars.Length && member is GlobalProperties.VariableInfo; i++)
+                {
+                    vinfo = (GlobalProperties.VariableInfo)member;
+                    evaluator.Dereference(ref vinfo);
+                    int index;
+                    if (Int32.TryParse(remainingVars[i], out index))
+                        evaluator.EvaluateUserMeth(null, "[", new object[] { vinfo, index }, out member);
+                    else
+                        evaluator.EvaluateUserMeth(null, remainingVars[i], new object[] { vinfo }, out member);
+                }
+
+                if (member is GlobalProperties.VariableInfo)
+                {
+                    GlobalProperties.VariableInfo vinfoClone = ((GlobalProperties.VariableInfo)member).Clone();
+                    value = GetVarValueTextFromVInfo(vinfoClone, PrintValueDisplayMode.SignedDecimal, stackFrames[frame]);
+                }
+                else
+                {
+                    value = "No symbol \"\" in current context.";
+                }
             }
 
-            /*GetVarValueTextFromVInfo returns "No symbol \"\" in current context"
+            /*value is "No symbol \"\" in current context."
              * if the required varName is notfound in the vinfo tree*/
             if (value.Equals("No symbol \"\" in current context."))
             {
