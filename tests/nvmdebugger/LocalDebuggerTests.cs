@@ -43,6 +43,27 @@ namespace Tests.nvmdebugger
         }
 
         [Fact]
+        public void MIBreakpointThatCannotBeSetGivesAnError()
+        {
+            string dir = Gdb.App(Run.NewDir()), sym = Path.Combine(dir, "app.pk.sym"), rows = "";
+            for (int line = 8; line < 20; line++)
+                rows += "<instr CodeAddress=\"" + (88 + 4 * line) + "\" CodeSize=\"4\" SrcRow=\"" + line + "\"/>";
+            File.WriteAllText(sym, File.ReadAllText(sym).Replace("</funct>", rows + "</funct>"));
+            using (var g = new Gdb("-startedbysim -i mi2 app.pk", dir))
+            {
+                for (int line = 3; line < 19; line++)
+                    g.Do(line + "-break-insert main.c:" + line, line + "^");
+                // the debugger holds 16 breakpoints; the 17th is refused
+                Assert.Contains("19^error,msg=\"Cannot set break point because no more are allowed.",
+                    g.Do("19-break-insert main.c:19", "(gdb)"));
+                Assert.Contains("20^done", g.Do("20-break-insert -t main", "(gdb)"));     // ignored, as a client's start sends it
+                g.Do("21-exec-run", "*stopped");
+                // a temporary breakpoint is set without a number or a line to show
+                Assert.Contains("22^done", g.Do("22-break-insert -t " + Path.Combine(dir, "main.c") + ":6", "(gdb)"));
+            }
+        }
+
+        [Fact]
         public void MIExpressionsAndVariableObjectsGetTheirValues()
         {
             string dir = Gdb.App(Run.NewDir()), sym = Path.Combine(dir, "app.pk.sym");

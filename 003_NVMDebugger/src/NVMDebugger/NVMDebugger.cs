@@ -727,7 +727,10 @@ namespace NVMDebugger
                 result[0] += "\",times=\"0\"}";
             }
             catch (Exception) {
-                result[0] = "bkpt={number=\"1\",type=\"breakpoint\",disp=\"del\",enabled=\"y\",addr=\"0x004012c7\",func=\"main\",file=\"E:/Normerio/Projects/NVMDebugDLL/SoftwareExamples2/TestCB//mylib.c\",fullname=\"/cygdrive/e/Normerio/Projects/NVMDebugDLL/SoftwareExamples2/TestCB/mylib.c\",line=\"56\",times=\"0\"}";
+                if (commandExecutionOutput == null || commandExecutionOutput.Length == 0 || commandExecutionOutput[0] == "")
+                    result[0] = token + "^done"; // -break-insert -t main is ignored, another temporary breakpoint is set without a number
+                else
+                    result[0] = token + "^error,msg=\"" + commandExecutionOutput[0].Replace("\"", "\\\"") + "\"";
             }
             return result;
         }
