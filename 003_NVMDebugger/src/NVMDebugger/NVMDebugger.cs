@@ -730,7 +730,7 @@ namespace NVMDebugger
                 if (commandExecutionOutput == null || commandExecutionOutput.Length == 0 || commandExecutionOutput[0] == "")
                     result[0] = token + "^done"; // -break-insert -t main is ignored, another temporary breakpoint is set without a number
                 else
-                    result[0] = token + "^error,msg=\"" + commandExecutionOutput[0].Replace("\"", "\\\"") + "\"";
+                    result[0] = TranslateMIErrorCommandOutput(commandExecutionOutput[0]);
             }
             return result;
         }
